@@ -42,6 +42,35 @@ namespace Celeste.Mod.DsidesHelper
         }
     }
 
+    /// <summary>
+    /// Marker shown while the player stands in any refill-cancel zone: it stays above the player's
+    /// head and draws a small diamond there.
+    /// </summary>
+    [Tracked]
+    public class RefillCancelIndicator : Entity
+    {
+        public RefillCancelIndicator()
+        {
+            Depth = -13000;
+        }
+
+        public override void Update()
+        {
+            base.Update();
+            Player player = Scene?.Tracker.GetEntity<Player>();
+            if (player != null)
+            {
+                Position = player.TopCenter - Vector2.UnitY * 6f;
+            }
+        }
+
+        public override void Render()
+        {
+            Draw.Rect(X - 1f, Y - 3f, 2f, 6f, Color.White);
+            Draw.Rect(X - 3f, Y - 1f, 6f, 2f, Color.White);
+        }
+    }
+
     public static class RefillCancel
     {
         /// <summary>

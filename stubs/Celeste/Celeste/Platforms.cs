@@ -1,0 +1,525 @@
+// Stand-in for the game's movers: Actor, Platform, Solid, JumpThru and StaticMover. Actors move a
+// pixel at a time and stop at solids; solids carry their riders and push actors; static movers
+// attach to the platform they sit on and follow it. Written from the mod's callers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Microsoft.Xna.Framework;
+using Monocle;
+
+namespace Celeste
+{
+    public delegate void Collision(CollisionData data);
+    public delegate DashCollisionResults DashCollision(Player player, Vector2 direction);
+
+    public enum DashCollisionResults { NormalCollision, NormalOverride, Bounce, Rebound, Ignore }
+
+    public struct CollisionData
+    {
+        public Vector2 Direction;
+        public Vector2 Moved;
+        public Vector2 TargetPosition;
+        public Platform Hit;
+        public Solid Pusher;
+    }
+
+    [Tracked(true)]
+    public class Actor : Entity
+    {
+        public Collision SquishCallback;
+        public bool TreatNaive;
+        public bool IgnoreJumpThrus;
+        public bool AllowPushing = true;
+        public Vector2 LiftSpeed;
+        protected Vector2 movementCounter;
+
+        public Actor(Vector2 position) : base(position) { SquishCallback = OnSquish; }
+
+        protected virtual void OnSquish(CollisionData data) { }
+
+        public virtual bool IsRiding(Solid solid) => CollideCheck(solid, Position + Vector2.UnitY);
+
+        public virtual bool IsRiding(JumpThru jumpThru) =>
+            !CollideCheck(jumpThru) && CollideCheck(jumpThru, Position + Vector2.UnitY);
+
+        public bool OnGround(int downCheck = 1) =>
+            CollideCheck<Solid>(Position + Vector2.UnitY * downCheck) ||
+            (!IgnoreJumpThrus && CollideCheckOutside<JumpThru>(Position + Vector2.UnitY * downCheck));
+
+        public bool MoveH(float moveH, Collision onCollide = null, Solid pusher = null)
+        {
+            movementCounter.X += moveH;
+            int move = (int)Math.Round(movementCounter.X, MidpointRounding.ToEven);
+            if (move == 0) return false;
+            movementCounter.X -= move;
+            return MoveHExact(move, onCollide, pusher);
+        }
+
+        public bool MoveV(float moveV, Collision onCollide = null, Solid pusher = null)
+        {
+            movementCounter.Y += moveV;
+            int move = (int)Math.Round(movementCounter.Y, MidpointRounding.ToEven);
+            if (move == 0) return false;
+            movementCounter.Y -= move;
+            return MoveVExact(move, onCollide, pusher);
+        }
+
+        public bool MoveHExact(int moveH, Collision onCollide = null, Solid pusher = null)
+        {
+            Vector2 target = Position + Vector2.UnitX * moveH;
+            int sign = Math.Sign(moveH);
+            int moved = 0;
+            while (moveH != 0)
+            {
+                Solid hit = CollideFirst<Solid>(Position + Vector2.UnitX * sign);
+                if (hit != null)
+                {
+                    movementCounter.X = 0f;
+                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitX * sign, Moved = Vector2.UnitX * moved, TargetPosition = target, Hit = hit, Pusher = pusher });
+                    return true;
+                }
+                moved += sign;
+                moveH -= sign;
+                X += sign;
+            }
+            return false;
+        }
+
+        public bool MoveVExact(int moveV, Collision onCollide = null, Solid pusher = null)
+        {
+            Vector2 target = Position + Vector2.UnitY * moveV;
+            int sign = Math.Sign(moveV);
+            int moved = 0;
+            while (moveV != 0)
+            {
+                Platform hit = CollideFirst<Solid>(Position + Vector2.UnitY * sign);
+                if (hit == null && sign > 0 && !IgnoreJumpThrus) hit = CollideFirstOutside<JumpThru>(Position + Vector2.UnitY);
+                if (hit != null)
+                {
+                    movementCounter.Y = 0f;
+                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitY * sign, Moved = Vector2.UnitY * moved, TargetPosition = target, Hit = hit, Pusher = pusher });
+                    return true;
+                }
+                moved += sign;
+                moveV -= sign;
+                Y += sign;
+            }
+            return false;
+        }
+
+        private T CollideFirstOutside<T>(Vector2 at) where T : Entity
+        {
+            foreach (Entity e in Scene?.Tracker.GetEntities<T>() ?? new List<Entity>())
+                if (!CollideCheck(e) && CollideCheck(e, at)) return (T)e;
+            return null;
+        }
+
+        public void NaiveMove(Vector2 amount)
+        {
+            movementCounter += amount;
+            int x = (int)Math.Round(movementCounter.X), y = (int)Math.Round(movementCounter.Y);
+            Position += new Vector2(x, y);
+            movementCounter -= new Vector2(x, y);
+        }
+
+        public void ZeroRemainderX() => movementCounter.X = 0f;
+        public void ZeroRemainderY() => movementCounter.Y = 0f;
+    }
+
+    public abstract class Platform : Entity
+    {
+        public Vector2 LiftSpeed;
+        public bool Safe;
+        public bool BlockWaterfalls = true;
+        public int SurfaceSoundIndex = 8;
+        public int SurfaceSoundPriority;
+        public DashCollision OnDashCollide;
+        public Action<Vector2> OnCollide;
+        public Vector2 Shake { get; private set; }
+        public bool HasStartedShaking => shakeTimer > 0f || shaking;
+        internal readonly List<StaticMover> staticMovers = new List<StaticMover>();
+        protected Vector2 movementCounter;
+        private float shakeTimer;
+        private bool shaking;
+
+        protected Platform(Vector2 position, bool safe) : base(position) { Safe = safe; }
+
+        public override void Awake(Scene scene)
+        {
+            base.Awake(scene);
+            foreach (StaticMover mover in scene.Tracker.GetComponents<StaticMover>().Cast<StaticMover>().ToList())
+                if (mover.Platform == null && mover.IsRiding(this))
+                {
+                    staticMovers.Add(mover);
+                    mover.Platform = this;
+                    mover.OnAttach?.Invoke(this);
+                }
+        }
+
+        public override void Update()
+        {
+            base.Update();
+            LiftSpeed = Vector2.Zero;
+            if (shaking)
+            {
+                if (shakeTimer > 0f)
+                {
+                    shakeTimer -= Engine.DeltaTime;
+                    if (shakeTimer <= 0f) { shaking = false; SetShake(Vector2.Zero); }
+                }
+                if (shaking && Scene.OnInterval(0.04f)) SetShake(new Vector2(Calc.Random.Choose(-1, 1), Calc.Random.Choose(-1, 1)));
+            }
+        }
+
+        private void SetShake(Vector2 shake)
+        {
+            Vector2 amount = shake - Shake;
+            Shake = shake;
+            OnShake(amount);
+        }
+
+        public virtual void OnShake(Vector2 amount)
+        {
+            foreach (StaticMover mover in staticMovers) mover.Shake(amount);
+        }
+
+        public void StartShaking(float time = 0f)
+        {
+            shaking = true;
+            shakeTimer = time;
+        }
+
+        public void StopShaking()
+        {
+            shaking = false;
+            shakeTimer = 0f;
+            if (Shake != Vector2.Zero) SetShake(Vector2.Zero);
+        }
+
+        public virtual void OnStaticMoverTrigger(StaticMover sm) { }
+
+        public void DestroyStaticMovers()
+        {
+            foreach (StaticMover mover in staticMovers.ToArray()) mover.Destroy();
+            staticMovers.Clear();
+        }
+
+        public void DisableStaticMovers() { foreach (StaticMover mover in staticMovers) mover.Disable(); }
+        public void EnableStaticMovers() { foreach (StaticMover mover in staticMovers) mover.Enable(); }
+
+        protected void MoveStaticMovers(Vector2 amount) { foreach (StaticMover mover in staticMovers) mover.Move(amount); }
+
+        public abstract void MoveHExact(int move);
+        public abstract void MoveVExact(int move);
+
+        public void MoveH(float moveH)
+        {
+            LiftSpeed.X = Engine.DeltaTime == 0f ? 0f : moveH / Engine.DeltaTime;
+            movementCounter.X += moveH;
+            int move = (int)Math.Round(movementCounter.X);
+            if (move == 0) return;
+            movementCounter.X -= move;
+            MoveHExact(move);
+        }
+
+        public void MoveV(float moveV)
+        {
+            LiftSpeed.Y = Engine.DeltaTime == 0f ? 0f : moveV / Engine.DeltaTime;
+            movementCounter.Y += moveV;
+            int move = (int)Math.Round(movementCounter.Y);
+            if (move == 0) return;
+            movementCounter.Y -= move;
+            MoveVExact(move);
+        }
+
+        public void MoveH(float moveH, float liftSpeedH)
+        {
+            MoveH(moveH);
+            LiftSpeed.X = liftSpeedH;
+        }
+
+        public void MoveV(float moveV, float liftSpeedV)
+        {
+            MoveV(moveV);
+            LiftSpeed.Y = liftSpeedV;
+        }
+
+        public void MoveTo(Vector2 position)
+        {
+            MoveH(position.X - ExactPosition.X);
+            MoveV(position.Y - ExactPosition.Y);
+        }
+
+        public void MoveTo(Vector2 position, Vector2 liftSpeed)
+        {
+            MoveTo(position);
+            LiftSpeed = liftSpeed;
+        }
+
+        public void MoveToX(float x) => MoveH(x - ExactPosition.X);
+        public void MoveToY(float y) => MoveV(y - ExactPosition.Y);
+
+        public new Vector2 ExactPosition => Position + movementCounter;
+
+        /// <summary>Moves until a solid is hit; says whether one was.</summary>
+        public bool MoveHCollideSolids(float moveH, bool thruDashBlocks, Action<Vector2, Vector2, Platform> onCollide = null)
+        {
+            LiftSpeed.X = Engine.DeltaTime == 0f ? 0f : moveH / Engine.DeltaTime;
+            movementCounter.X += moveH;
+            int move = (int)Math.Round(movementCounter.X);
+            if (move == 0) return false;
+            movementCounter.X -= move;
+            int sign = Math.Sign(move), moved = 0;
+            while (move != 0)
+            {
+                Platform hit = CollideFirst<Solid>(Position + Vector2.UnitX * sign);
+                if (hit != null)
+                {
+                    movementCounter.X = 0f;
+                    onCollide?.Invoke(Vector2.UnitX * sign, Vector2.UnitX * moved, hit);
+                    return true;
+                }
+                MoveHExact(sign);
+                moved += sign;
+                move -= sign;
+            }
+            return false;
+        }
+
+        public bool MoveVCollideSolids(float moveV, bool thruDashBlocks, Action<Vector2, Vector2, Platform> onCollide = null)
+        {
+            LiftSpeed.Y = Engine.DeltaTime == 0f ? 0f : moveV / Engine.DeltaTime;
+            movementCounter.Y += moveV;
+            int move = (int)Math.Round(movementCounter.Y);
+            if (move == 0) return false;
+            movementCounter.Y -= move;
+            int sign = Math.Sign(move), moved = 0;
+            while (move != 0)
+            {
+                Platform hit = CollideFirst<Solid>(Position + Vector2.UnitY * sign);
+                if (hit == null && sign > 0) hit = CollideFirstOutsideJumpThru(Position + Vector2.UnitY);
+                if (hit != null)
+                {
+                    movementCounter.Y = 0f;
+                    onCollide?.Invoke(Vector2.UnitY * sign, Vector2.UnitY * moved, hit);
+                    return true;
+                }
+                MoveVExact(sign);
+                moved += sign;
+                move -= sign;
+            }
+            return false;
+        }
+
+        private JumpThru CollideFirstOutsideJumpThru(Vector2 at)
+        {
+            foreach (Entity e in Scene?.Tracker.GetEntities<JumpThru>() ?? new List<Entity>())
+                if (!CollideCheck(e) && CollideCheck(e, at)) return (JumpThru)e;
+            return null;
+        }
+
+        public bool HasPlayerRider() => GetPlayerRider() != null;
+        public bool HasPlayerOnTop() => GetPlayerOnTop() != null;
+
+        public Player GetPlayerOnTop()
+        {
+            Player player = Scene?.Tracker.GetEntity<Player>();
+            return player != null && !player.CollideCheck(this) && player.CollideCheck(this, player.Position + Vector2.UnitY) ? player : null;
+        }
+
+        public abstract Player GetPlayerRider();
+    }
+
+    [Tracked(true)]
+    public class Solid : Platform
+    {
+        public bool AllowStaticMovers = true;
+        public bool EnableAssistModeChecks = true;
+
+        public Solid(Vector2 position, float width, float height, bool safe) : base(position, safe)
+        {
+            Collider = new Hitbox(width, height);
+        }
+
+        public override Player GetPlayerRider() =>
+            HookChain<On.Celeste.Solid.hook_GetPlayerRider, On.Celeste.Solid.orig_GetPlayerRider>.Run(static self => self.orig_GetPlayerRider())(this);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal Player orig_GetPlayerRider()
+        {
+            Player player = Scene?.Tracker.GetEntity<Player>();
+            return player != null && player.IsRiding(this) ? player : null;
+        }
+
+        private List<Actor> Riders() =>
+            Scene == null ? new List<Actor>() : Scene.Tracker.GetEntities<Actor>().Cast<Actor>().Where(a => a.IsRiding(this)).ToList();
+
+        public override void MoveHExact(int move)
+        {
+            if (move == 0) return;
+            List<Actor> riders = Collidable ? Riders() : new List<Actor>();
+            X += move;
+            MoveStaticMovers(Vector2.UnitX * move);
+            if (!Collidable || Scene == null) return;
+            bool was = Collidable;
+            foreach (Actor actor in Scene.Tracker.GetEntities<Actor>().Cast<Actor>().ToList())
+            {
+                if (!actor.AllowPushing) continue;
+                if (actor.CollideCheck(this))
+                {
+                    Collidable = false;
+                    int push = move > 0 ? (int)(Right - actor.Left) : (int)(Left - actor.Right);
+                    actor.MoveHExact(push, actor.SquishCallback, this);
+                    actor.LiftSpeed = LiftSpeed;
+                    Collidable = was;
+                }
+                else if (riders.Contains(actor))
+                {
+                    Collidable = false;
+                    actor.MoveHExact(move, null, null);
+                    actor.LiftSpeed = LiftSpeed;
+                    Collidable = was;
+                }
+            }
+        }
+
+        public override void MoveVExact(int move)
+        {
+            if (move == 0) return;
+            List<Actor> riders = Collidable ? Riders() : new List<Actor>();
+            Y += move;
+            MoveStaticMovers(Vector2.UnitY * move);
+            if (!Collidable || Scene == null) return;
+            bool was = Collidable;
+            foreach (Actor actor in Scene.Tracker.GetEntities<Actor>().Cast<Actor>().ToList())
+            {
+                if (!actor.AllowPushing) continue;
+                if (actor.CollideCheck(this))
+                {
+                    Collidable = false;
+                    int push = move > 0 ? (int)(Bottom - actor.Top) : (int)(Top - actor.Bottom);
+                    actor.MoveVExact(push, actor.SquishCallback, this);
+                    actor.LiftSpeed = LiftSpeed;
+                    Collidable = was;
+                }
+                else if (riders.Contains(actor))
+                {
+                    Collidable = false;
+                    actor.MoveVExact(move, null, null);
+                    actor.LiftSpeed = LiftSpeed;
+                    Collidable = was;
+                }
+            }
+        }
+    }
+
+    [Tracked(true)]
+    public class JumpThru : Platform
+    {
+        public JumpThru(Vector2 position, int width, bool safe) : base(position, safe)
+        {
+            Collider = new Hitbox(width, 5f);
+        }
+
+        public override Player GetPlayerRider() =>
+            HookChain<On.Celeste.JumpThru.hook_GetPlayerRider, On.Celeste.JumpThru.orig_GetPlayerRider>.Run(static self => self.orig_GetPlayerRider())(this);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        internal Player orig_GetPlayerRider()
+        {
+            Player player = Scene?.Tracker.GetEntity<Player>();
+            return player != null && player.IsRiding(this) ? player : null;
+        }
+
+        public override void MoveHExact(int move)
+        {
+            List<Actor> riders = Scene == null ? new List<Actor>() : Scene.Tracker.GetEntities<Actor>().Cast<Actor>().Where(a => a.IsRiding(this)).ToList();
+            X += move;
+            MoveStaticMovers(Vector2.UnitX * move);
+            foreach (Actor actor in riders) actor.MoveHExact(move);
+        }
+
+        public override void MoveVExact(int move)
+        {
+            List<Actor> riders = Scene == null ? new List<Actor>() : Scene.Tracker.GetEntities<Actor>().Cast<Actor>().Where(a => a.IsRiding(this)).ToList();
+            Y += move;
+            MoveStaticMovers(Vector2.UnitY * move);
+            foreach (Actor actor in riders) actor.MoveVExact(move);
+        }
+    }
+
+    /// <summary>The room's own solid rectangles, drawn as plain blocks.</summary>
+    public class SolidTiles : Solid
+    {
+        public SolidTiles(Vector2 position, IEnumerable<Rectangle> rects) : base(position, 0f, 0f, true)
+        {
+            Collider = new ColliderList(rects.Select(r => (Collider)new Hitbox(r.Width, r.Height, r.X, r.Y)).ToArray());
+            Tag = 0;
+            Depth = -10000;
+        }
+
+        public override void Render()
+        {
+            foreach (Collider c in ((ColliderList)Collider).colliders) Draw.Rect(c.AbsoluteLeft, c.AbsoluteTop, c.Width, c.Height, new Color(72, 60, 90));
+        }
+    }
+
+    [Tracked]
+    public class StaticMover : Component
+    {
+        public Func<Solid, bool> SolidChecker;
+        public Func<JumpThru, bool> JumpThruChecker;
+        public Action<Vector2> OnMove;
+        public Action<Vector2> OnShake;
+        public Action<Platform> OnAttach;
+        public Action OnDestroy;
+        public Action OnDisable;
+        public Action OnEnable;
+        public Platform Platform;
+
+        public StaticMover() : base(false, false) { }
+
+        public bool IsRiding(Platform platform) => platform switch
+        {
+            Solid solid => SolidChecker != null ? SolidChecker(solid) : Entity.CollideCheck(solid, Entity.Position + Vector2.UnitY),
+            JumpThru jumpThru => JumpThruChecker != null && JumpThruChecker(jumpThru),
+            _ => false,
+        };
+
+        public void Move(Vector2 amount)
+        {
+            if (OnMove != null) OnMove(amount);
+            else Entity.Position += amount;
+        }
+
+        public void Shake(Vector2 amount) => OnShake?.Invoke(amount);
+
+        public void TriggerPlatform() => Platform?.OnStaticMoverTrigger(this);
+
+        public void Disable()
+        {
+            if (OnDisable != null) OnDisable();
+            else Entity.Active = Entity.Visible = Entity.Collidable = false;
+        }
+
+        public void Enable()
+        {
+            if (OnEnable != null) OnEnable();
+            else Entity.Active = Entity.Visible = Entity.Collidable = true;
+        }
+
+        public void Destroy()
+        {
+            if (OnDestroy != null) OnDestroy();
+            else Entity.RemoveSelf();
+        }
+
+        public override void Removed(Entity entity)
+        {
+            Platform?.staticMovers.Remove(this);
+            Platform = null;
+            base.Removed(entity);
+        }
+    }
+}
