@@ -195,9 +195,13 @@ public class ReskinnableTrackSpinner : Entity
             }
 
             bool num2 = IsMoving(time);
-            if (wasMovingLastFrame[i] && !num2)
+            if (!wasMovingLastFrame[i] && num2)
             {
                 OnTrackStart(i);
+            }
+            else if (wasMovingLastFrame[i] && !num2)
+            {
+                OnTrackEnd(i);
             }
 
             wasMovingLastFrame[i] = num2;
