@@ -67,6 +67,7 @@ namespace Celeste.Mod.DsidesHelper;
 
             //  PlayerCollider to react to touch from any side
             Add(new PlayerCollider(OnPlayer));
+            OnDashCollide = OnDashed;
 
             // Load sprite (sprite sets derived from default; map style to sprite set and transform by side)
             string dir = spriteName == "default" ? "objects/dashswitch/" : "objects/" + spriteName + "/";
