@@ -36,7 +36,7 @@ public class LevelResetRefill : Entity {
 
     private float respawnTimer;
     private float flashTimer;
-    private bool collidable;
+    private bool collidable = true;
     private Level level;
 
     public LevelResetRefill(EntityData data, Vector2 offset) : base(data.Position + offset) {
@@ -196,8 +196,8 @@ public class LevelResetRefill : Entity {
 
     private static string NormalizeSpritePath(string path) {
         path = path.Replace('\\', '/').Trim('/');
-        if (path.StartsWith("Graphics/Atlases/", StringComparison.OrdinalIgnoreCase)) {
-            path = path.Substring("Graphics/Atlases/".Length);
+        if (path.StartsWith("Graphics/Atlases/Gameplay/", StringComparison.OrdinalIgnoreCase)) {
+            path = path.Substring("Graphics/Atlases/Gameplay/".Length);
         }
         return path + "/";
     }
