@@ -8,6 +8,7 @@ using System.Reflection;
 
 namespace Celeste.Mod.DsidesHelper {
     [CustomEntity("DsidesHelper/DashlessDreamBlock")]
+    [Tracked]
     public class DashlessDreamBlock : DreamBlock {
         private readonly Dictionary<Player, Vector2> OriginalSpeeds = [];
         private readonly Dictionary<Player, bool> OriginalDummyGravity = [];

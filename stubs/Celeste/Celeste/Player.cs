@@ -154,7 +154,7 @@ namespace Celeste
             Speed.X += JumpHBoost * Input.MoveX.Value;
             Speed.Y = JumpSpeed;
             varJumpSpeed = Speed.Y;
-            Play("event:/char/madeline/jump");
+            Play(dreamJump ? "event:/char/madeline/jump_dreamblock" : "event:/char/madeline/jump");
         }
 
         public void WallJump(int dir) => HookChain<HP.hook_WallJump, HP.orig_WallJump>.Run(static (self, dir) => self.orig_WallJump(dir))(this, dir);
