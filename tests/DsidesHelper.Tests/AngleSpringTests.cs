@@ -148,4 +148,22 @@ public class AngleSpringTests
         Assert.Equal(bounces ? -150f : speedY, seeker.Speed.Y);
         Assert.Equal(bounces, Bounced());
     }
+
+    [Fact]
+    public void OnASolidItIsDrawnBehindItAndGoesWhenTheSolidDisablesIt()
+    {
+        using Harness game = new Harness().Start(Harness.Room(Spring("").Replace("\"y\":100", "\"y\":160")));
+        AngleSpring spring = game.Get<AngleSpring>();
+        SolidTiles floor = game.Get<SolidTiles>();
+        Assert.Equal(floor.Depth + 1, spring.Depth);
+        floor.DisableStaticMovers();
+        Assert.False(spring.Visible || spring.Collidable);
+        Player player = Touch(game);
+        player.Y = 160;
+        game.Step();
+        Assert.False(Bounced());
+        floor.EnableStaticMovers();
+        game.Step();
+        Assert.True(spring.Visible && Bounced());
+    }
 }
