@@ -115,7 +115,10 @@ namespace Celeste
             base.Update();
             UpdateTriggers();
             foreach (PlayerCollider pc in Scene.Tracker.GetComponents<PlayerCollider>().Cast<PlayerCollider>().ToList())
-                if (!Dead && Scene != null && pc.Check(this)) { }
+            {
+                if (Dead || Scene == null) break;
+                pc.Check(this);
+            }
 
             if (!Dead && Level != null && Top > Level.Bounds.Bottom + 8) Die(Vector2.Zero);
         }
