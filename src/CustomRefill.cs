@@ -47,7 +47,7 @@ public class CustomRefill : Entity
 	private ParticleType pGlow;
 	private Level level;
 	private float respawnTimer;
-	private bool selfCollidable;
+	private bool selfCollidable = true;
 	private bool used;
 	private readonly HashSet<Platform> invertedPlatforms = new HashSet<Platform>();
 	private bool templateVisible;
@@ -550,7 +550,7 @@ public class CustomRefill : Entity
 
 		private void TryAttach()
 		{
-			if (attachedPlatform != null || base.Scene == null)
+			if (attachedPlatform != null || base.Scene == null || !(refill.templateOnly || refill.attachToSolid))
 			{
 				return;
 			}

@@ -59,6 +59,7 @@ namespace Monocle
         /// <summary>Makes the graphics device now, on the calling thread, without running the game loop.</summary>
         public void CreateDevice()
         {
+            deviceThread = Environment.CurrentManagedThreadId;
             ((IGraphicsDeviceManager)Graphics).CreateDevice();
             Monocle.Draw.Initialize(GraphicsDevice);
         }
