@@ -194,7 +194,7 @@ public class CustomRefill : Entity
 			{
 				Vector2 vector = newLoc - templateOrigin;
 				templateOrigin = newLoc;
-				MoveTemplate(vector + liftspeed);
+				MoveTemplate(vector);
 			},
 			ChangeStatusCB = delegate (int vis, int col, int act)
 			{
