@@ -59,7 +59,6 @@ namespace Monocle
         /// <summary>Makes the graphics device now, on the calling thread, without running the game loop.</summary>
         public void CreateDevice()
         {
-            deviceThread = Environment.CurrentManagedThreadId;
             ((IGraphicsDeviceManager)Graphics).CreateDevice();
             deviceThread = Environment.CurrentManagedThreadId;
             Monocle.Draw.Initialize(GraphicsDevice);
