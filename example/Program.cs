@@ -1,7 +1,7 @@
 // The start: does the mod loader's part for one map. Loads the stand-in mods, gives the module its
 // settings and loads it, starts the map's first room, runs the frames in a window, holding the keys
 // given for each span of frames, and prints what happens.
-// Usage: Example MAP.json [--frames N] [--keys FROM-TO:Key,Key]... [--png FILE] [--room NAME]
+// Usage: Example MAP.json [--frames N] [--keys FROM-TO:Key,Key]... [--png FILE] [--room NAME] [--flag NAME]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,6 +25,7 @@ internal class ExampleGame : Engine
     private Level level;
     private HashSet<Entity> known = new HashSet<Entity>();
     private int frame;
+    private int heard;
 
     public ExampleGame(string mapPath, string room, int frames, string pngPath, List<(int, int, Keys[])> keySpans)
     {
@@ -47,6 +48,7 @@ internal class ExampleGame : Engine
         if (room != null) map.Levels.Sort((a, b) => (b.Name == room).CompareTo(a.Name == room));
         MInput.SimulatedKeys = new HashSet<Keys>();
         level = Level.Start(map);
+        foreach (string flag in Program.Flags) level.Session.SetFlag(flag);
         Report();
     }
 
@@ -79,16 +81,20 @@ internal class ExampleGame : Engine
         foreach (Entity e in now.Except(known)) Console.WriteLine($"  + {e.GetType().Name} at ({e.X:0},{e.Y:0})");
         foreach (Entity e in known.Except(now)) Console.WriteLine($"  - {e.GetType().Name}");
         known = now;
+        foreach (FMOD.Studio.EventInstance e in Audio.Started.Skip(heard)) Console.WriteLine($"  sound {e.Path}{(e.Looping ? " (loop)" : "")}");
+        heard = Audio.Started.Count;
     }
 }
 
 internal static class Program
 {
+    internal static readonly List<string> Flags = new List<string>();
+
     private static int Main(string[] args)
     {
         if (args.Length == 0)
         {
-            Console.Error.WriteLine("usage: Example MAP.json [--frames N] [--keys FROM-TO:Key,Key]... [--png FILE] [--room NAME]");
+            Console.Error.WriteLine("usage: Example MAP.json [--frames N] [--keys FROM-TO:Key,Key]... [--png FILE] [--room NAME] [--flag NAME]");
             return 2;
         }
         int frames = 300;
@@ -101,6 +107,7 @@ internal static class Program
                 case "--frames": frames = int.Parse(args[++i]); break;
                 case "--png": png = args[++i]; break;
                 case "--room": room = args[++i]; break;
+                case "--flag": Flags.Add(args[++i]); break;
                 case "--keys":
                     string[] parts = args[++i].Split(':');
                     string[] range = parts[0].Split('-');

@@ -60,6 +60,7 @@ namespace Monocle
         public void CreateDevice()
         {
             ((IGraphicsDeviceManager)Graphics).CreateDevice();
+            deviceThread = Environment.CurrentManagedThreadId;
             Monocle.Draw.Initialize(GraphicsDevice);
         }
 
