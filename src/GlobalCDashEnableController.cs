@@ -230,6 +230,7 @@ namespace Celeste.Mod.DsidesHelper
         public override void Added(Scene scene)
         {
             base.Added(scene);
+            if (scene.Tracker.GetEntity<GlobalCDashEnableController>() != this) RemoveSelf();
         }
 
         public override void Update()

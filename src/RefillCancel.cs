@@ -44,7 +44,7 @@ namespace Celeste.Mod.DsidesHelper
 
     /// <summary>
     /// Marker shown while the player stands in any refill-cancel zone: it stays above the player's
-    /// head and draws a small diamond there.
+    /// head and draws a small cross there.
     /// </summary>
     [Tracked]
     public class RefillCancelIndicator : Entity
