@@ -17,15 +17,12 @@ namespace Celeste
     {
         public Func<Spring, bool> OnHitSpring;
         public Action<Vector2> SpeedSetter;
-        public Func<Vector2> SpeedGetter;
 
         public Holdable() : base(true, false) { }
 
         public bool HitSpring(Spring spring) => OnHitSpring != null && OnHitSpring(spring);
 
         public void SetSpeed(Vector2 speed) => SpeedSetter?.Invoke(speed);
-
-        public Vector2 GetSpeed() => SpeedGetter?.Invoke() ?? Vector2.Zero;
 
         /// <summary>Runs every holdable collider in the scene that overlaps this holdable's entity.</summary>
         public void CheckAgainstColliders()
@@ -199,14 +196,10 @@ namespace Celeste
     [CustomEntity("dreamBlock")]
     public class DreamBlock : Solid
     {
-        public Vector2? Node;
-        public bool Below;
         private bool playerHasDreamDash = true;
 
         public DreamBlock(Vector2 position, float width, float height, Vector2? node, bool fastMoving, bool oneUse, bool below) : base(position, width, height, true)
         {
-            Node = node;
-            Below = below;
             Depth = below ? 5000 : -11000;
             SurfaceSoundIndex = 11;
         }
@@ -271,7 +264,6 @@ namespace Celeste
     public class TileGrid : Component
     {
         public Vector2 Position;
-        public Color Color = Color.White;
         public float Alpha = 1f;
         public int TileWidth = 8, TileHeight = 8;
         public VirtualMap<char> Tiles;
@@ -294,7 +286,6 @@ namespace Celeste
 
     public class VirtualMap<T>
     {
-        private readonly T[,] cells;
         public int Columns { get; }
         public int Rows { get; }
 
@@ -302,11 +293,7 @@ namespace Celeste
         {
             Columns = columns;
             Rows = rows;
-            cells = new T[columns, rows];
-            for (int x = 0; x < columns; x++) for (int y = 0; y < rows; y++) cells[x, y] = fill;
         }
-
-        public T this[int x, int y] { get => cells[x, y]; set => cells[x, y] = value; }
     }
 
     public class Autotiler
@@ -329,14 +316,12 @@ namespace Celeste
     {
         private Vector2 speed;
         private float life;
-        private char tileset;
 
         public Debris() : base(Vector2.Zero) { Collider = new Hitbox(4f, 4f, -2f, -2f); }
 
         public Debris Init(Vector2 pos, char tileset, bool playSound = true)
         {
             Position = pos;
-            this.tileset = tileset;
             life = Calc.Random.Range(0.6f, 1.6f);
             speed = Vector2.Zero;
             if (playSound) Audio.Play("event:/game/general/debris_stone", pos);
@@ -405,49 +390,32 @@ namespace Celeste
         public MirrorReflection() : base(false, false) { }
     }
 
-    /// <summary>Lets a tile grid be hidden by tile-swapping effects; none exist here, so it only holds the grid.</summary>
+    /// <summary>Lets a tile grid be hidden by tile-swapping effects; none exist here, so it only marks.</summary>
     public class TileInterceptor : Component
     {
-        public TileGrid Grid;
-        public bool HighPriority;
-
-        public TileInterceptor(TileGrid grid, bool highPriority) : base(false, false)
-        {
-            Grid = grid;
-            HighPriority = highPriority;
-        }
+        public TileInterceptor(TileGrid grid, bool highPriority) : base(false, false) { }
     }
 
     public class BloomPoint : Component
     {
         public Vector2 Position;
         public float Alpha;
-        public float Radius;
 
         public BloomPoint(float alpha, float radius) : base(false, true)
         {
             Alpha = alpha;
-            Radius = radius;
         }
 
-        public float X { get => Position.X; set => Position.X = value; }
-        public float Y { get => Position.Y; set => Position.Y = value; }
+        public float Y { set => Position.Y = value; }
     }
 
     public class VertexLight : Component
     {
-        public Vector2 Position;
-        public Color Color;
         public float Alpha;
-        public int StartRadius;
-        public int EndRadius;
 
         public VertexLight(Color color, float alpha, int startFade, int endFade) : base(false, true)
         {
-            Color = color;
             Alpha = alpha;
-            StartRadius = startFade;
-            EndRadius = endFade;
         }
     }
 

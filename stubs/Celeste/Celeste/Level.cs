@@ -19,8 +19,6 @@ namespace Celeste
         public Camera Camera = new Camera(320, 180);
         public Vector2 CameraOffset;
         public bool Transitioning;
-        public bool InCutscene;
-        public bool Frozen;
         public ParticleSystem Particles;
         public ParticleSystem ParticlesBG;
         public ParticleSystem ParticlesFG;
@@ -101,11 +99,6 @@ namespace Celeste
             return target;
         }
 
-        public bool IsInBounds(Entity entity) =>
-            entity.Right > Bounds.Left && entity.Left < Bounds.Right && entity.Bottom > Bounds.Top && entity.Top < Bounds.Bottom;
-
-        public bool IsInBounds(Vector2 position) => Bounds.Contains(position.ToPoint());
-
         public bool IsInBounds(Vector2 position, float pad) =>
             position.X >= Bounds.Left - pad && position.X <= Bounds.Right + pad && position.Y >= Bounds.Top - pad && position.Y <= Bounds.Bottom + pad;
 
@@ -145,10 +138,7 @@ namespace Celeste
 
     public static class Tags
     {
-        public static readonly BitTag PauseUpdate = new BitTag("pauseUpdate");
-        public static readonly BitTag FrozenUpdate = new BitTag("frozenUpdate");
         public static readonly BitTag TransitionUpdate = new BitTag("transitionUpdate");
-        public static readonly BitTag HUD = new BitTag("hud");
         public static readonly BitTag Persistent = new BitTag("persistent");
         public static readonly BitTag Global = new BitTag("global");
     }

@@ -12,27 +12,19 @@ using Monocle;
 
 namespace FMOD.Studio
 {
-    public enum STOP_MODE { ALLOWFADEOUT, IMMEDIATE }
-
-    /// <summary>A sound event: here only its path, its position and whether it is playing.</summary>
+    /// <summary>A sound event: here only its path and whether it is playing.</summary>
     public class EventInstance
     {
         public string Path { get; }
-        public Vector2 Position;
         public bool Playing { get; internal set; } = true;
         public bool Looping { get; }
         public Dictionary<string, float> Parameters { get; } = new Dictionary<string, float>();
 
-        internal EventInstance(string path, Vector2 position, bool looping)
+        internal EventInstance(string path, bool looping)
         {
             Path = path;
-            Position = position;
             Looping = looping;
         }
-
-        public void setParameterValue(string name, float value) => Parameters[name] = value;
-        public void stop(STOP_MODE mode) => global::Celeste.Audio.Stop(this, mode == STOP_MODE.ALLOWFADEOUT);
-        public void release() { }
     }
 }
 
@@ -47,10 +39,10 @@ namespace Celeste
 
         public static IEnumerable<EventInstance> Playing => Started.Where(e => e.Playing);
 
-        private static EventInstance Start(string path, Vector2 position, bool looping)
+        private static EventInstance Start(string path, bool looping)
         {
             if (string.IsNullOrEmpty(path)) return null;
-            EventInstance instance = new EventInstance(path, position, looping);
+            EventInstance instance = new EventInstance(path, looping);
             Started.Add(instance);
             return instance;
         }
@@ -59,7 +51,7 @@ namespace Celeste
 
         public static EventInstance Play(string path, Vector2 position)
         {
-            EventInstance instance = Start(path, position, false);
+            EventInstance instance = Start(path, false);
             if (instance != null) instance.Playing = false;
             return instance;
         }
@@ -71,15 +63,15 @@ namespace Celeste
             return instance;
         }
 
-        public static EventInstance Loop(string path) => Start(path, Vector2.Zero, true);
-        public static EventInstance Loop(string path, Vector2 position) => Start(path, position, true);
+        public static EventInstance Loop(string path) => Start(path, true);
+        public static EventInstance Loop(string path, Vector2 position) => Start(path, true);
 
         public static void Stop(EventInstance instance, bool allowFadeOut = true)
         {
             if (instance != null) instance.Playing = false;
         }
 
-        public static EventInstance CreateSnapshot(string name, bool start = true) => start ? Start(name, Vector2.Zero, true) : new EventInstance(name, Vector2.Zero, true) { Playing = false };
+        public static EventInstance CreateSnapshot(string name, bool start = true) => start ? Start(name, true) : new EventInstance(name, true) { Playing = false };
 
         public static void EndSnapshot(EventInstance snapshot)
         {
@@ -98,8 +90,6 @@ namespace Celeste
     public class SoundSource : Component
     {
         public EventInstance Instance { get; private set; }
-        public string EventName => Instance?.Path;
-        public bool Playing => Instance?.Playing ?? false;
 
         public SoundSource() : base(true, false) { }
 
@@ -124,14 +114,13 @@ namespace Celeste
         }
     }
 
-    public enum RumbleStrength { Light, Medium, Strong, Climb }
-    public enum RumbleLength { Short, Medium, Long, FullSecond }
+    public enum RumbleStrength { Medium, Strong }
+    public enum RumbleLength { Short, Medium }
 
     /// <summary>The game's controls, read from the keyboard: arrows move and aim, C jumps, X dashes, Z grabs.</summary>
     public static class Input
     {
         public static VirtualIntegerAxis MoveX = new VirtualIntegerAxis(Keys.Left, Keys.Right);
-        public static VirtualIntegerAxis MoveY = new VirtualIntegerAxis(Keys.Up, Keys.Down);
         public static VirtualJoystick Aim = new VirtualJoystick(Keys.Up, Keys.Down, Keys.Left, Keys.Right);
         public static VirtualButton Jump = new VirtualButton(0.08f, Keys.C);
         public static VirtualButton Dash = new VirtualButton(0.08f, Keys.X);
@@ -156,18 +145,15 @@ namespace Celeste
     [Tracked(true)]
     public class Trigger : Entity
     {
-        public bool Triggered;
-        public bool PlayerIsInside;
-
         public Trigger(EntityData data, Vector2 offset) : base(data.Position + offset)
         {
             Collider = new Hitbox(data.Width, data.Height);
             Visible = false;
         }
 
-        public virtual void OnEnter(Player player) => PlayerIsInside = true;
+        public virtual void OnEnter(Player player) { }
         public virtual void OnStay(Player player) { }
-        public virtual void OnLeave(Player player) => PlayerIsInside = false;
+        public virtual void OnLeave(Player player) { }
     }
 
     [Tracked]
@@ -194,7 +180,7 @@ namespace Celeste
         }
     }
 
-    public enum PlayerSpriteMode { Madeline, MadelineNoBackpack, Badeline, MadelineAsBadeline, Playback }
+    public enum PlayerSpriteMode { Madeline }
 
     /// <summary>The player's animations, each one placeholder frame from characters/player/.</summary>
     public class PlayerSprite : Sprite
@@ -211,17 +197,13 @@ namespace Celeste
         {
             Mode = mode;
             foreach (string id in Ids) AddLoop(id, "idle", 0.1f);
-            Justify = new Vector2(0.5f, 1f);
             Play("idle");
         }
-
-        public Vector2 Justify;
     }
 
     public class Follower : Component
     {
         public EntityID ParentEntityID;
-        public Leader Leader;
 
         public Follower(EntityID entityID) : base(true, false) { ParentEntityID = entityID; }
     }
@@ -237,7 +219,6 @@ namespace Celeste
         public void GainFollower(Follower follower)
         {
             Followers.Add(follower);
-            follower.Leader = this;
         }
 
         /// <summary>Moves each follower's entity into the leader's current scene.</summary>

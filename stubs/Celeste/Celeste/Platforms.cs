@@ -13,15 +13,12 @@ namespace Celeste
     public delegate void Collision(CollisionData data);
     public delegate DashCollisionResults DashCollision(Player player, Vector2 direction);
 
-    public enum DashCollisionResults { NormalCollision, NormalOverride, Bounce, Rebound, Ignore }
+    public enum DashCollisionResults { NormalCollision, NormalOverride, Rebound, Ignore }
 
     public struct CollisionData
     {
         public Vector2 Direction;
-        public Vector2 Moved;
-        public Vector2 TargetPosition;
         public Platform Hit;
-        public Solid Pusher;
     }
 
     [Tracked(true)]
@@ -29,9 +26,7 @@ namespace Celeste
     {
         public Collision SquishCallback;
         public bool TreatNaive;
-        public bool IgnoreJumpThrus;
         public bool AllowPushing = true;
-        public Vector2 LiftSpeed;
         protected Vector2 movementCounter;
 
         public Actor(Vector2 position) : base(position) { SquishCallback = OnSquish; }
@@ -45,7 +40,7 @@ namespace Celeste
 
         public bool OnGround(int downCheck = 1) =>
             CollideCheck<Solid>(Position + Vector2.UnitY * downCheck) ||
-            (!IgnoreJumpThrus && CollideCheckOutside<JumpThru>(Position + Vector2.UnitY * downCheck));
+            CollideCheckOutside<JumpThru>(Position + Vector2.UnitY * downCheck);
 
         public bool MoveH(float moveH, Collision onCollide = null, Solid pusher = null)
         {
@@ -67,19 +62,16 @@ namespace Celeste
 
         public bool MoveHExact(int moveH, Collision onCollide = null, Solid pusher = null)
         {
-            Vector2 target = Position + Vector2.UnitX * moveH;
             int sign = Math.Sign(moveH);
-            int moved = 0;
             while (moveH != 0)
             {
                 Solid hit = CollideFirst<Solid>(Position + Vector2.UnitX * sign);
                 if (hit != null)
                 {
                     movementCounter.X = 0f;
-                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitX * sign, Moved = Vector2.UnitX * moved, TargetPosition = target, Hit = hit, Pusher = pusher });
+                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitX * sign, Hit = hit });
                     return true;
                 }
-                moved += sign;
                 moveH -= sign;
                 X += sign;
             }
@@ -88,20 +80,17 @@ namespace Celeste
 
         public bool MoveVExact(int moveV, Collision onCollide = null, Solid pusher = null)
         {
-            Vector2 target = Position + Vector2.UnitY * moveV;
             int sign = Math.Sign(moveV);
-            int moved = 0;
             while (moveV != 0)
             {
                 Platform hit = CollideFirst<Solid>(Position + Vector2.UnitY * sign);
-                if (hit == null && sign > 0 && !IgnoreJumpThrus) hit = CollideFirstOutside<JumpThru>(Position + Vector2.UnitY);
+                if (hit == null && sign > 0) hit = CollideFirstOutside<JumpThru>(Position + Vector2.UnitY);
                 if (hit != null)
                 {
                     movementCounter.Y = 0f;
-                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitY * sign, Moved = Vector2.UnitY * moved, TargetPosition = target, Hit = hit, Pusher = pusher });
+                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitY * sign, Hit = hit });
                     return true;
                 }
-                moved += sign;
                 moveV -= sign;
                 Y += sign;
             }
@@ -122,28 +111,20 @@ namespace Celeste
             Position += new Vector2(x, y);
             movementCounter -= new Vector2(x, y);
         }
-
-        public void ZeroRemainderX() => movementCounter.X = 0f;
-        public void ZeroRemainderY() => movementCounter.Y = 0f;
     }
 
     public abstract class Platform : Entity
     {
         public Vector2 LiftSpeed;
-        public bool Safe;
-        public bool BlockWaterfalls = true;
         public int SurfaceSoundIndex = 8;
-        public int SurfaceSoundPriority;
         public DashCollision OnDashCollide;
-        public Action<Vector2> OnCollide;
         public Vector2 Shake { get; private set; }
-        public bool HasStartedShaking => shakeTimer > 0f || shaking;
         internal readonly List<StaticMover> staticMovers = new List<StaticMover>();
         protected Vector2 movementCounter;
         private float shakeTimer;
         private bool shaking;
 
-        protected Platform(Vector2 position, bool safe) : base(position) { Safe = safe; }
+        protected Platform(Vector2 position, bool safe) : base(position) { }
 
         public override void Awake(Scene scene)
         {
@@ -233,18 +214,6 @@ namespace Celeste
             MoveVExact(move);
         }
 
-        public void MoveH(float moveH, float liftSpeedH)
-        {
-            MoveH(moveH);
-            LiftSpeed.X = liftSpeedH;
-        }
-
-        public void MoveV(float moveV, float liftSpeedV)
-        {
-            MoveV(moveV);
-            LiftSpeed.Y = liftSpeedV;
-        }
-
         public void MoveTo(Vector2 position)
         {
             MoveH(position.X - ExactPosition.X);
@@ -256,9 +225,6 @@ namespace Celeste
             MoveTo(position);
             LiftSpeed = liftSpeed;
         }
-
-        public void MoveToX(float x) => MoveH(x - ExactPosition.X);
-        public void MoveToY(float y) => MoveV(y - ExactPosition.Y);
 
         public new Vector2 ExactPosition => Position + movementCounter;
 
@@ -320,13 +286,6 @@ namespace Celeste
         }
 
         public bool HasPlayerRider() => GetPlayerRider() != null;
-        public bool HasPlayerOnTop() => GetPlayerOnTop() != null;
-
-        public Player GetPlayerOnTop()
-        {
-            Player player = Scene?.Tracker.GetEntity<Player>();
-            return player != null && !player.CollideCheck(this) && player.CollideCheck(this, player.Position + Vector2.UnitY) ? player : null;
-        }
 
         public abstract Player GetPlayerRider();
     }
@@ -334,9 +293,6 @@ namespace Celeste
     [Tracked(true)]
     public class Solid : Platform
     {
-        public bool AllowStaticMovers = true;
-        public bool EnableAssistModeChecks = true;
-
         public Solid(Vector2 position, float width, float height, bool safe) : base(position, safe)
         {
             Collider = new Hitbox(width, height);
@@ -371,14 +327,12 @@ namespace Celeste
                     Collidable = false;
                     int push = move > 0 ? (int)(Right - actor.Left) : (int)(Left - actor.Right);
                     actor.MoveHExact(push, actor.SquishCallback, this);
-                    actor.LiftSpeed = LiftSpeed;
                     Collidable = was;
                 }
                 else if (riders.Contains(actor))
                 {
                     Collidable = false;
                     actor.MoveHExact(move, null, null);
-                    actor.LiftSpeed = LiftSpeed;
                     Collidable = was;
                 }
             }
@@ -400,14 +354,12 @@ namespace Celeste
                     Collidable = false;
                     int push = move > 0 ? (int)(Bottom - actor.Top) : (int)(Top - actor.Bottom);
                     actor.MoveVExact(push, actor.SquishCallback, this);
-                    actor.LiftSpeed = LiftSpeed;
                     Collidable = was;
                 }
                 else if (riders.Contains(actor))
                 {
                     Collidable = false;
                     actor.MoveVExact(move, null, null);
-                    actor.LiftSpeed = LiftSpeed;
                     Collidable = was;
                 }
             }
@@ -473,7 +425,6 @@ namespace Celeste
         public Action<Vector2> OnMove;
         public Action<Vector2> OnShake;
         public Action<Platform> OnAttach;
-        public Action OnDestroy;
         public Action OnDisable;
         public Action OnEnable;
         public Platform Platform;
@@ -511,8 +462,7 @@ namespace Celeste
 
         public void Destroy()
         {
-            if (OnDestroy != null) OnDestroy();
-            else Entity.RemoveSelf();
+            Entity.RemoveSelf();
         }
 
         public override void Removed(Entity entity)

@@ -17,7 +17,7 @@ namespace Celeste
     [Tracked]
     public class Player : Actor
     {
-        public enum IntroTypes { Transition, Respawn, WalkInRight, WalkInLeft, Jump, WakeUp, Fall, TempleMirrorVoid, None, ThinkForABit }
+        public enum IntroTypes { Transition, Respawn }
 
         public const int StNormal = 0, StClimb = 1, StDash = 2;
         public const float MaxRun = 90f, RunAccel = 1000f, RunReduce = 400f, AirMult = 0.65f;
@@ -41,7 +41,6 @@ namespace Celeste
         public int State;
         public PlayerSprite Sprite;
         public Leader Leader;
-        public bool JustRespawned;
 
         private float dashCooldownTimer;
         private float dashTimer;
@@ -68,7 +67,6 @@ namespace Celeste
         public PlayerInventory Inventory => Level?.Session.Inventory ?? new PlayerInventory();
         public int MaxDashes => Inventory.Dashes;
         public bool CanDash => Input.Dash.Pressed && Dashes > 0 && dashCooldownTimer <= 0f;
-        public bool InControl => State == StNormal || State == StClimb;
 
         public override void Added(Scene scene)
         {
@@ -282,15 +280,12 @@ namespace Celeste
                 {
                     if (triggersInside.Add(trigger))
                     {
-                        trigger.Triggered = true;
-                        trigger.PlayerIsInside = true;
                         trigger.OnEnter(this);
                     }
                     trigger.OnStay(this);
                 }
                 else if (triggersInside.Remove(trigger))
                 {
-                    trigger.PlayerIsInside = false;
                     trigger.OnLeave(this);
                 }
             }
@@ -359,13 +354,10 @@ namespace Celeste
 
     public class PlayerDeadBody : Entity
     {
-        public Action DeathAction;
         private float timer = 1f;
-        private readonly Player player;
 
         public PlayerDeadBody(Player player, Vector2 direction) : base(player.Position)
         {
-            this.player = player;
             Depth = -1000000;
         }
 
@@ -375,8 +367,7 @@ namespace Celeste
             timer -= Engine.DeltaTime;
             if (timer > 0f) return;
             RemoveSelf();
-            if (DeathAction != null) DeathAction();
-            else SceneAs<Level>()?.Reload();
+            SceneAs<Level>()?.Reload();
         }
 
         public override void Render() => Draw.Rect(X - 4f, Y - 11f, 8f, 11f, Color.White * Math.Max(0f, timer));

@@ -22,8 +22,6 @@ namespace Celeste
         public Vector2[] Nodes = Array.Empty<Vector2>();
         public Dictionary<string, object> Values = new Dictionary<string, object>();
 
-        public Vector2[] NodesOffset(Vector2 offset) => Nodes.Select(n => n + offset).ToArray();
-        public Vector2[] NodesWithPosition(Vector2 offset) => new[] { Position + offset }.Concat(NodesOffset(offset)).ToArray();
         public Vector2? FirstNodeNullable(Vector2? offset = null) => Nodes.Length == 0 ? null : Nodes[0] + (offset ?? Vector2.Zero);
 
         public bool Has(string key) => Values.ContainsKey(key);
@@ -66,7 +64,6 @@ namespace Celeste
         public string Name;
         public Rectangle Bounds;
         public List<EntityData> Entities = new List<EntityData>();
-        public List<EntityData> Triggers = new List<EntityData>();
         public List<Vector2> Spawns = new List<Vector2>();
         public List<Rectangle> Solids = new List<Rectangle>();
 
@@ -75,8 +72,6 @@ namespace Celeste
 
     public class AreaKey
     {
-        public int ID;
-        public string SID;
     }
 
     public class MapData
@@ -90,11 +85,11 @@ namespace Celeste
         /// Reads a map: rooms with name, x, y, width, height, spawns [[x,y]], solids [[x,y,w,h]] and
         /// entities (name, id, x, y, width, height, nodes, attributes), all inside a room relative to it.
         /// </summary>
-        public static MapData Load(string path) => Parse(File.ReadAllText(path), Path.GetFileNameWithoutExtension(path));
+        public static MapData Load(string path) => Parse(File.ReadAllText(path));
 
-        public static MapData Parse(string json, string sid = "map")
+        public static MapData Parse(string json)
         {
-            MapData map = new MapData { Area = new AreaKey { SID = sid } };
+            MapData map = new MapData();
             using JsonDocument doc = JsonDocument.Parse(json);
             int nextId = 1;
             foreach (JsonElement room in doc.RootElement.GetProperty("rooms").EnumerateArray())
@@ -152,7 +147,6 @@ namespace Celeste
     {
         public int Dashes = 1;
         public bool NoRefills;
-        public bool DreamDash;
     }
 
     public class Session

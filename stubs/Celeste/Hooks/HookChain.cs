@@ -30,8 +30,6 @@ namespace Celeste
             }
         }
 
-        public static int Count => hooks.Count;
-
         /// <summary>The body wrapped in every hook, the last added outermost.</summary>
         public static TOrig Run(TOrig body)
         {

@@ -13,7 +13,7 @@ namespace Celeste
 {
     public class LevelExit : Scene
     {
-        public enum Mode { SaveAndQuit, GiveUp, Restart, GoldenBerryRestart, Completed, CompletedInterlude }
+        public enum Mode { }
     }
 
     public class HiresSnow : Entity { }
@@ -46,27 +46,19 @@ namespace Celeste.Mod
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Class)]
     public class SettingNameAttribute : Attribute
     {
-        public string Name;
-        public SettingNameAttribute(string name) { Name = name; }
+        public SettingNameAttribute(string name) { }
     }
 
     [AttributeUsage(AttributeTargets.Property | AttributeTargets.Class)]
     public class SettingSubTextAttribute : Attribute
     {
-        public string Description;
-        public SettingSubTextAttribute(string description) { Description = description; }
+        public SettingSubTextAttribute(string description) { }
     }
 
     [AttributeUsage(AttributeTargets.Property)]
     public class DefaultButtonBindingAttribute : Attribute
     {
-        public Buttons Button;
-        public Keys Key;
-        public DefaultButtonBindingAttribute(Buttons button, Keys key)
-        {
-            Button = button;
-            Key = key;
-        }
+        public DefaultButtonBindingAttribute(Buttons button, Keys key) { }
     }
 
     /// <summary>A rebindable control: held while any of its keys is down.</summary>
@@ -75,8 +67,6 @@ namespace Celeste.Mod
         public List<Buttons> Buttons = new List<Buttons>();
         public List<Keys> Keys = new List<Keys>();
 
-        public ButtonBinding() { }
-
         public ButtonBinding(Buttons buttons, params Keys[] keys)
         {
             if (buttons != 0) Buttons.Add(buttons);
@@ -84,11 +74,9 @@ namespace Celeste.Mod
         }
 
         public bool Check => Keys.Any(MInput.Keyboard.Check);
-        public bool Pressed => Keys.Any(MInput.Keyboard.Pressed);
-        public bool Released => Keys.Any(MInput.Keyboard.Released);
     }
 
-    public enum LogLevel { Verbose, Debug, Info, Warn, Error }
+    public enum LogLevel { Verbose, Info, Warn }
 
     public static class Logger
     {
@@ -121,8 +109,6 @@ namespace Celeste.Mod
             {
                 public delegate void ExitHandler(global::Celeste.Level level, LevelExit exit, LevelExit.Mode mode, Session session, HiresSnow snow);
                 public static event ExitHandler OnExit;
-
-                public static void Exit(global::Celeste.Level level, LevelExit.Mode mode) => OnExit?.Invoke(level, new LevelExit(), mode, level.Session, null);
             }
         }
     }

@@ -20,13 +20,11 @@ namespace MonoMod.Cil
     {
         public delegate void Manipulator(ILContext il);
 
-        public MethodBase Method { get; }
         internal readonly List<CodeInstruction> Instrs;
         internal readonly ILGenerator Generator;
 
-        internal ILContext(MethodBase method, List<CodeInstruction> instrs, ILGenerator generator)
+        internal ILContext(List<CodeInstruction> instrs, ILGenerator generator)
         {
-            Method = method;
             Instrs = instrs;
             Generator = generator;
         }
@@ -63,9 +61,6 @@ namespace MonoMod.Cil
         public ILCursor Emit(Mono.Cecil.Cil.OpCode opcode) { Insert(new CodeInstruction(Convert(opcode))); return this; }
         public ILCursor Emit(Mono.Cecil.Cil.OpCode opcode, Type type) { Insert(new CodeInstruction(Convert(opcode), type)); return this; }
         public ILCursor Emit(Mono.Cecil.Cil.OpCode opcode, ILLabel label) { Insert(new CodeInstruction(Convert(opcode), label.Label.Value)); return this; }
-        public ILCursor Emit(Mono.Cecil.Cil.OpCode opcode, int value) { Insert(new CodeInstruction(Convert(opcode), value)); return this; }
-        public ILCursor Emit(Mono.Cecil.Cil.OpCode opcode, MethodInfo method) { Insert(new CodeInstruction(Convert(opcode), method)); return this; }
-        public ILCursor Emit(Mono.Cecil.Cil.OpCode opcode, FieldInfo field) { Insert(new CodeInstruction(Convert(opcode), field)); return this; }
 
         /// <summary>Calls the delegate with the values on the stack, leaving its result.</summary>
         public int EmitDelegate<T>(T cb) where T : Delegate
@@ -97,10 +92,6 @@ namespace MonoMod.Cil
 
         public static TR Func0<TR>(int id) => ((Func<TR>)Get(id))();
         public static TR Func1<T1, TR>(T1 a, int id) => ((Func<T1, TR>)Get(id))(a);
-        public static TR Func2<T1, T2, TR>(T1 a, T2 b, int id) => ((Func<T1, T2, TR>)Get(id))(a, b);
-        public static void Action0(int id) => ((Action)Get(id))();
-        public static void Action1<T1>(T1 a, int id) => ((Action<T1>)Get(id))(a);
-        public static void Action2<T1, T2>(T1 a, T2 b, int id) => ((Action<T1, T2>)Get(id))(a, b);
     }
 }
 
@@ -136,7 +127,7 @@ namespace MonoMod.RuntimeDetour
         {
             List<CodeInstruction> instrs = instructions.ToList();
             if (manipulators.TryGetValue(original, out List<ILContext.Manipulator> list))
-                foreach (ILContext.Manipulator m in list.ToList()) m(new ILContext(original, instrs, generator));
+                foreach (ILContext.Manipulator m in list.ToList()) m(new ILContext(instrs, generator));
             return instrs;
         }
 
