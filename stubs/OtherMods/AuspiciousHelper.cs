@@ -38,8 +38,7 @@ namespace Celeste.Mod.auspicioushelper.iop
         /// <summary>What set a template off.</summary>
         public class ExternInfo
         {
-            public Entity source;
-            public ExternInfo(Entity source) { this.source = source; }
+            public ExternInfo(Entity source) { }
         }
     }
 }
@@ -55,7 +54,7 @@ namespace Celeste.Mod.auspicioushelper
     public class Template : Entity
     {
         /// <summary>How far GetChildren looks: All takes in the children of templates inside.</summary>
-        public enum Propagation { All, None }
+        public enum Propagation { All }
 
         private class Child
         {

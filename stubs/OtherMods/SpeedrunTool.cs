@@ -10,7 +10,6 @@ namespace Celeste.Mod.SpeedrunTool
     public class SaveLoadAction
     {
         public Action<Dictionary<Type, Dictionary<string, object>>, Level> SaveState, LoadState;
-        public Action ClearState;
         public Action<Level> BeforeSaveState, BeforeLoadState;
         public Action PreCloneEntities;
         internal readonly Dictionary<Type, Dictionary<string, object>> Values = new Dictionary<Type, Dictionary<string, object>>();
@@ -52,7 +51,7 @@ namespace Celeste.Mod.SpeedrunTool
         {
             SaveLoadAction action = new SaveLoadAction
             {
-                SaveState = saveState, LoadState = loadState, ClearState = clearState,
+                SaveState = saveState, LoadState = loadState,
                 BeforeSaveState = beforeSaveState, BeforeLoadState = beforeLoadState, PreCloneEntities = preCloneEntities,
             };
             StateManager.Actions.Add(action);
