@@ -226,7 +226,7 @@ namespace Celeste
             LiftSpeed = liftSpeed;
         }
 
-        public new Vector2 ExactPosition => Position + movementCounter;
+        public Vector2 ExactPosition => Position + movementCounter;
 
         /// <summary>Moves until a solid is hit; says whether one was.</summary>
         public bool MoveHCollideSolids(float moveH, bool thruDashBlocks, Action<Vector2, Vector2, Platform> onCollide = null)

@@ -14,27 +14,20 @@ namespace Monocle
         internal virtual void Added(Entity entity) => Entity = entity;
         internal virtual void Removed() => Entity = null;
 
-        public abstract float Width { get; set; }
-        public abstract float Height { get; set; }
-        public abstract float Left { get; set; }
-        public abstract float Top { get; set; }
-        public float Right { get => Left + Width; set => Left = value - Width; }
-        public float Bottom { get => Top + Height; set => Top = value - Height; }
-        public float CenterX { get => Left + Width / 2f; set => Left = value - Width / 2f; }
-        public float CenterY { get => Top + Height / 2f; set => Top = value - Height / 2f; }
-        public Vector2 Center => new Vector2(CenterX, CenterY);
-        public Vector2 TopLeft => new Vector2(Left, Top);
-        public Vector2 Size => new Vector2(Width, Height);
+        public abstract float Width { get; }
+        public abstract float Height { get; }
+        public abstract float Left { get; }
+        public abstract float Top { get; }
+        public float Right { get => Left + Width; }
+        public float Bottom { get => Top + Height; }
+        public float CenterX { get => Left + Width / 2f; }
+        public float CenterY { get => Top + Height / 2f; }
         public Vector2 AbsolutePosition => Entity != null ? Entity.Position + Position : Position;
         public float AbsoluteLeft => Entity != null ? Entity.X + Left : Left;
         public float AbsoluteTop => Entity != null ? Entity.Y + Top : Top;
         public float AbsoluteRight => AbsoluteLeft + Width;
         public float AbsoluteBottom => AbsoluteTop + Height;
-        public float AbsoluteX => AbsolutePosition.X;
-        public float AbsoluteY => AbsolutePosition.Y;
         public Rectangle Bounds => new Rectangle((int)Math.Floor(AbsoluteLeft), (int)Math.Floor(AbsoluteTop), (int)Math.Ceiling(Width), (int)Math.Ceiling(Height));
-
-        public bool Collide(Entity entity) => entity.Collider != null && Collide(entity.Collider);
 
         public bool Collide(Collider collider) => collider switch
         {
@@ -45,12 +38,9 @@ namespace Monocle
         };
 
         public abstract bool Collide(Vector2 point);
-        public abstract bool Collide(Rectangle rect);
         public abstract bool Collide(Hitbox hitbox);
         public abstract bool Collide(Circle circle);
         public bool Collide(ColliderList list) => list.colliders.Any(Collide);
-        public abstract Collider Clone();
-        public abstract void Render(Camera camera, Color color);
     }
 
     public class Hitbox : Collider
@@ -65,10 +55,10 @@ namespace Monocle
             Position = new Vector2(x, y);
         }
 
-        public override float Width { get => width; set => width = value; }
-        public override float Height { get => height; set => height = value; }
-        public override float Left { get => Position.X; set => Position.X = value; }
-        public override float Top { get => Position.Y; set => Position.Y = value; }
+        public override float Width { get => width; }
+        public override float Height { get => height; }
+        public override float Left { get => Position.X; }
+        public override float Top { get => Position.Y; }
 
         public bool Intersects(float x, float y, float w, float h) =>
             AbsoluteRight > x && AbsoluteBottom > y && AbsoluteLeft < x + w && AbsoluteTop < y + h;
@@ -76,11 +66,8 @@ namespace Monocle
         public override bool Collide(Vector2 point) =>
             point.X >= AbsoluteLeft && point.Y >= AbsoluteTop && point.X < AbsoluteRight && point.Y < AbsoluteBottom;
 
-        public override bool Collide(Rectangle rect) => Intersects(rect.X, rect.Y, rect.Width, rect.Height);
         public override bool Collide(Hitbox hitbox) => Intersects(hitbox.AbsoluteLeft, hitbox.AbsoluteTop, hitbox.Width, hitbox.Height);
         public override bool Collide(Circle circle) => circle.Collide(this);
-        public override Collider Clone() => new Hitbox(width, height, Position.X, Position.Y);
-        public override void Render(Camera camera, Color color) => Draw.HollowRect(AbsoluteLeft, AbsoluteTop, Width, Height, color);
     }
 
     public class Circle : Collider
@@ -93,19 +80,12 @@ namespace Monocle
             Position = new Vector2(x, y);
         }
 
-        public override float Width { get => Radius * 2f; set => Radius = value / 2f; }
-        public override float Height { get => Radius * 2f; set => Radius = value / 2f; }
-        public override float Left { get => Position.X - Radius; set => Position.X = value + Radius; }
-        public override float Top { get => Position.Y - Radius; set => Position.Y = value + Radius; }
+        public override float Width { get => Radius * 2f; }
+        public override float Height { get => Radius * 2f; }
+        public override float Left { get => Position.X - Radius; }
+        public override float Top { get => Position.Y - Radius; }
 
         public override bool Collide(Vector2 point) => Vector2.DistanceSquared(AbsolutePosition, point) < Radius * Radius;
-
-        public override bool Collide(Rectangle rect)
-        {
-            Vector2 c = AbsolutePosition;
-            Vector2 closest = new Vector2(Math.Clamp(c.X, rect.Left, rect.Right), Math.Clamp(c.Y, rect.Top, rect.Bottom));
-            return Vector2.DistanceSquared(c, closest) < Radius * Radius;
-        }
 
         public override bool Collide(Hitbox hitbox)
         {
@@ -119,9 +99,6 @@ namespace Monocle
             float r = Radius + circle.Radius;
             return Vector2.DistanceSquared(AbsolutePosition, circle.AbsolutePosition) < r * r;
         }
-
-        public override Collider Clone() => new Circle(Radius, Position.X, Position.Y);
-        public override void Render(Camera camera, Color color) => Draw.Circle(AbsolutePosition, Radius, color, 4);
     }
 
     public class ColliderList : Collider
@@ -149,17 +126,14 @@ namespace Monocle
             if (Entity != null) foreach (Collider c in toAdd) c.Added(Entity);
         }
 
-        public override float Left { get => colliders.Length == 0 ? 0 : colliders.Min(c => c.Left); set { float d = value - Left; foreach (Collider c in colliders) c.Position.X += d; } }
-        public override float Top { get => colliders.Length == 0 ? 0 : colliders.Min(c => c.Top); set { float d = value - Top; foreach (Collider c in colliders) c.Position.Y += d; } }
-        public override float Width { get => colliders.Length == 0 ? 0 : colliders.Max(c => c.Right) - Left; set => throw new NotSupportedException(); }
-        public override float Height { get => colliders.Length == 0 ? 0 : colliders.Max(c => c.Bottom) - Top; set => throw new NotSupportedException(); }
+        public override float Left { get => colliders.Length == 0 ? 0 : colliders.Min(c => c.Left); }
+        public override float Top { get => colliders.Length == 0 ? 0 : colliders.Min(c => c.Top); }
+        public override float Width { get => colliders.Length == 0 ? 0 : colliders.Max(c => c.Right) - Left; }
+        public override float Height { get => colliders.Length == 0 ? 0 : colliders.Max(c => c.Bottom) - Top; }
 
         public override bool Collide(Vector2 point) => colliders.Any(c => c.Collide(point));
-        public override bool Collide(Rectangle rect) => colliders.Any(c => c.Collide(rect));
         public override bool Collide(Hitbox hitbox) => colliders.Any(c => c.Collide(hitbox));
         public override bool Collide(Circle circle) => colliders.Any(c => c.Collide(circle));
-        public override Collider Clone() => new ColliderList(colliders.Select(c => c.Clone()).ToArray());
-        public override void Render(Camera camera, Color color) { foreach (Collider c in colliders) c.Render(camera, color); }
     }
 
     public static class Collide

@@ -11,14 +11,14 @@ namespace Monocle
     {
         public static Engine Instance { get; private set; }
         public static GraphicsDeviceManager Graphics { get; private set; }
-        public static Pooler Pooler { get; private set; } = new Pooler();
+        public static Pooler Pooler { get; } = new Pooler();
         public static float DeltaTime { get; private set; } = 1f / 60f;
         public static float RawDeltaTime { get; private set; } = 1f / 60f;
         public static float TimeRate = 1f;
         public static float FreezeTimer;
         public static ulong FrameCounter { get; private set; }
-        public static int Width { get; private set; } = 320;
-        public static int Height { get; private set; } = 180;
+        public static int Width { get; } = 320;
+        public static int Height { get; } = 180;
         public static Matrix ScreenMatrix = Matrix.Identity;
         /// <summary>Runs on each frame that a freeze holds the scene still.</summary>
         public static event Action OnFrozenUpdate;

@@ -18,7 +18,6 @@ namespace Monocle
         public ComponentList Components { get; private set; }
         public int Tag;
         internal int depth;
-        internal double actualDepth;
         private Collider collider;
 
         public Entity(Vector2 position)
@@ -56,22 +55,17 @@ namespace Monocle
         public float Y { get => Position.Y; set => Position.Y = value; }
         public float Width => collider?.Width ?? 0f;
         public float Height => collider?.Height ?? 0f;
-        public float Left { get => collider == null ? X : Position.X + collider.Left; set => Position.X = collider == null ? value : value - collider.Left; }
-        public float Right { get => collider == null ? X : Position.X + collider.Right; set => Position.X = collider == null ? value : value - collider.Right; }
-        public float Top { get => collider == null ? Y : Position.Y + collider.Top; set => Position.Y = collider == null ? value : value - collider.Top; }
-        public float Bottom { get => collider == null ? Y : Position.Y + collider.Bottom; set => Position.Y = collider == null ? value : value - collider.Bottom; }
-        public float CenterX { get => collider == null ? X : Position.X + collider.CenterX; set => Position.X = collider == null ? value : value - collider.CenterX; }
-        public float CenterY { get => collider == null ? Y : Position.Y + collider.CenterY; set => Position.Y = collider == null ? value : value - collider.CenterY; }
-        public Vector2 Center { get => new Vector2(CenterX, CenterY); set { CenterX = value.X; CenterY = value.Y; } }
-        public Vector2 TopLeft { get => new Vector2(Left, Top); set { Left = value.X; Top = value.Y; } }
-        public Vector2 TopRight { get => new Vector2(Right, Top); set { Right = value.X; Top = value.Y; } }
-        public Vector2 BottomLeft { get => new Vector2(Left, Bottom); set { Left = value.X; Bottom = value.Y; } }
-        public Vector2 BottomRight { get => new Vector2(Right, Bottom); set { Right = value.X; Bottom = value.Y; } }
-        public Vector2 TopCenter { get => new Vector2(CenterX, Top); set { CenterX = value.X; Top = value.Y; } }
-        public Vector2 BottomCenter { get => new Vector2(CenterX, Bottom); set { CenterX = value.X; Bottom = value.Y; } }
-        public Vector2 CenterLeft { get => new Vector2(Left, CenterY); set { Left = value.X; CenterY = value.Y; } }
-        public Vector2 CenterRight { get => new Vector2(Right, CenterY); set { Right = value.X; CenterY = value.Y; } }
-        public Vector2 ExactPosition => Position;
+        public float Left { get => collider == null ? X : Position.X + collider.Left; }
+        public float Right { get => collider == null ? X : Position.X + collider.Right; }
+        public float Top { get => collider == null ? Y : Position.Y + collider.Top; }
+        public float Bottom { get => collider == null ? Y : Position.Y + collider.Bottom; }
+        public float CenterX { get => collider == null ? X : Position.X + collider.CenterX; }
+        public float CenterY { get => collider == null ? Y : Position.Y + collider.CenterY; }
+        public Vector2 Center { get => new Vector2(CenterX, CenterY); }
+        public Vector2 TopCenter { get => new Vector2(CenterX, Top); }
+        public Vector2 BottomCenter { get => new Vector2(CenterX, Bottom); }
+        public Vector2 CenterLeft { get => new Vector2(Left, CenterY); }
+        public Vector2 CenterRight { get => new Vector2(Right, CenterY); }
 
         public virtual void SceneBegin(Scene scene) { }
         public virtual void SceneEnd(Scene scene)
@@ -106,11 +100,6 @@ namespace Monocle
             Components.Render();
         }
 
-        public virtual void DebugRender(Camera camera)
-        {
-            collider?.Render(camera, Collidable ? Color.Red : Color.DarkRed);
-        }
-
         public void RemoveSelf()
         {
             Scene?.Entities.Remove(this);
@@ -118,8 +107,6 @@ namespace Monocle
 
         public void Add(Component component) => Components.Add(component);
         public void Remove(Component component) => Components.Remove(component);
-        public void Add(params Component[] components) { foreach (Component c in components) Components.Add(c); }
-        public void Remove(params Component[] components) { foreach (Component c in components) Components.Remove(c); }
         public T Get<T>() where T : Component => Components.Get<T>();
 
         public bool TagCheck(int tag) => (Tag & tag) != 0;
@@ -149,7 +136,6 @@ namespace Monocle
             return result;
         }
 
-        public bool CollideCheck<T>() where T : Entity => CollideFirst<T>() != null;
         public bool CollideCheck<T>(Vector2 at) where T : Entity => CollideFirst<T>(at) != null;
         public bool CollideCheckOutside<T>(Vector2 at) where T : Entity
         {
@@ -181,18 +167,6 @@ namespace Monocle
                 if (Collide.Check(this, e)) result.Add(e);
             return result;
         }
-
-        public List<Entity> CollideAll<T>(Vector2 at) where T : Entity
-        {
-            Vector2 old = Position;
-            Position = at;
-            List<Entity> result = CollideAll<T>();
-            Position = old;
-            return result;
-        }
-
-        public bool CollidePoint(Vector2 point) => Collidable && collider != null && collider.Collide(point);
-        public bool CollideRect(Rectangle rect) => Collidable && collider != null && collider.Collide(rect);
     }
 
     public class Component
@@ -227,13 +201,8 @@ namespace Monocle
         public virtual void EntityAwake() { }
         public virtual void Update() { }
         public virtual void Render() { }
-        public virtual void DebugRender(Camera camera) { }
-        public virtual void HandleGraphicsReset() { }
-        public virtual void HandleGraphicsCreate() { }
 
         public void RemoveSelf() => Entity?.Remove(this);
-        public T SceneAs<T>() where T : Scene => Scene as T;
-        public T EntityAs<T>() where T : Entity => Entity as T;
     }
 
     /// <summary>
@@ -249,9 +218,6 @@ namespace Monocle
         private bool locked;
 
         internal ComponentList(Entity entity) { Entity = entity; }
-
-        public int Count => components.Count;
-        public Component this[int index] => components[index];
 
         public void Add(Component component)
         {

@@ -12,7 +12,6 @@ namespace Monocle
 {
     public class VirtualTexture
     {
-        public string Name { get; private set; }
         public string Path { get; private set; }
         public int Width { get; private set; }
         public int Height { get; private set; }
@@ -21,7 +20,7 @@ namespace Monocle
 
         internal VirtualTexture(string path, int width, int height, Color fill)
         {
-            Name = Path = path;
+            Path = path;
             Width = width;
             Height = height;
             this.fill = fill;
@@ -51,8 +50,6 @@ namespace Monocle
         }
 
         public Texture2D Texture_Safe { get => Texture; set => texture = value; }
-        public bool IsDisposed => texture?.IsDisposed ?? false;
-        public void Dispose() { texture?.Dispose(); texture = null; }
     }
 
     public static class VirtualContent
@@ -75,7 +72,6 @@ namespace Monocle
     {
         public VirtualTexture Texture { get; private set; }
         public Rectangle ClipRect { get; private set; }
-        public string AtlasPath { get; internal set; }
         public Vector2 DrawOffset { get; private set; }
         public int Width { get; private set; }
         public int Height { get; private set; }
@@ -96,20 +92,7 @@ namespace Monocle
             Height = frameHeight;
         }
 
-        public MTexture(MTexture parent, int x, int y, int width, int height)
-        {
-            Texture = parent.Texture;
-            ClipRect = new Rectangle(parent.ClipRect.X + x, parent.ClipRect.Y + y, width, height);
-            Width = width;
-            Height = height;
-        }
-
-        public MTexture GetSubtexture(int x, int y, int width, int height) => new MTexture(this, x, y, width, height);
-
-        public void Draw(Vector2 position) => Draw(position, Vector2.Zero, Color.White, Vector2.One, 0f);
-        public void Draw(Vector2 position, Vector2 origin) => Draw(position, origin, Color.White, Vector2.One, 0f);
         public void Draw(Vector2 position, Vector2 origin, Color color) => Draw(position, origin, color, Vector2.One, 0f);
-        public void Draw(Vector2 position, Vector2 origin, Color color, float scale) => Draw(position, origin, color, new Vector2(scale), 0f);
         public void Draw(Vector2 position, Vector2 origin, Color color, float scale, float rotation) => Draw(position, origin, color, new Vector2(scale), rotation);
         public void Draw(Vector2 position, Vector2 origin, Color color, Vector2 scale, float rotation, SpriteEffects flip = SpriteEffects.None)
         {
@@ -118,11 +101,8 @@ namespace Monocle
             Monocle.Draw.SpriteBatch.Draw(tex, position, ClipRect, color, rotation, origin - DrawOffset, scale, flip, 0f);
         }
 
-        public void DrawCentered(Vector2 position) => Draw(position, Center);
         public void DrawCentered(Vector2 position, Color color) => Draw(position, Center, color);
-        public void DrawCentered(Vector2 position, Color color, float scale) => Draw(position, Center, color, scale);
         public void DrawCentered(Vector2 position, Color color, float scale, float rotation) => Draw(position, Center, color, scale, rotation);
-        public void DrawCentered(Vector2 position, Color color, Vector2 scale, float rotation) => Draw(position, Center, color, scale, rotation);
     }
 
     /// <summary>An atlas: PNG files below one or more folders, keyed by their path without extension.</summary>
@@ -138,7 +118,7 @@ namespace Monocle
             {
                 string key = System.IO.Path.GetRelativePath(folder, file).Replace('\\', '/');
                 key = key.Substring(0, key.Length - 4);
-                textures[key] = new MTexture(VirtualContent.FromFile(file)) { AtlasPath = key };
+                textures[key] = new MTexture(VirtualContent.FromFile(file));
             }
             orderedTexturesCache.Clear();
         }
@@ -148,8 +128,6 @@ namespace Monocle
             get => textures.TryGetValue(id, out MTexture texture) ? texture : null;
             set => textures[id] = value;
         }
-
-        public bool Has(string id) => textures.ContainsKey(id);
 
         /// <summary>The frames of an animation: the keys that are the key plus a number, in number order.</summary>
         public List<MTexture> GetAtlasSubtextures(string key)
@@ -173,16 +151,13 @@ namespace Monocle
         public Vector2 Scale = Vector2.One;
         public float Rotation;
         public Color Color = Color.White;
-        public SpriteEffects Effects;
 
         protected GraphicsComponent(bool active) : base(active, true) { }
 
-        public float X { get => Position.X; set => Position.X = value; }
-        public float Y { get => Position.Y; set => Position.Y = value; }
+        public float Y { set => Position.Y = value; }
         public Vector2 RenderPosition
         {
             get => (Entity == null ? Vector2.Zero : Entity.Position) + Position;
-            set => Position = value - (Entity == null ? Vector2.Zero : Entity.Position);
         }
 
         public void DrawOutline(int offset = 1) => DrawOutline(Color.Black, offset);
@@ -220,13 +195,7 @@ namespace Monocle
             return this;
         }
 
-        public Image JustifyOrigin(Vector2 at)
-        {
-            Origin = new Vector2(Width * at.X, Height * at.Y);
-            return this;
-        }
-
-        public override void Render() => Texture?.Draw(RenderPosition, Origin, Color, Scale, Rotation, Effects);
+        public override void Render() => Texture?.Draw(RenderPosition, Origin, Color, Scale, Rotation);
     }
 
     public class Sprite : Image
@@ -239,18 +208,11 @@ namespace Monocle
         }
 
         public float Rate = 1f;
-        public bool UseRawDeltaTime;
         public Action<string> OnFinish;
-        public Action<string> OnLoop;
-        public Action<string> OnFrameChange;
-        public Action<string> OnLastFrame;
-        public Action<string, string> OnChange;
-        public Dictionary<string, Animation> Animations { get; private set; } = new Dictionary<string, Animation>(StringComparer.Ordinal);
+        public Dictionary<string, Animation> Animations { get; } = new Dictionary<string, Animation>(StringComparer.Ordinal);
         public bool Animating { get; private set; }
         public string CurrentAnimationID { get; private set; } = "";
-        public string LastAnimationID { get; private set; } = "";
         public int CurrentAnimationFrame { get; private set; }
-        public int CurrentAnimationTotalFrames => currentAnimation?.Frames.Length ?? 0;
         private readonly Atlas atlas;
         private readonly string path;
         private Animation currentAnimation;
@@ -261,8 +223,6 @@ namespace Monocle
             this.atlas = atlas;
             this.path = path;
         }
-
-        public Sprite() : this(null, "") { }
 
         private MTexture[] GetFrames(string key, int[] frames)
         {
@@ -277,8 +237,6 @@ namespace Monocle
         public void Add(string id, string path, float delay, string into, params int[] frames) =>
             Animations[id] = new Animation { Delay = delay, Frames = GetFrames(path, frames), Goto = into };
 
-        public void Add(string id, string path) => Add(id, path, 0f);
-
         public void Add(string id, float delay, string into, params MTexture[] frames) =>
             Animations[id] = new Animation { Delay = delay, Frames = frames, Goto = into };
 
@@ -292,22 +250,12 @@ namespace Monocle
         {
             if (CurrentAnimationID == id && !restart) return;
             if (!Animations.TryGetValue(id, out Animation animation)) throw new Exception("No Animation defined for ID: " + id);
-            OnChange?.Invoke(LastAnimationID = CurrentAnimationID, id);
             CurrentAnimationID = id;
             currentAnimation = animation;
             animationTimer = 0f;
             CurrentAnimationFrame = randomizeFrame && animation.Frames.Length > 0 ? Calc.Random.Next(animation.Frames.Length) : 0;
             Animating = animation.Delay > 0f && animation.Frames.Length > 1 || animation.Goto != null && animation.Goto != id;
             SetFrame();
-        }
-
-        public bool Has(string id) => id != null && Animations.ContainsKey(id);
-
-        public void Stop()
-        {
-            Animating = false;
-            currentAnimation = null;
-            CurrentAnimationID = "";
         }
 
         private void SetFrame()
@@ -319,15 +267,13 @@ namespace Monocle
         public override void Update()
         {
             if (!Animating || currentAnimation == null) return;
-            animationTimer += (UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime) * Rate;
+            animationTimer += Engine.DeltaTime * Rate;
             if (currentAnimation.Delay <= 0f || animationTimer < currentAnimation.Delay) return;
             animationTimer -= currentAnimation.Delay;
             CurrentAnimationFrame++;
             if (CurrentAnimationFrame < currentAnimation.Frames.Length)
             {
                 SetFrame();
-                OnFrameChange?.Invoke(CurrentAnimationID);
-                if (CurrentAnimationFrame == currentAnimation.Frames.Length - 1) OnLastFrame?.Invoke(CurrentAnimationID);
                 return;
             }
             string finished = CurrentAnimationID;
@@ -335,7 +281,6 @@ namespace Monocle
             {
                 CurrentAnimationFrame = 0;
                 SetFrame();
-                OnLoop?.Invoke(finished);
             }
             else if (currentAnimation.Goto != null && Animations.ContainsKey(currentAnimation.Goto))
             {
@@ -369,25 +314,16 @@ namespace Monocle
     public class Camera
     {
         public Vector2 Position;
-        public Vector2 Origin;
         public float Zoom = 1f;
-        public float Angle;
         public int Width = 320;
         public int Height = 180;
 
         public Camera() { }
         public Camera(int width, int height) { Width = width; Height = height; }
 
-        public float X { get => Position.X; set => Position.X = value; }
-        public float Y { get => Position.Y; set => Position.Y = value; }
-        public float Left => Position.X;
-        public float Top => Position.Y;
-        public float Right => Position.X + Width;
-        public float Bottom => Position.Y + Height;
-
         public Matrix Matrix =>
             Matrix.CreateTranslation(new Vector3(-new Vector2((int)Math.Floor(Position.X), (int)Math.Floor(Position.Y)), 0f)) *
-            Matrix.CreateRotationZ(Angle) * Matrix.CreateScale(Zoom) * Matrix.CreateTranslation(new Vector3(Origin, 0f));
+            Matrix.CreateScale(Zoom);
     }
 
     public static class Draw
@@ -406,14 +342,8 @@ namespace Monocle
 
         private static bool Ready => SpriteBatch != null && Pixel != null;
 
-        public static void Point(Vector2 at, Color color)
-        {
-            if (Ready) SpriteBatch.Draw(Pixel.Texture.Texture, at, Pixel.ClipRect, color);
-        }
-
         public static void Line(Vector2 start, Vector2 end, Color color) => LineAngle(start, Calc.Angle(start, end), Vector2.Distance(start, end), color);
         public static void Line(Vector2 start, Vector2 end, Color color, float thickness) => LineAngle(start, Calc.Angle(start, end), Vector2.Distance(start, end), color, thickness);
-        public static void Line(float x1, float y1, float x2, float y2, Color color) => Line(new Vector2(x1, y1), new Vector2(x2, y2), color);
 
         public static void LineAngle(Vector2 start, float angle, float length, Color color, float thickness = 1f)
         {
@@ -422,7 +352,6 @@ namespace Monocle
 
         public static void Rect(float x, float y, float width, float height, Color color) =>
             Rect(new Rectangle((int)Math.Floor(x), (int)Math.Floor(y), (int)Math.Ceiling(width), (int)Math.Ceiling(height)), color);
-        public static void Rect(Vector2 position, float width, float height, Color color) => Rect(position.X, position.Y, width, height, color);
 
         public static void Rect(Rectangle rect, Color color)
         {
@@ -453,32 +382,22 @@ namespace Monocle
 
     public class ParticleType
     {
-        public enum ColorModes { Static, Choose, Blink, Fade }
-        public enum FadeModes { None, Linear, Late, InAndOut }
-        public enum RotationModes { None, Random, SameAsDirection }
+        public enum ColorModes { Static, Choose, Blink }
+        public enum FadeModes { None, Late, InAndOut }
 
-        public MTexture Source;
         public Color Color = Color.White;
         public Color Color2 = Color.White;
         public ColorModes ColorMode;
         public FadeModes FadeMode;
-        public RotationModes RotationMode;
         public float SpeedMin;
         public float SpeedMax;
-        public float SpeedMultiplier = 1f;
         public Vector2 Acceleration;
-        public float Friction;
         public float Direction;
         public float DirectionRange;
         public float LifeMin = 1f;
         public float LifeMax = 1f;
         public float Size = 2f;
         public float SizeRange;
-        public float SpinMin;
-        public float SpinMax;
-        public bool SpinFlippedChance;
-        public bool ScaleOut;
-        public bool UseActualDeltaTime;
 
         public ParticleType() { }
 
@@ -550,15 +469,6 @@ namespace Monocle
             for (int i = 0; i < amount; i++) Emit(type, position + Calc.Random.Range(-positionRange, positionRange), direction);
         }
 
-        public void Emit(ParticleType type, int amount, Vector2 position, Vector2 positionRange, Color color, float direction)
-        {
-            for (int i = 0; i < amount; i++)
-            {
-                Emit(type, position + Calc.Random.Range(-positionRange, positionRange), direction);
-                particles[(slot + particles.Length - 1) % particles.Length].Color = color;
-            }
-        }
-
         public override void Update()
         {
             float dt = Engine.DeltaTime;
@@ -570,7 +480,6 @@ namespace Monocle
                 if (p.Life <= 0f) { p.Active = false; continue; }
                 p.Position += p.Speed * dt;
                 p.Speed += p.Type.Acceleration * dt;
-                p.Speed = Calc.Approach(p.Speed, Vector2.Zero, p.Type.Friction * dt);
             }
         }
 
@@ -590,7 +499,6 @@ namespace Monocle
 {
     public abstract class Renderer
     {
-        public bool Visible = true;
     }
 
     /// <summary>The renderer that draws a scene's entities through its camera.</summary>

@@ -10,7 +10,7 @@ namespace Monocle
 {
     public static class MInput
     {
-        public static KeyboardData Keyboard { get; private set; } = new KeyboardData();
+        public static KeyboardData Keyboard { get; } = new KeyboardData();
         /// <summary>When set, the keyboard is read from this set instead of the real device.</summary>
         public static HashSet<Keys> SimulatedKeys;
         internal static readonly List<VirtualInput> VirtualInputs = new List<VirtualInput>();
@@ -30,14 +30,12 @@ namespace Monocle
 
             public bool Check(Keys key) => Active && CurrentState.IsKeyDown(key);
             public bool Pressed(Keys key) => Active && CurrentState.IsKeyDown(key) && !PreviousState.IsKeyDown(key);
-            public bool Released(Keys key) => Active && !CurrentState.IsKeyDown(key) && PreviousState.IsKeyDown(key);
         }
     }
 
     public abstract class VirtualInput
     {
         protected VirtualInput() { MInput.VirtualInputs.Add(this); }
-        public void Deregister() => MInput.VirtualInputs.Remove(this);
         public abstract void Update();
     }
 
@@ -46,7 +44,6 @@ namespace Monocle
         public List<Keys> Keys = new List<Keys>();
         public float BufferTime;
         private float bufferCounter;
-        private bool consumed;
 
         public VirtualButton(float bufferTime, params Keys[] keys)
         {
@@ -55,15 +52,12 @@ namespace Monocle
         }
 
         public bool Check => Keys.Any(MInput.Keyboard.Check);
-        public bool Pressed => !consumed && (bufferCounter > 0f || Keys.Any(MInput.Keyboard.Pressed));
-        public bool Released => Keys.Any(MInput.Keyboard.Released);
+        public bool Pressed => bufferCounter > 0f || Keys.Any(MInput.Keyboard.Pressed);
 
         public void ConsumeBuffer() => bufferCounter = 0f;
-        public void ConsumePress() { bufferCounter = 0f; consumed = true; }
 
         public override void Update()
         {
-            consumed = false;
             bufferCounter -= Engine.DeltaTime;
             if (Keys.Any(MInput.Keyboard.Pressed)) bufferCounter = BufferTime;
             else if (!Check) bufferCounter = 0f;
@@ -75,7 +69,6 @@ namespace Monocle
         public Keys Negative;
         public Keys Positive;
         public int Value;
-        public int PreviousValue { get; private set; }
 
         public VirtualIntegerAxis(Keys negative, Keys positive)
         {
@@ -85,19 +78,15 @@ namespace Monocle
 
         public override void Update()
         {
-            PreviousValue = Value;
             bool neg = MInput.Keyboard.Check(Negative), pos = MInput.Keyboard.Check(Positive);
             Value = neg == pos ? 0 : pos ? 1 : -1;
         }
-
-        public static implicit operator int(VirtualIntegerAxis axis) => axis.Value;
     }
 
     public class VirtualJoystick : VirtualInput
     {
         public Keys Up, Down, Left, Right;
         public Vector2 Value { get; private set; }
-        public Vector2 PreviousValue { get; private set; }
 
         public VirtualJoystick(Keys up, Keys down, Keys left, Keys right)
         {
@@ -109,12 +98,9 @@ namespace Monocle
 
         public override void Update()
         {
-            PreviousValue = Value;
             float x = (MInput.Keyboard.Check(Right) ? 1 : 0) - (MInput.Keyboard.Check(Left) ? 1 : 0);
             float y = (MInput.Keyboard.Check(Down) ? 1 : 0) - (MInput.Keyboard.Check(Up) ? 1 : 0);
             Value = new Vector2(x, y);
         }
-
-        public static implicit operator Vector2(VirtualJoystick joystick) => joystick.Value;
     }
 }

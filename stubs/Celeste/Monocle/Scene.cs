@@ -11,10 +11,8 @@ namespace Monocle
 {
     public class Scene : IEnumerable<Entity>
     {
-        public bool Paused;
         public float TimeActive;
         public float RawTimeActive;
-        public bool Focused { get; private set; }
         public EntityList Entities { get; private set; }
         public Tracker Tracker { get; private set; }
         public Entity HelperEntity { get; private set; }
@@ -30,26 +28,24 @@ namespace Monocle
 
         public virtual void Begin()
         {
-            Focused = true;
             foreach (Entity entity in Entities.ToArray()) entity.SceneBegin(this);
         }
 
         public virtual void End()
         {
-            Focused = false;
             foreach (Entity entity in Entities.ToArray()) entity.SceneEnd(this);
         }
 
         public virtual void BeforeUpdate()
         {
-            if (!Paused) TimeActive += Engine.DeltaTime;
+            TimeActive += Engine.DeltaTime;
             RawTimeActive += Engine.RawDeltaTime;
             Entities.UpdateLists();
         }
 
         public virtual void Update()
         {
-            if (!Paused) Entities.Update();
+            Entities.Update();
         }
 
         public virtual void AfterUpdate()
@@ -76,36 +72,11 @@ namespace Monocle
 
         protected virtual Matrix RenderMatrix => Matrix.Identity;
 
-        /// <summary>One whole frame: lists, update, end-of-frame actions.</summary>
-        public void Step()
-        {
-            BeforeUpdate();
-            Update();
-            AfterUpdate();
-        }
-
         public bool OnInterval(float interval) =>
             (int)((TimeActive - Engine.DeltaTime) / interval) < (int)(TimeActive / interval);
 
-        public bool OnInterval(float interval, float offset) =>
-            Math.Floor((TimeActive - offset - Engine.DeltaTime) / interval) < Math.Floor((TimeActive - offset) / interval);
-
         public void Add(Entity entity) => Entities.Add(entity);
         public void Remove(Entity entity) => Entities.Remove(entity);
-        public void Add(IEnumerable<Entity> entities) { foreach (Entity e in entities) Entities.Add(e); }
-        public void Remove(IEnumerable<Entity> entities) { foreach (Entity e in entities) Entities.Remove(e); }
-
-        public bool CollideCheck<T>(Vector2 point) where T : Entity
-        {
-            foreach (Entity e in Tracker.Entities[typeof(T)]) if (e.Collidable && e.CollidePoint(point)) return true;
-            return false;
-        }
-
-        public bool CollideCheck<T>(Rectangle rect) where T : Entity
-        {
-            foreach (Entity e in Tracker.Entities[typeof(T)]) if (e.Collidable && e.CollideRect(rect)) return true;
-            return false;
-        }
 
         public IEnumerator<Entity> GetEnumerator() => Entities.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -122,8 +93,6 @@ namespace Monocle
 
         internal EntityList(Scene scene) { Scene = scene; }
 
-        public int Count => entities.Count;
-        public Entity this[int index] => entities[index];
         internal void MarkUnsorted() => unsorted = true;
 
         public void Add(Entity entity)
@@ -195,8 +164,6 @@ namespace Monocle
         public T FindFirst<T>() where T : Entity => entities.OfType<T>().FirstOrDefault();
         public List<T> FindAll<T>() where T : Entity => entities.OfType<T>().ToList();
         public Entity[] ToArray() => entities.ToArray();
-        public bool Contains(Entity entity) => entities.Contains(entity);
-        public bool IsAdding(Entity entity) => toAdd.Contains(entity);
         public IEnumerator<Entity> GetEnumerator() => entities.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -220,8 +187,8 @@ namespace Monocle
         private static readonly HashSet<Type> storedComponentTypes = new HashSet<Type>();
         private static readonly HashSet<Assembly> scanned = new HashSet<Assembly>();
 
-        public Dictionary<Type, List<Entity>> Entities { get; private set; } = new Dictionary<Type, List<Entity>>();
-        public Dictionary<Type, List<Component>> Components { get; private set; } = new Dictionary<Type, List<Component>>();
+        public Dictionary<Type, List<Entity>> Entities { get; } = new Dictionary<Type, List<Entity>>();
+        public Dictionary<Type, List<Component>> Components { get; } = new Dictionary<Type, List<Component>>();
 
         public Tracker()
         {
@@ -264,7 +231,6 @@ namespace Monocle
         }
 
         public bool IsEntityTracked<T>() where T : Entity => Entities.ContainsKey(typeof(T));
-        public bool IsComponentTracked<T>() where T : Component => Components.ContainsKey(typeof(T));
 
         public T GetEntity<T>() where T : Entity
         {
@@ -274,24 +240,6 @@ namespace Monocle
 
         public List<Entity> GetEntities<T>() where T : Entity =>
             Entities.TryGetValue(typeof(T), out List<Entity> list) ? list : new List<Entity>();
-
-        public T GetNearestEntity<T>(Vector2 nearestTo) where T : Entity
-        {
-            T nearest = null;
-            float best = float.MaxValue;
-            foreach (Entity e in GetEntities<T>())
-            {
-                float d = Vector2.DistanceSquared(nearestTo, e.Position);
-                if (d < best) { best = d; nearest = (T)e; }
-            }
-            return nearest;
-        }
-
-        public T GetComponent<T>() where T : Component
-        {
-            if (Components.TryGetValue(typeof(T), out List<Component> list) && list.Count > 0) return (T)list[0];
-            return null;
-        }
 
         public List<Component> GetComponents<T>() where T : Component =>
             Components.TryGetValue(typeof(T), out List<Component> list) ? list : new List<Component>();
@@ -334,13 +282,11 @@ namespace Monocle
         private static int totalTags;
         public int ID;
         public int Value;
-        public string Name;
 
         public BitTag(string name)
         {
             ID = totalTags++;
             Value = 1 << ID;
-            Name = name;
         }
 
         public static implicit operator int(BitTag tag) => tag.Value;

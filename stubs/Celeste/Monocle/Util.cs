@@ -15,14 +15,11 @@ namespace Monocle
         private static readonly Stack<Random> randomStack = new Stack<Random>();
 
         public static void PushRandom(int seed) { randomStack.Push(Random); Random = new Random(seed); }
-        public static void PushRandom() { randomStack.Push(Random); Random = new Random(); }
         public static void PopRandom() { Random = randomStack.Pop(); }
 
         public static float Range(this Random random, float min, float max) => min + (float)random.NextDouble() * (max - min);
         public static Vector2 Range(this Random random, Vector2 min, Vector2 max) => min + new Vector2(random.NextFloat(), random.NextFloat()) * (max - min);
         public static float NextFloat(this Random random) => (float)random.NextDouble();
-        public static float NextFloat(this Random random, float max) => (float)random.NextDouble() * max;
-        public static float NextAngle(this Random random) => (float)random.NextDouble() * MathHelper.TwoPi;
         public static T Choose<T>(this Random random, params T[] choices) => choices[random.Next(choices.Length)];
 
         public static float Approach(float val, float target, float maxMove) =>
@@ -38,21 +35,14 @@ namespace Monocle
         }
 
         public static float Clamp(float value, float min, float max) => Math.Min(Math.Max(value, min), max);
-        public static int Clamp(int value, int min, int max) => Math.Min(Math.Max(value, min), max);
         public static float Angle(this Vector2 vector) => (float)Math.Atan2(vector.Y, vector.X);
         public static float Angle(Vector2 from, Vector2 to) => (float)Math.Atan2(to.Y - from.Y, to.X - from.X);
         public static Vector2 AngleToVector(float angleRadians, float length) =>
             new Vector2((float)Math.Cos(angleRadians) * length, (float)Math.Sin(angleRadians) * length);
         public static Vector2 Perpendicular(this Vector2 vector) => new Vector2(-vector.Y, vector.X);
         public static Vector2 SafeNormalize(this Vector2 vec) => SafeNormalize(vec, Vector2.Zero);
-        public static Vector2 SafeNormalize(this Vector2 vec, float length) => SafeNormalize(vec, Vector2.Zero) * length;
         public static Vector2 SafeNormalize(this Vector2 vec, Vector2 ifZero) => vec == Vector2.Zero ? ifZero : Vector2.Normalize(vec);
-        public static Vector2 Floor(this Vector2 val) => new Vector2((float)Math.Floor(val.X), (float)Math.Floor(val.Y));
         public static Vector2 Round(this Vector2 val) => new Vector2((float)Math.Round(val.X), (float)Math.Round(val.Y));
-        public static Vector2 Ceiling(this Vector2 val) => new Vector2((float)Math.Ceiling(val.X), (float)Math.Ceiling(val.Y));
-        public static Vector2 Abs(this Vector2 val) => new Vector2(Math.Abs(val.X), Math.Abs(val.Y));
-        public static Vector2 Sign(this Vector2 val) => new Vector2(Math.Sign(val.X), Math.Sign(val.Y));
-        public static Vector2 Rotate(this Vector2 vec, float angleRadians) => AngleToVector(vec.Angle() + angleRadians, vec.Length());
 
         public static Vector2 ClosestTo(this List<Vector2> list, Vector2 to)
         {
@@ -76,15 +66,12 @@ namespace Monocle
             int a = hex.Length >= 8 ? int.Parse(hex.Substring(6, 2), NumberStyles.HexNumber) : 255;
             return new Color(r, g, b, a);
         }
-
-        public static float YoYo(float value) => value <= 0.5f ? value * 2f : 1f - (value - 0.5f) * 2f;
     }
 
     public static class Ease
     {
         public delegate float Easer(float t);
 
-        public static readonly Easer Linear = t => t;
         public static readonly Easer SineIn = t => -(float)Math.Cos(MathHelper.PiOver2 * t) + 1f;
         public static readonly Easer SineOut = t => (float)Math.Sin(MathHelper.PiOver2 * t);
         public static readonly Easer SineInOut = t => -(float)Math.Cos(MathHelper.Pi * t) / 2f + 0.5f;
@@ -144,9 +131,7 @@ namespace Monocle
 
     public class Coroutine : Component
     {
-        public bool Finished { get; private set; }
         public bool RemoveOnComplete = true;
-        public bool UseRawDeltaTime;
         private readonly Stack<IEnumerator> enumerators = new Stack<IEnumerator>();
         private float waitTimer;
 
@@ -156,17 +141,11 @@ namespace Monocle
             RemoveOnComplete = removeOnComplete;
         }
 
-        public Coroutine(bool removeOnComplete = true) : base(false, false)
-        {
-            RemoveOnComplete = removeOnComplete;
-            Finished = true;
-        }
-
         public override void Update()
         {
             if (waitTimer > 0f)
             {
-                waitTimer -= UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime;
+                waitTimer -= Engine.DeltaTime;
                 return;
             }
             while (enumerators.Count > 0)
@@ -182,32 +161,14 @@ namespace Monocle
                 else if (now.Current is IEnumerator inner) { enumerators.Push(inner); continue; }
                 return;
             }
-            Finished = true;
             Active = false;
             if (RemoveOnComplete) RemoveSelf();
-        }
-
-        public void Replace(IEnumerator functionCall)
-        {
-            Active = true;
-            Finished = false;
-            waitTimer = 0f;
-            enumerators.Clear();
-            enumerators.Push(functionCall);
-        }
-
-        public void Cancel()
-        {
-            Active = false;
-            Finished = true;
-            waitTimer = 0f;
-            enumerators.Clear();
         }
     }
 
     public class Alarm : Component
     {
-        public enum AlarmMode { Persist, Oneshot, Looping }
+        public enum AlarmMode { Oneshot }
 
         public Action OnComplete;
         public AlarmMode Mode { get; private set; }
@@ -223,16 +184,7 @@ namespace Monocle
             return alarm;
         }
 
-        public static Alarm Set(Entity entity, float duration, Action onComplete, AlarmMode alarmMode = AlarmMode.Oneshot)
-        {
-            Alarm alarm = Create(alarmMode, onComplete, duration, true);
-            entity.Add(alarm);
-            return alarm;
-        }
-
         public void Start() { Active = true; TimeLeft = Duration; }
-        public void Start(float duration) { Duration = duration; Start(); }
-        public void Stop() => Active = false;
 
         public override void Update()
         {
@@ -240,26 +192,22 @@ namespace Monocle
             if (TimeLeft > 0f) return;
             TimeLeft = 0f;
             OnComplete?.Invoke();
-            if (Mode == AlarmMode.Looping) Start();
-            else if (Mode == AlarmMode.Oneshot) RemoveSelf();
-            else if (TimeLeft <= 0f) Active = false;
+            if (Mode == AlarmMode.Oneshot) RemoveSelf();
         }
     }
 
     public class Tween : Component
     {
-        public enum TweenMode { Persist, Oneshot, Looping, YoyoOneshot, YoyoLooping }
+        public enum TweenMode { Oneshot }
 
         public Ease.Easer Easer;
         public Action<Tween> OnUpdate;
         public Action<Tween> OnComplete;
-        public Action<Tween> OnStart;
         public TweenMode Mode { get; private set; }
         public float Duration { get; private set; }
         public float TimeLeft { get; private set; }
         public float Percent { get; private set; }
         public float Eased { get; private set; }
-        public bool Reverse { get; private set; }
 
         public Tween() : base(false, false) { }
 
@@ -270,33 +218,18 @@ namespace Monocle
             return tween;
         }
 
-        public static Tween Set(Entity entity, TweenMode tweenMode, float duration, Ease.Easer easer, Action<Tween> onUpdate, Action<Tween> onComplete = null)
+        public void Start()
         {
-            Tween tween = Create(tweenMode, easer, duration, true);
-            tween.OnUpdate = onUpdate;
-            tween.OnComplete = onComplete;
-            entity.Add(tween);
-            return tween;
-        }
-
-        public void Start() => Start(false);
-
-        public void Start(bool reverse)
-        {
-            Reverse = reverse;
             TimeLeft = Duration;
-            Eased = Percent = Reverse ? 1f : 0f;
+            Eased = Percent = 0f;
             Active = true;
-            OnStart?.Invoke(this);
         }
-
-        public void Stop() => Active = false;
 
         public override void Update()
         {
             TimeLeft -= Engine.DeltaTime;
             Percent = Math.Max(0f, TimeLeft) / Duration;
-            if (!Reverse) Percent = 1f - Percent;
+            Percent = 1f - Percent;
             Eased = Easer != null ? Easer(Percent) : Percent;
             OnUpdate?.Invoke(this);
             if (TimeLeft > 0f) return;
@@ -304,18 +237,12 @@ namespace Monocle
             switch (Mode)
             {
                 case TweenMode.Oneshot: Active = false; RemoveSelf(); break;
-                case TweenMode.Persist: Active = false; break;
-                case TweenMode.Looping: Start(Reverse); break;
-                case TweenMode.YoyoOneshot: if (Reverse) { Active = false; RemoveSelf(); } else Start(true); break;
-                case TweenMode.YoyoLooping: Start(!Reverse); break;
             }
         }
     }
 
     public class Wiggler : Component
     {
-        public bool StartZero;
-        public bool UseRawDeltaTime;
         public float Value { get; private set; }
         public float Counter { get; private set; }
         private float sineCounter;
@@ -342,24 +269,15 @@ namespace Monocle
         public void Start()
         {
             Counter = 1f;
-            sineCounter = StartZero ? MathHelper.PiOver2 : 0f;
-            Value = StartZero ? 0f : (float)Math.Sin(sineCounter);
+            sineCounter = 0f;
+            Value = (float)Math.Sin(sineCounter);
             onChange?.Invoke(Value);
             Active = true;
         }
 
-        public void Start(float duration, float frequency)
-        {
-            increment = 1f / duration;
-            sineAdd = MathHelper.TwoPi * frequency;
-            Start();
-        }
-
-        public void Stop() => Active = false;
-
         public override void Update()
         {
-            float dt = UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime;
+            float dt = Engine.DeltaTime;
             sineCounter += sineAdd * dt;
             Counter -= increment * dt;
             if (Counter <= 0f)
@@ -377,34 +295,27 @@ namespace Monocle
     {
         public float Frequency;
         public float Rate = 1f;
-        public Action<float> OnUpdate;
-        public bool UseRawDeltaTime;
         public float Counter { get; set; }
         public float Value { get; private set; }
-        public float ValueOffset { get; private set; }
 
         public SineWave(float frequency = 1f, float offset = 0f) : base(true, false)
         {
             Frequency = frequency;
             Counter = offset;
             Value = (float)Math.Sin(Counter);
-            ValueOffset = (float)Math.Sin(Counter + MathHelper.PiOver2);
         }
 
         public SineWave Randomize()
         {
             Counter = Calc.Random.NextFloat() * MathHelper.TwoPi * 2f;
             Value = (float)Math.Sin(Counter);
-            ValueOffset = (float)Math.Sin(Counter + MathHelper.PiOver2);
             return this;
         }
 
         public override void Update()
         {
-            Counter += MathHelper.TwoPi * Frequency * Rate * (UseRawDeltaTime ? Engine.RawDeltaTime : Engine.DeltaTime);
+            Counter += MathHelper.TwoPi * Frequency * Rate * Engine.DeltaTime;
             Value = (float)Math.Sin(Counter);
-            ValueOffset = (float)Math.Sin(Counter + MathHelper.PiOver2);
-            OnUpdate?.Invoke(Value);
         }
     }
 }
