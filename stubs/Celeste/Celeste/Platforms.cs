@@ -194,24 +194,18 @@ namespace Celeste
         public abstract void MoveHExact(int move);
         public abstract void MoveVExact(int move);
 
-        public void MoveH(float moveH)
-        {
-            LiftSpeed.X = Engine.DeltaTime == 0f ? 0f : moveH / Engine.DeltaTime;
-            movementCounter.X += moveH;
-            int move = (int)Math.Round(movementCounter.X);
-            if (move == 0) return;
-            movementCounter.X -= move;
-            MoveHExact(move);
-        }
+        public void MoveH(float moveH) => MoveHExact(TakeMove(moveH, Vector2.UnitX));
 
-        public void MoveV(float moveV)
+        public void MoveV(float moveV) => MoveVExact(TakeMove(moveV, Vector2.UnitY));
+
+        /// <summary>Adds a move along one axis to the remainder and sets that axis's lift speed; returns the whole pixels to move now.</summary>
+        private int TakeMove(float amount, Vector2 axis)
         {
-            LiftSpeed.Y = Engine.DeltaTime == 0f ? 0f : moveV / Engine.DeltaTime;
-            movementCounter.Y += moveV;
-            int move = (int)Math.Round(movementCounter.Y);
-            if (move == 0) return;
-            movementCounter.Y -= move;
-            MoveVExact(move);
+            LiftSpeed = LiftSpeed * (Vector2.One - axis) + axis * (Engine.DeltaTime == 0f ? 0f : amount / Engine.DeltaTime);
+            movementCounter += axis * amount;
+            int move = (int)Math.Round(Vector2.Dot(movementCounter, axis));
+            movementCounter -= axis * move;
+            return move;
         }
 
         public void MoveTo(Vector2 position)
@@ -228,50 +222,29 @@ namespace Celeste
 
         public Vector2 ExactPosition => Position + movementCounter;
 
-        /// <summary>Moves until a solid is hit; says whether one was.</summary>
-        public bool MoveHCollideSolids(float moveH, bool thruDashBlocks, Action<Vector2, Vector2, Platform> onCollide = null)
-        {
-            LiftSpeed.X = Engine.DeltaTime == 0f ? 0f : moveH / Engine.DeltaTime;
-            movementCounter.X += moveH;
-            int move = (int)Math.Round(movementCounter.X);
-            if (move == 0) return false;
-            movementCounter.X -= move;
-            int sign = Math.Sign(move), moved = 0;
-            while (move != 0)
-            {
-                Platform hit = CollideFirst<Solid>(Position + Vector2.UnitX * sign);
-                if (hit != null)
-                {
-                    movementCounter.X = 0f;
-                    onCollide?.Invoke(Vector2.UnitX * sign, Vector2.UnitX * moved, hit);
-                    return true;
-                }
-                MoveHExact(sign);
-                moved += sign;
-                move -= sign;
-            }
-            return false;
-        }
+        public bool MoveHCollideSolids(float moveH, bool thruDashBlocks, Action<Vector2, Vector2, Platform> onCollide = null) =>
+            MoveCollideSolids(moveH, Vector2.UnitX, onCollide);
 
-        public bool MoveVCollideSolids(float moveV, bool thruDashBlocks, Action<Vector2, Vector2, Platform> onCollide = null)
+        public bool MoveVCollideSolids(float moveV, bool thruDashBlocks, Action<Vector2, Vector2, Platform> onCollide = null) =>
+            MoveCollideSolids(moveV, Vector2.UnitY, onCollide);
+
+        /// <summary>Moves a pixel at a time until a solid (or, moving down, a jump-through) is hit; says whether one was.</summary>
+        private bool MoveCollideSolids(float amount, Vector2 axis, Action<Vector2, Vector2, Platform> onCollide)
         {
-            LiftSpeed.Y = Engine.DeltaTime == 0f ? 0f : moveV / Engine.DeltaTime;
-            movementCounter.Y += moveV;
-            int move = (int)Math.Round(movementCounter.Y);
-            if (move == 0) return false;
-            movementCounter.Y -= move;
+            int move = TakeMove(amount, axis);
             int sign = Math.Sign(move), moved = 0;
             while (move != 0)
             {
-                Platform hit = CollideFirst<Solid>(Position + Vector2.UnitY * sign);
-                if (hit == null && sign > 0) hit = CollideFirstOutsideJumpThru(Position + Vector2.UnitY);
+                Platform hit = CollideFirst<Solid>(Position + axis * sign);
+                if (hit == null && axis.Y > 0f && sign > 0) hit = CollideFirstOutsideJumpThru(Position + Vector2.UnitY);
                 if (hit != null)
                 {
-                    movementCounter.Y = 0f;
-                    onCollide?.Invoke(Vector2.UnitY * sign, Vector2.UnitY * moved, hit);
+                    movementCounter *= Vector2.One - axis;
+                    onCollide?.Invoke(axis * sign, axis * moved, hit);
                     return true;
                 }
-                MoveVExact(sign);
+                if (axis.X > 0f) MoveHExact(sign);
+                else MoveVExact(sign);
                 moved += sign;
                 move -= sign;
             }
@@ -311,57 +284,34 @@ namespace Celeste
         private List<Actor> Riders() =>
             Scene == null ? new List<Actor>() : Scene.Tracker.GetEntities<Actor>().Cast<Actor>().Where(a => a.IsRiding(this)).ToList();
 
-        public override void MoveHExact(int move)
-        {
-            if (move == 0) return;
-            List<Actor> riders = Collidable ? Riders() : new List<Actor>();
-            X += move;
-            MoveStaticMovers(Vector2.UnitX * move);
-            if (!Collidable || Scene == null) return;
-            bool was = Collidable;
-            foreach (Actor actor in Scene.Tracker.GetEntities<Actor>().Cast<Actor>().ToList())
-            {
-                if (!actor.AllowPushing) continue;
-                if (actor.CollideCheck(this))
-                {
-                    Collidable = false;
-                    int push = move > 0 ? (int)(Right - actor.Left) : (int)(Left - actor.Right);
-                    actor.MoveHExact(push, actor.SquishCallback, this);
-                    Collidable = was;
-                }
-                else if (riders.Contains(actor))
-                {
-                    Collidable = false;
-                    actor.MoveHExact(move, null, null);
-                    Collidable = was;
-                }
-            }
-        }
+        public override void MoveHExact(int move) => MoveExact(move * Vector2.UnitX);
 
-        public override void MoveVExact(int move)
+        public override void MoveVExact(int move) => MoveExact(move * Vector2.UnitY);
+
+        /// <summary>Moves by whole pixels on one axis, carrying its riders and pushing the actors it runs into.</summary>
+        private void MoveExact(Vector2 step)
         {
-            if (move == 0) return;
+            if (step == Vector2.Zero) return;
             List<Actor> riders = Collidable ? Riders() : new List<Actor>();
-            Y += move;
-            MoveStaticMovers(Vector2.UnitY * move);
+            Position += step;
+            MoveStaticMovers(step);
             if (!Collidable || Scene == null) return;
-            bool was = Collidable;
             foreach (Actor actor in Scene.Tracker.GetEntities<Actor>().Cast<Actor>().ToList())
             {
-                if (!actor.AllowPushing) continue;
-                if (actor.CollideCheck(this))
+                bool pushed = actor.CollideCheck(this);
+                if (!actor.AllowPushing || !pushed && !riders.Contains(actor)) continue;
+                Collidable = false;
+                if (step.X != 0f)
                 {
-                    Collidable = false;
-                    int push = move > 0 ? (int)(Bottom - actor.Top) : (int)(Top - actor.Bottom);
-                    actor.MoveVExact(push, actor.SquishCallback, this);
-                    Collidable = was;
+                    int push = step.X > 0f ? (int)(Right - actor.Left) : (int)(Left - actor.Right);
+                    actor.MoveHExact(pushed ? push : (int)step.X, pushed ? actor.SquishCallback : null, pushed ? this : null);
                 }
-                else if (riders.Contains(actor))
+                else
                 {
-                    Collidable = false;
-                    actor.MoveVExact(move, null, null);
-                    Collidable = was;
+                    int push = step.Y > 0f ? (int)(Bottom - actor.Top) : (int)(Top - actor.Bottom);
+                    actor.MoveVExact(pushed ? push : (int)step.Y, pushed ? actor.SquishCallback : null, pushed ? this : null);
                 }
+                Collidable = true;
             }
         }
     }
@@ -384,20 +334,20 @@ namespace Celeste
             return player != null && player.IsRiding(this) ? player : null;
         }
 
-        public override void MoveHExact(int move)
-        {
-            List<Actor> riders = Scene == null ? new List<Actor>() : Scene.Tracker.GetEntities<Actor>().Cast<Actor>().Where(a => a.IsRiding(this)).ToList();
-            X += move;
-            MoveStaticMovers(Vector2.UnitX * move);
-            foreach (Actor actor in riders) actor.MoveHExact(move);
-        }
+        public override void MoveHExact(int move) => Carry(move * Vector2.UnitX);
 
-        public override void MoveVExact(int move)
+        public override void MoveVExact(int move) => Carry(move * Vector2.UnitY);
+
+        private void Carry(Vector2 step)
         {
             List<Actor> riders = Scene == null ? new List<Actor>() : Scene.Tracker.GetEntities<Actor>().Cast<Actor>().Where(a => a.IsRiding(this)).ToList();
-            Y += move;
-            MoveStaticMovers(Vector2.UnitY * move);
-            foreach (Actor actor in riders) actor.MoveVExact(move);
+            Position += step;
+            MoveStaticMovers(step);
+            foreach (Actor actor in riders)
+            {
+                actor.MoveHExact((int)step.X);
+                actor.MoveVExact((int)step.Y);
+            }
         }
     }
 
