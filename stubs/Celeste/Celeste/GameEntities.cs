@@ -37,23 +37,10 @@ namespace Celeste
     public class HoldableCollider : Component
     {
         public Action<Holdable> OnCollide;
-        public Collider Collider;
 
-        public HoldableCollider(Action<Holdable> onCollide, Collider collider = null) : base(false, false)
-        {
-            OnCollide = onCollide;
-            Collider = collider;
-        }
+        public HoldableCollider(Action<Holdable> onCollide) : base(false, false) { OnCollide = onCollide; }
 
-        public bool Check(Holdable holdable)
-        {
-            if (Entity == null || holdable.Entity == null || Entity == holdable.Entity || !Entity.Collidable) return false;
-            Collider was = Entity.Collider;
-            if (Collider != null) Entity.Collider = Collider;
-            bool hit = Entity.Collider != null && holdable.Entity.Collider != null && Entity.Collider.Collide(holdable.Entity.Collider);
-            Entity.Collider = was;
-            return hit;
-        }
+        public bool Check(Holdable holdable) => Entity != null && holdable.Entity?.CollideCheck(Entity) == true;
     }
 
     [Tracked]

@@ -160,23 +160,14 @@ namespace Celeste
     public class PlayerCollider : Component
     {
         public Action<Player> OnCollide;
-        public Collider Collider;
 
-        public PlayerCollider(Action<Player> onCollide, Collider collider = null) : base(false, false)
-        {
-            OnCollide = onCollide;
-            Collider = collider;
-        }
+        public PlayerCollider(Action<Player> onCollide) : base(false, false) { OnCollide = onCollide; }
 
         public bool Check(Player player)
         {
-            if (Entity == null || !Entity.Collidable) return false;
-            Collider was = Entity.Collider;
-            if (Collider != null) Entity.Collider = Collider;
-            bool hit = player.CollideCheck(Entity);
-            Entity.Collider = was;
-            if (hit) OnCollide?.Invoke(player);
-            return hit;
+            if (Entity == null || !player.CollideCheck(Entity)) return false;
+            OnCollide?.Invoke(player);
+            return true;
         }
     }
 

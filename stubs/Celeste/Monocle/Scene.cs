@@ -244,36 +244,21 @@ namespace Monocle
         public List<Component> GetComponents<T>() where T : Component =>
             Components.TryGetValue(typeof(T), out List<Component> list) ? list : new List<Component>();
 
-        internal void EntityAdded(Entity entity)
+        internal void EntityAdded(Entity entity) => Track(Entities, trackedEntityTypes, entity, true);
+        internal void EntityRemoved(Entity entity) => Track(Entities, trackedEntityTypes, entity, false);
+        internal void ComponentAdded(Component component) => Track(Components, trackedComponentTypes, component, true);
+        internal void ComponentRemoved(Component component) => Track(Components, trackedComponentTypes, component, false);
+
+        /// <summary>Adds an item to, or takes it from, the list of each tracked type it is listed under.</summary>
+        private static void Track<T>(Dictionary<Type, List<T>> lists, Dictionary<Type, List<Type>> tracked, T item, bool add)
         {
-            if (!trackedEntityTypes.TryGetValue(entity.GetType(), out List<Type> types)) return;
+            if (!tracked.TryGetValue(item.GetType(), out List<Type> types)) return;
             foreach (Type t in types)
             {
-                if (!Entities.TryGetValue(t, out List<Entity> list)) Entities[t] = list = new List<Entity>();
-                if (!list.Contains(entity)) list.Add(entity);
+                if (!lists.TryGetValue(t, out List<T> list)) lists[t] = list = new List<T>();
+                if (!add) list.Remove(item);
+                else if (!list.Contains(item)) list.Add(item);
             }
-        }
-
-        internal void EntityRemoved(Entity entity)
-        {
-            if (!trackedEntityTypes.TryGetValue(entity.GetType(), out List<Type> types)) return;
-            foreach (Type t in types) Entities.GetValueOrDefault(t)?.Remove(entity);
-        }
-
-        internal void ComponentAdded(Component component)
-        {
-            if (!trackedComponentTypes.TryGetValue(component.GetType(), out List<Type> types)) return;
-            foreach (Type t in types)
-            {
-                if (!Components.TryGetValue(t, out List<Component> list)) Components[t] = list = new List<Component>();
-                if (!list.Contains(component)) list.Add(component);
-            }
-        }
-
-        internal void ComponentRemoved(Component component)
-        {
-            if (!trackedComponentTypes.TryGetValue(component.GetType(), out List<Type> types)) return;
-            foreach (Type t in types) Components.GetValueOrDefault(t)?.Remove(component);
         }
     }
 
