@@ -42,57 +42,40 @@ namespace Celeste
             CollideCheck<Solid>(Position + Vector2.UnitY * downCheck) ||
             CollideCheckOutside<JumpThru>(Position + Vector2.UnitY * downCheck);
 
-        public bool MoveH(float moveH, Collision onCollide = null, Solid pusher = null)
+        public bool MoveH(float moveH, Collision onCollide = null, Solid pusher = null) => Move(moveH, Vector2.UnitX, onCollide);
+
+        public bool MoveV(float moveV, Collision onCollide = null, Solid pusher = null) => Move(moveV, Vector2.UnitY, onCollide);
+
+        public bool MoveHExact(int moveH, Collision onCollide = null, Solid pusher = null) => MoveExact(moveH, Vector2.UnitX, onCollide);
+
+        public bool MoveVExact(int moveV, Collision onCollide = null, Solid pusher = null) => MoveExact(moveV, Vector2.UnitY, onCollide);
+
+        /// <summary>Adds a move along one axis to the remainder, then moves the whole pixels of it.</summary>
+        private bool Move(float amount, Vector2 axis, Collision onCollide)
         {
-            movementCounter.X += moveH;
-            int move = (int)Math.Round(movementCounter.X, MidpointRounding.ToEven);
+            movementCounter += axis * amount;
+            int move = (int)Math.Round(Vector2.Dot(movementCounter, axis), MidpointRounding.ToEven);
             if (move == 0) return false;
-            movementCounter.X -= move;
-            return MoveHExact(move, onCollide, pusher);
+            movementCounter -= axis * move;
+            return MoveExact(move, axis, onCollide);
         }
 
-        public bool MoveV(float moveV, Collision onCollide = null, Solid pusher = null)
+        /// <summary>Moves a pixel at a time until a solid (or, moving down, a jump-through) is in the way; says whether one was.</summary>
+        private bool MoveExact(int move, Vector2 axis, Collision onCollide)
         {
-            movementCounter.Y += moveV;
-            int move = (int)Math.Round(movementCounter.Y, MidpointRounding.ToEven);
-            if (move == 0) return false;
-            movementCounter.Y -= move;
-            return MoveVExact(move, onCollide, pusher);
-        }
-
-        public bool MoveHExact(int moveH, Collision onCollide = null, Solid pusher = null)
-        {
-            int sign = Math.Sign(moveH);
-            while (moveH != 0)
+            int sign = Math.Sign(move);
+            while (move != 0)
             {
-                Solid hit = CollideFirst<Solid>(Position + Vector2.UnitX * sign);
+                Platform hit = CollideFirst<Solid>(Position + axis * sign);
+                if (hit == null && axis.Y > 0f && sign > 0) hit = CollideFirstOutside<JumpThru>(Position + Vector2.UnitY);
                 if (hit != null)
                 {
-                    movementCounter.X = 0f;
-                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitX * sign, Hit = hit });
+                    movementCounter *= Vector2.One - axis;
+                    onCollide?.Invoke(new CollisionData { Direction = axis * sign, Hit = hit });
                     return true;
                 }
-                moveH -= sign;
-                X += sign;
-            }
-            return false;
-        }
-
-        public bool MoveVExact(int moveV, Collision onCollide = null, Solid pusher = null)
-        {
-            int sign = Math.Sign(moveV);
-            while (moveV != 0)
-            {
-                Platform hit = CollideFirst<Solid>(Position + Vector2.UnitY * sign);
-                if (hit == null && sign > 0) hit = CollideFirstOutside<JumpThru>(Position + Vector2.UnitY);
-                if (hit != null)
-                {
-                    movementCounter.Y = 0f;
-                    onCollide?.Invoke(new CollisionData { Direction = Vector2.UnitY * sign, Hit = hit });
-                    return true;
-                }
-                moveV -= sign;
-                Y += sign;
+                move -= sign;
+                Position += axis * sign;
             }
             return false;
         }
