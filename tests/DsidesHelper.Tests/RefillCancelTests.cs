@@ -41,6 +41,23 @@ public class RefillCancelTests
         Assert.Equal(Player.StDash, player.State);
     }
 
+    [Fact]
+    public void LandingInANoDashZoneGivesTheDashBackWhileDashingStaysRefused()
+    {
+        using Harness game = new Harness().Start(Harness.Room(Zone("NoDash", 48, 100, 48, 60), spawnX: 100));
+        Player player = game.Player;
+        game.Step();
+        game.Hold(Keys.X, Keys.Left, Keys.Up);
+        game.Step(2);
+        game.Release(Keys.X, Keys.Left, Keys.Up);
+        game.Step(60);
+        Assert.True(player.OnGround() && player.X < 96);
+        Assert.Equal(1, player.Dashes);
+        game.Hold(Keys.X);
+        game.Step();
+        Assert.Equal(Player.StNormal, player.State);
+    }
+
     [Theory]
     [InlineData("NoDashRefill", true)]
     [InlineData("NoCDashRefill", false)]

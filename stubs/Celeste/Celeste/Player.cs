@@ -22,7 +22,7 @@ namespace Celeste
         public const int StNormal = 0, StClimb = 1, StDash = 2;
         public const float MaxRun = 90f, RunAccel = 1000f, RunReduce = 400f, AirMult = 0.65f;
         public const float Gravity = 900f, MaxFall = 160f, JumpSpeed = -105f, JumpHBoost = 40f, VarJumpTime = 0.2f;
-        public const float DashSpeed = 240f, EndDashSpeed = 160f, DashTime = 0.15f, DashCooldown = 0.2f;
+        public const float DashSpeed = 240f, EndDashSpeed = 160f, DashTime = 0.15f, DashCooldown = 0.2f, DashRefillCooldown = 0.1f;
         public const float ClimbMaxStamina = 110f, ClimbUpCost = 100f / 2.2f, ClimbStillCost = 100f / 10f, ClimbJumpCost = 110f / 4f;
         public const float ClimbUpSpeed = -45f, ClimbDownSpeed = 80f, WallJumpHSpeed = 130f, SuperWallJumpSpeed = -160f, SuperWallJumpH = 170f;
 
@@ -43,6 +43,7 @@ namespace Celeste
         public Leader Leader;
 
         private float dashCooldownTimer;
+        private float dashRefillCooldownTimer;
         private float dashTimer;
         private float jumpGraceTimer;
         private float varJumpTimer;
@@ -81,6 +82,7 @@ namespace Celeste
         {
             float dt = Engine.DeltaTime;
             if (dashCooldownTimer > 0f) dashCooldownTimer -= dt;
+            if (dashRefillCooldownTimer > 0f) dashRefillCooldownTimer -= dt;
             if (jumpGraceTimer > 0f) jumpGraceTimer -= dt;
             if (varJumpTimer > 0f) varJumpTimer -= dt;
             if (AutoJumpTimer > 0f) AutoJumpTimer -= dt;
@@ -94,7 +96,7 @@ namespace Celeste
                 if (State != StDash)
                 {
                     AutoJump = false;
-                    if (!Inventory.NoRefills && dashCooldownTimer <= 0f) RefillDash();
+                    if (!Inventory.NoRefills && dashRefillCooldownTimer <= 0f) RefillDash();
                     RefillStamina();
                 }
             }
@@ -196,6 +198,7 @@ namespace Celeste
             Speed = DashDir * DashSpeed;
             dashTimer = DashTime;
             dashCooldownTimer = DashCooldown;
+            dashRefillCooldownTimer = DashRefillCooldown;
             State = StDash;
             if (DashDir.X != 0f) Facing = (Facings)Math.Sign(DashDir.X);
             Play("event:/char/madeline/dash_" + (Dashes == 0 ? "red" : "pink") + "_right");
