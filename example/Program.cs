@@ -1,7 +1,7 @@
 // The start: does the mod loader's part for one map. Loads the stand-in mods, gives the module its
 // settings and loads it, starts the map's first room, runs the frames in a window, holding the keys
 // given for each span of frames, and prints what happens.
-// Usage: Example MAP.json [--frames N] [--keys FROM-TO:Key,Key]... [--png FILE] [--room NAME] [--flag NAME]
+// Usage: Example MAP.json [--frames N] [--keys FROM-TO:Key,Key]... [--png FILE] [--room NAME] [--flag NAME] [--save-state FRAME] [--load-state FRAME]
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,6 +10,7 @@ using System.Reflection;
 using Celeste;
 using Celeste.Mod;
 using Celeste.Mod.DsidesHelper;
+using Celeste.Mod.SpeedrunTool;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Monocle;
@@ -57,6 +58,16 @@ internal class ExampleGame : Engine
         MInput.SimulatedKeys = keySpans.Where(s => frame >= s.From && frame <= s.To).SelectMany(s => s.Keys).ToHashSet();
         base.Update(gameTime);
         frame++;
+        if (frame == Program.SaveStateFrame)
+        {
+            StateManager.SaveState(level);
+            Console.WriteLine("state saved");
+        }
+        if (frame == Program.LoadStateFrame)
+        {
+            StateManager.LoadState(level);
+            Console.WriteLine("state loaded");
+        }
         Report();
         if (frame % 60 == 0 || frame == frames)
         {
@@ -89,12 +100,13 @@ internal class ExampleGame : Engine
 internal static class Program
 {
     internal static readonly List<string> Flags = new List<string>();
+    internal static int SaveStateFrame = -1, LoadStateFrame = -1;
 
     private static int Main(string[] args)
     {
         if (args.Length == 0)
         {
-            Console.Error.WriteLine("usage: Example MAP.json [--frames N] [--keys FROM-TO:Key,Key]... [--png FILE] [--room NAME] [--flag NAME]");
+            Console.Error.WriteLine("usage: Example MAP.json [--frames N] [--keys FROM-TO:Key,Key]... [--png FILE] [--room NAME] [--flag NAME] [--save-state FRAME] [--load-state FRAME]");
             return 2;
         }
         int frames = 300;
@@ -108,6 +120,8 @@ internal static class Program
                 case "--png": png = args[++i]; break;
                 case "--room": room = args[++i]; break;
                 case "--flag": Flags.Add(args[++i]); break;
+                case "--save-state": SaveStateFrame = int.Parse(args[++i]); break;
+                case "--load-state": LoadStateFrame = int.Parse(args[++i]); break;
                 case "--keys":
                     string[] parts = args[++i].Split(':');
                     string[] range = parts[0].Split('-');
