@@ -563,7 +563,7 @@ public class CustomRefill : Entity
 				if (!refill.templateOnly && entity is Platform platform2)
 				{
 					bool flag = false;
-					if (platform2.CollideCheck(this, Position))
+					if (platform2.CollideCheck(this))
 					{
 						flag = true;
 					}
@@ -624,7 +624,7 @@ public class CustomRefill : Entity
 					}
 
 					bool flag2 = false;
-					if (platform3.CollideCheck(this, Position))
+					if (platform3.CollideCheck(this))
 					{
 						flag2 = true;
 					}
@@ -652,7 +652,7 @@ public class CustomRefill : Entity
 
 			if (refill.templateOnly)
 			{
-				Entity parentTemplate = AuspiciousTemplateInterop.GetParentTemplate(this);
+				Entity parentTemplate = AuspiciousTemplateInterop.GetParentTemplate(refill);
 				if (parentTemplate != null)
 				{
 					attachedTemplate = parentTemplate;

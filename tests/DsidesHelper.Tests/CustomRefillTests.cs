@@ -53,6 +53,26 @@ public class CustomRefillTests
         finally { game.Dispose(); }
     });
 
+    [Fact]
+    public void ANodeStartsOnlyThePlatformItOverlaps() => GraphicsThread.Run(() =>
+    {
+        // A node on the right end of a long block beside a short one, and a node over empty air.
+        string blocks = "{\"name\":\"DsidesHelper/CustomFallingBlock\",\"x\":200,\"y\":96,\"width\":64,\"height\":16}," +
+            "{\"name\":\"DsidesHelper/CustomFallingBlock\",\"x\":264,\"y\":96,\"width\":16,\"height\":16}," +
+            "{\"name\":\"DsidesHelper/CustomFallingBlock\",\"x\":40,\"y\":40,\"width\":16,\"height\":16}";
+        string refill = "{\"name\":\"DsidesHelper/CustomRefill\",\"x\":24,\"y\":132,\"nodes\":[[260,104],[100,40]]}";
+        Harness game = new Harness().Start(Harness.Room(blocks + "," + refill));
+        try
+        {
+            DashUp(game);
+            Frames(game, 60);
+            float[] ys = game.Level.Entities.FindAll<CustomFallingBlock>().Select(b => b.Y).ToArray();
+            Assert.True(ys[0] > 96);
+            Assert.Equal([96f, 40f], ys[1..]);
+        }
+        finally { game.Dispose(); }
+    });
+
     [Theory]
     [InlineData(false, false, 1, "event:/game/general/diamond_return")]
     [InlineData(true, false, 2, "event:/new_content/game/10_farewell/pinkdiamond_return")]

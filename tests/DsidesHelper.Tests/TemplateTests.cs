@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Celeste.Mod.DsidesHelper;
+using Celeste.Mod.auspicioushelper;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Monocle;
@@ -30,9 +31,10 @@ public class TemplateTests
     }
 
     [Fact]
-    public void ATemplateBuildsItsRefillWhichSetsTheZipMoverGoingAndRidesAlong() => GraphicsThread.Run(() =>
+    public void ATemplateBuildsItsRefillWhichSetsItsOwnZipMoverGoingAndRidesAlong() => GraphicsThread.Run(() =>
     {
-        Harness game = new Harness().Start(Harness.Room(ZipMover));
+        // Another template nearer the refill's node than the refill's own.
+        Harness game = new Harness().Start(Harness.Room(ZipMover + ",{\"name\":\"auspicioushelper/TemplateZipmover\",\"x\":60,\"y\":90,\"nodes\":[[60,10]]}"));
         try
         {
             CustomRefillTests.Frames(game, 1);
@@ -44,6 +46,7 @@ public class TemplateTests
             Assert.Equal(new Vector2(124, 132), refill.Position);
             Entity node = game.Level.Entities.First(e => e.GetType().Name == "StaticMoverNode");
             Assert.Equal(new Vector2(160, 100), node.Position);
+            Assert.Equal(new Vector2(60, 90), game.Level.Entities.FindAll<Template>().Last().Position);
         }
         finally { game.Dispose(); }
     });
