@@ -20,6 +20,7 @@ namespace Celeste.Mod.DsidesHelper
         public bool glitchIntensity;
         public float glitchAmount;
         public bool permanentTeleport;
+        private bool teleportStarted;
 
         public GlitchTeleportTrigger(EntityData data, Vector2 offset, EntityID id) : base(data, offset)
         {
@@ -44,7 +45,7 @@ namespace Celeste.Mod.DsidesHelper
             Session session = level.Session;
             string flagName = "GlitchTeleportDisabled_" + entityId.ToString();
 
-            if (session.GetFlag(flagName) || (useDelay && delayDuration >= 0f))
+            if (teleportStarted || session.GetFlag(flagName) || (useDelay && delayDuration >= 0f))
             {
                 return;
             }
@@ -54,6 +55,7 @@ namespace Celeste.Mod.DsidesHelper
                 return;
             }
 
+            teleportStarted = true;
             if (removeTrigger)
             {
                 session.SetFlag(flagName);

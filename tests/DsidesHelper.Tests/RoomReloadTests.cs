@@ -101,16 +101,19 @@ public class RoomReloadTests
         game.Dispose();
     }
 
-    [Fact]
-    public void DelayedTeleportWaitsForTheDelay()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void DelayedTeleportWaitsForTheDelayAndTeleportsOnce(bool removeTrigger)
     {
-        Harness game = StartA(Teleport("\"permanentTeleport\":true,\"useDelay\":true,\"delayDuration\":0.5,\"removeTrigger\":true"));
+        Harness game = StartA(Teleport("\"permanentTeleport\":true,\"useDelay\":true,\"delayDuration\":0.5,\"removeTrigger\":" + (removeTrigger ? "true" : "false")));
         game.Step();
         game.Player.Position = new Vector2(110, 160);
         game.Step(20);
         Assert.Equal("a", game.Level.Session.Level);
         game.Step(30);
         Assert.Equal("b", game.Level.Session.Level);
+        Assert.Equal(1, Glitches());
         game.Dispose();
     }
 
