@@ -230,7 +230,10 @@ namespace Celeste.Mod.DsidesHelper
         public override void Added(Scene scene)
         {
             base.Added(scene);
-            if (scene.Tracker.GetEntity<GlobalCDashEnableController>() != this) RemoveSelf();
+            if (scene.Tracker.GetEntity<GlobalCDashEnableController>() != this)
+            {
+                RemoveSelf();
+            }
         }
 
         public override void Update()
