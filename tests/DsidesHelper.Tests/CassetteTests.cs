@@ -12,7 +12,7 @@ public class CassetteTests
 {
     // B (120 bpm: 30 frames a beat, 2 beats) comes first in the level; A (240 bpm: 15 frames, 4 beats)
     // is nearest the first node, so A drives first and B after A's wrap.
-    private static string Chain(int nodes) =>
+    internal static string Chain(int nodes) =>
         "{\"name\":\"QuantumMechanics/WonkyCassetteBlockController\",\"x\":200,\"y\":0,\"attributes\":{\"bpm\":120,\"maxBeats\":2}}," +
         "{\"name\":\"QuantumMechanics/WonkyCassetteBlockController\",\"x\":40,\"y\":0,\"attributes\":{\"bpm\":240,\"maxBeats\":4}}," +
         "{\"name\":\"DsidesHelper/ShatteringCassetteController\",\"x\":0,\"y\":0,\"nodes\":[" +

@@ -15,12 +15,14 @@ public class GlobalCDashTests
 {
     private static readonly Color? Purple = GlobalCDashEnableController.ChargeHairColor;
 
-    /// <summary>A walled room with a ceiling holding the controller, the player at (40,160), the flag set.</summary>
-    private static Harness Start(string entities = "")
+    internal const string Controller = "{\"name\":\"DsidesHelper/GlobalCDashEnableController\",\"x\":0,\"y\":0}";
+
+    /// <summary>A walled room with a ceiling, the player at (40,160), the flag set; the controller in that room, or else in room b.</summary>
+    private static Harness Start(string entities = "", bool controllerInRoomB = false)
     {
         Harness game = new Harness().Start("{\"name\":\"a\",\"width\":320,\"height\":184,\"spawns\":[[40,160]]," +
             "\"solids\":[[0,160,320,24],[0,0,8,160],[312,0,8,160],[0,0,320,8]],\"entities\":[" +
-            "{\"name\":\"DsidesHelper/GlobalCDashEnableController\",\"x\":0,\"y\":0}" + entities + "]}");
+            (controllerInRoomB ? "" : Controller) + entities + "]}", Harness.Room(controllerInRoomB ? Controller : "", name: "b"));
         game.Level.Session.SetFlag("GlobalCDashEnabled");
         return game;
     }
@@ -38,7 +40,7 @@ public class GlobalCDashTests
     [Fact]
     public void HoldingTheKeyChargesAndReleasingLaunchesAlongTheAim()
     {
-        using Harness game = Start();
+        using Harness game = Start(controllerInRoomB: true);
         Player player = game.Player;
         game.Hold(Keys.G, Keys.Right);
         game.Step(60);
