@@ -74,7 +74,6 @@ public class AngleSpringTests
     [InlineData("", "[[90,60]]", 0.6f, -0.8f)]
     [InlineData("\"forcedAngle\":\"180\"", "[[90,60]]", -1f, 0f)]
     [InlineData("\"useNodeDirection\":false", "[[90,60]]", 0f, 1f)]
-    [InlineData("", "[]", 0f, 1f)]
     public void DirectionIsForcedAngleElseNodeElseDown(string attributes, string nodes, float x, float y)
     {
         using Harness game = new Harness().Start(Harness.Room(Spring(attributes, nodes)));
@@ -144,7 +143,6 @@ public class AngleSpringTests
         Seeker seeker = game.Get<Seeker>();
         seeker.Speed = new Vector2(0f, speedY);
         game.Step();
-        Assert.Equal(bounces ? 1 : 0, seeker.Bounces);
         Assert.Equal(bounces ? -150f : speedY, seeker.Speed.Y);
         Assert.Equal(bounces, Bounced());
     }

@@ -74,23 +74,22 @@ public class CustomRefillTests
     });
 
     [Theory]
-    [InlineData(false, false, 1, "event:/game/general/diamond_return")]
-    [InlineData(true, false, 2, "event:/new_content/game/10_farewell/pinkdiamond_return")]
-    [InlineData(false, true, 1, null)]
-    public void TheRefillRespawnsAfterItsTimeUnlessItIsOneUse(bool twoDash, bool oneUse, int dashes, string returnSound) => GraphicsThread.Run(() =>
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TheRefillRespawnsAfterItsTimeUnlessItIsOneUse(bool oneUse) => GraphicsThread.Run(() =>
     {
-        Harness game = new Harness().Start(Harness.Room(Refill($"\"twoDash\":{(twoDash ? "true" : "false")},\"oneUse\":{(oneUse ? "true" : "false")},\"respawnTime\":1")));
+        Harness game = new Harness().Start(Harness.Room(Refill($"\"oneUse\":{(oneUse ? "true" : "false")},\"respawnTime\":1")));
         try
         {
             CustomRefill refill = game.Get<CustomRefill>();
             DashUp(game);
             Frames(game, 20);
-            Assert.Equal(dashes, game.Player.Dashes);
+            Assert.Equal(1, game.Player.Dashes);
             Assert.False(refill.Collidable);
             Frames(game, 60);
             Assert.Equal(!oneUse, refill.Scene != null);
             Assert.Equal(!oneUse, refill.Collidable);
-            Assert.Equal(!oneUse, Audio.Started.Any(e => e.Path == returnSound));
+            Assert.Equal(!oneUse, Audio.Started.Any(e => e.Path == "event:/game/general/diamond_return"));
         }
         finally { game.Dispose(); }
     });

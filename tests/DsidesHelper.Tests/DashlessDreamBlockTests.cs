@@ -54,7 +54,7 @@ public class DashlessDreamBlockTests
         Assert.Equal(1, player.Dashes);
         Assert.Equal(110f, player.Stamina);
         Assert.Single(player.Components.GetAll<PlayerSprite>());
-        Assert.Equal(1, block.ExitCount);
+        Assert.Single(Audio.Started, e => e.Path == "event:/game/general/assist_dreamblockbounce");
         Assert.False(Sound("event:/char/madeline/dreamblock_travel", true));
         Assert.True(Sound("event:/char/madeline/dreamblock_exit", false));
         Assert.True(player.AutoJump);

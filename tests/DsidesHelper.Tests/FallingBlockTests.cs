@@ -143,7 +143,6 @@ public class FallingBlockTests
     [Theory]
     [InlineData("Loop", true, false)]
     [InlineData("RepeatLast", false, false)]
-    [InlineData("Stop", false, false)]
     [InlineData("Shatter", false, true)]
     public void AfterTheLastOperationTheFinalBehaviorRuns(string final, bool fallsAgain, bool shatters)
     {

@@ -26,7 +26,7 @@ public sealed class Harness : IDisposable
     public Player Player => Level.Tracker.GetEntity<Player>();
     public HashSet<Keys> Keys { get; } = new HashSet<Keys>();
 
-    public Harness(bool loadModule = true)
+    public Harness()
     {
         Assembly.Load("OtherMods");
         if (!contentLoaded)
@@ -40,8 +40,7 @@ public sealed class Harness : IDisposable
         Audio.Started.Clear();
         Logger.Lines.Clear();
         Module = new DsideshelperModule();
-        if (loadModule) Everest.LoadModule(Module);
-        else Module._Settings = new DsideshelperSettings();
+        Everest.LoadModule(Module);
     }
 
     /// <summary>A map of one room, 320 by 184, floor at y 160, spawn at (spawnX, 152), with the given entities (JSON objects).</summary>

@@ -62,7 +62,7 @@ public class RoomReloadTests
         Follower follower = new Follower(new EntityID("a", 99));
         Entity berry = new Entity(new Vector2(110, 140)) { follower };
         game.Level.Add(berry);
-        player.Leader.GainFollower(follower);
+        player.Leader.Followers.Add(follower);
         player.Position = new Vector2(110, 160);
         game.Step(12);
 

@@ -2,6 +2,7 @@ using System.Linq;
 using Celeste;
 using Celeste.Mod.DsidesHelper;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Monocle;
 using Xunit;
 
@@ -90,32 +91,38 @@ public class TrackSpinnerTests
         finally { game.Dispose(); }
     }
 
+    /// <summary>Renders a frame; counts the lit pixels in the band of the spinner's track, where only its trail draws.</summary>
+    private static int TrailPixels()
+    {
+        RenderTarget2D frame = Engine.Instance.RenderScene();
+        Color[] data = new Color[frame.Width * frame.Height];
+        frame.GetData(data);
+        return data.Skip(50 * frame.Width).Take(20 * frame.Width).Count(c => c != Color.Black);
+    }
+
     [Fact]
-    public void StartingAMoveSpinsToTheNextColourAndTrailsUntilTheStop()
+    public void StartingAMoveSpinsToTheNextColourAndTrailsUntilTheStop() => GraphicsThread.Run(() =>
     {
         Harness game = Start(Slow + ",\"particleColors\":\"ff0000|ffffff,0000ff|ffffff\"", "[[200,60]]");
         try
         {
-            ParticleSystem particles = game.Level.ParticlesBG;
             Sprite sprite = game.Get<ReskinnableTrackSpinner>().Get<Sprite>();
             game.Step(118);
-            Assert.Equal(0, particles.ActiveCount);
+            Assert.Equal(0, TrailPixels());
             Assert.Equal("idle0", sprite.CurrentAnimationID);
             game.Step(4);
             Assert.Equal("spin1", sprite.CurrentAnimationID);
             Assert.DoesNotContain(Audio.Started, e => e.Path == Spin);
             game.Step(20);
-            Assert.True(particles.ActiveCount > 0);
-            game.Step(46);
-            particles.Clear();
-            game.Step(20);
-            Assert.Equal(0, particles.ActiveCount);
-            game.Step(34);
+            Assert.True(TrailPixels() > 0);
+            game.Step(76);
+            Assert.Equal(0, TrailPixels());
+            game.Step(24);
             Assert.Equal("spin0", sprite.CurrentAnimationID);
             Assert.Single(Audio.Started, e => e.Path == Spin);
         }
         finally { game.Dispose(); }
-    }
+    });
 
     [Fact]
     public void DustSpinnerMovesItsDustBodyEyesOnThePlayerAndKills()

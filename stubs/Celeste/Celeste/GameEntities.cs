@@ -156,7 +156,6 @@ namespace Celeste
     public class Seeker : Actor
     {
         public Vector2 Speed;
-        public int Bounces { get; private set; }
 
         public Seeker(Vector2 position) : base(position) { Collider = new Hitbox(6f, 6f, -3f, -3f); }
         public Seeker(EntityData data, Vector2 offset) : this(data.Position + offset) { }
@@ -164,7 +163,6 @@ namespace Celeste
         /// <summary>Bounced off a spring: sent up.</summary>
         public void HitSpring()
         {
-            Bounces++;
             Speed.Y = -150f;
         }
 
@@ -194,11 +192,8 @@ namespace Celeste
         public DreamBlock(EntityData data, Vector2 offset)
             : this(data.Position + offset, data.Width, data.Height, data.FirstNodeNullable(offset), data.Bool("fastMoving"), data.Bool("oneUse"), data.Bool("below")) { }
 
-        public int ExitCount { get; private set; }
-
         public void OnPlayerExit(Player player)
         {
-            ExitCount++;
             Audio.Play("event:/game/general/assist_dreamblockbounce", player.Position);
         }
 

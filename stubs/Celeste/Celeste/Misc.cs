@@ -18,7 +18,6 @@ namespace FMOD.Studio
         public string Path { get; }
         public bool Playing { get; internal set; } = true;
         public bool Looping { get; }
-        public Dictionary<string, float> Parameters { get; } = new Dictionary<string, float>();
 
         internal EventInstance(string path, bool looping)
         {
@@ -56,12 +55,7 @@ namespace Celeste
             return instance;
         }
 
-        public static EventInstance Play(string path, Vector2 position, string param, float value)
-        {
-            EventInstance instance = Play(path, position);
-            if (instance != null && param != null) instance.Parameters[param] = value;
-            return instance;
-        }
+        public static EventInstance Play(string path, Vector2 position, string param, float value) => Play(path, position);
 
         public static EventInstance Loop(string path) => Start(path, true);
         public static EventInstance Loop(string path, Vector2 position) => Start(path, true);
@@ -97,7 +91,6 @@ namespace Celeste
         {
             Stop();
             Instance = Audio.Loop(path, Entity?.Center ?? Vector2.Zero);
-            if (Instance != null && param != null) Instance.Parameters[param] = value;
             return this;
         }
 
@@ -206,11 +199,6 @@ namespace Celeste
         public Vector2 Position;
 
         public Leader(Vector2 position = default) : base(true, false) { Position = position; }
-
-        public void GainFollower(Follower follower)
-        {
-            Followers.Add(follower);
-        }
 
         /// <summary>Moves each follower's entity into the leader's current scene.</summary>
         public void TransferFollowers()

@@ -64,12 +64,10 @@ namespace Celeste.Mod
     /// <summary>A rebindable control: held while any of its keys is down.</summary>
     public class ButtonBinding
     {
-        public List<Buttons> Buttons = new List<Buttons>();
         public List<Keys> Keys = new List<Keys>();
 
         public ButtonBinding(Buttons buttons, params Keys[] keys)
         {
-            if (buttons != 0) Buttons.Add(buttons);
             Keys.AddRange(keys);
         }
 

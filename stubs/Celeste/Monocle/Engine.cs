@@ -16,7 +16,6 @@ namespace Monocle
         public static float RawDeltaTime { get; private set; } = 1f / 60f;
         public static float TimeRate = 1f;
         public static float FreezeTimer;
-        public static ulong FrameCounter { get; private set; }
         public static int Width { get; } = 320;
         public static int Height { get; } = 180;
         public static Matrix ScreenMatrix = Matrix.Identity;
@@ -76,7 +75,6 @@ namespace Monocle
         {
             RawDeltaTime = 1f / 60f;
             DeltaTime = RawDeltaTime * TimeRate;
-            FrameCounter++;
             MInput.Update();
             if (FreezeTimer > 0f)
             {

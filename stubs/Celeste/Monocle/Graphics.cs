@@ -431,13 +431,6 @@ namespace Monocle
             Depth = depth;
         }
 
-        public int ActiveCount => particles.Count(p => p.Active);
-
-        public void Clear()
-        {
-            for (int i = 0; i < particles.Length; i++) particles[i].Active = false;
-        }
-
         public void Emit(ParticleType type, Vector2 position) => Emit(type, position, type.Direction);
 
         public void Emit(ParticleType type, Vector2 position, float direction)

@@ -12,7 +12,6 @@ namespace Monocle
     public class Scene : IEnumerable<Entity>
     {
         public float TimeActive;
-        public float RawTimeActive;
         public EntityList Entities { get; private set; }
         public Tracker Tracker { get; private set; }
         public Entity HelperEntity { get; private set; }
@@ -39,7 +38,6 @@ namespace Monocle
         public virtual void BeforeUpdate()
         {
             TimeActive += Engine.DeltaTime;
-            RawTimeActive += Engine.RawDeltaTime;
             Entities.UpdateLists();
         }
 
