@@ -2,7 +2,6 @@ using System.Linq;
 using Celeste;
 using Celeste.Mod.DsidesHelper;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Graphics;
 using Monocle;
 using Xunit;
 
@@ -94,10 +93,9 @@ public class TrackSpinnerTests
     /// <summary>Renders a frame; counts the lit pixels in the band of the spinner's track, where only its trail draws.</summary>
     private static int TrailPixels()
     {
-        RenderTarget2D frame = Engine.Instance.RenderScene();
-        Color[] data = new Color[frame.Width * frame.Height];
-        frame.GetData(data);
-        return data.Skip(50 * frame.Width).Take(20 * frame.Width).Count(c => c != Color.Black);
+        Color[] pixels = new Color[320 * 180];
+        Engine.Instance.RenderScene().GetData(pixels);
+        return pixels.Skip(50 * 320).Take(20 * 320).Count(c => c != Color.Black);
     }
 
     [Fact]
