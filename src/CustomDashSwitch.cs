@@ -115,6 +115,17 @@ namespace Celeste.Mod.DsidesHelper;
             }
         }
 
+        // a persistent switch pressed before comes back pressed, and Update starts its blocks again
+        public override void Added(Scene scene)
+        {
+            base.Added(scene);
+            if (persistent && scene is Level level && level.Session.GetFlag("dashSwitch_" + id.Key))
+            {
+                activated = pressed = true;
+                Position = pressedTarget;
+            }
+        }
+
         // постоянный Update для таймеров и триггера блоков
         public override void Update()
         {

@@ -276,7 +276,7 @@ namespace Celeste.Mod.DsidesHelper {
         internal bool IsPortalTeleportBlocked => portalTeleportPhase != PortalTeleportPhase.None || portalTeleportCooldownTimer > 0f;
 
         internal void TriggerFromDashSwitch() {
-            if (state == States.Waiting) {
+            if (state == States.Waiting && !@lock) {
                 StartFalling();
             }
         }
@@ -470,6 +470,7 @@ namespace Celeste.Mod.DsidesHelper {
             switch (endBehavior) {
                 case EndBehavior.Stop:
                     triggerIndex = movementOperators.Length - 1;
+                    @lock = true;
                     break;
                 case EndBehavior.RepeatLast:
                     triggerIndex = movementOperators.Length - 1;

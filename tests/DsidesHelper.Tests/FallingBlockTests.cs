@@ -62,6 +62,12 @@ public class FallingBlockTests
         Assert.Equal(pressed ? 160f : 80f, blocks[0].Bottom);
         Assert.Equal(80f, blocks[1].Bottom);
         Assert.Equal(pressed ? 208f : 200f, game.Get<CustomDashSwitch>().X);
+
+        // The room loads again: a persistent switch comes back pressed and starts its block again.
+        game.Level.Reload();
+        game.Step(90);
+        Assert.Equal(pressed ? 208f : 200f, game.Get<CustomDashSwitch>().X);
+        Assert.Equal(pressed ? 160f : 80f, game.Get<CustomFallingBlock>().Bottom);
         game.Dispose();
     }
 
@@ -141,10 +147,11 @@ public class FallingBlockTests
     }
 
     [Theory]
-    [InlineData("Loop", true, false)]
-    [InlineData("RepeatLast", false, false)]
-    [InlineData("Shatter", false, true)]
-    public void AfterTheLastOperationTheFinalBehaviorRuns(string final, bool fallsAgain, bool shatters)
+    [InlineData("Loop", true, false, true)]
+    [InlineData("RepeatLast", false, false, true)]
+    [InlineData("Stop", false, false, false)]
+    [InlineData("Shatter", false, true, false)]
+    public void AfterTheLastOperationTheFinalBehaviorRuns(string final, bool fallsAgain, bool shatters, bool runsOn)
     {
         Harness game = Start(Block(100, 64, $"\"operations\":\"270,240,0,false|90,240,0,false\",\"finalBehavior\":\"{final}\""), ",[0,0,320,8]");
         CustomFallingBlock block = game.Get<CustomFallingBlock>();
@@ -162,6 +169,26 @@ public class FallingBlockTests
         Assert.Equal(shatters, block.Scene == null);
         Assert.Equal(shatters ? 4 : 0, debris);
         Assert.Equal(shatters, Played("event:/game/general/wall_break_ice"));
+        // Past the floor and the ceiling, only a block that runs on hits anything again.
+        Assert.Equal(runsOn, Audio.Started.Count(e => e.Path == "event:/game/general/fallblock_impact") > 2);
+        game.Dispose();
+    }
+
+    [Fact]
+    public void ASwitchPressedWhileTheBlockWaitsToShatterLeavesItToShatter()
+    {
+        Harness game = Start(Block(100, 64, "\"operations\":\"270,240,0,false\",\"finalBehavior\":\"Shatter\"") + "," +
+            Data("DsidesHelper/CustomDashSwitch", 3, 200, 152, "\"side\":\"Right\"", "[108,152]"));
+        CustomFallingBlock block = game.Get<CustomFallingBlock>();
+        game.Player.Position = new Vector2(184f, 160f);
+        while (block.Bottom < 160f) game.Step();
+        game.Hold(Keys.X);
+        game.Step(2);
+        game.Release(Keys.X);
+        game.Step(20);
+        Assert.True(Played("event:/game/general/dash_switch_activate"));
+        Assert.Null(block.Scene);
+        Assert.True(Played("event:/game/general/wall_break_ice"));
         game.Dispose();
     }
 
