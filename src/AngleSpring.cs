@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Monocle;
@@ -51,7 +52,7 @@ namespace Celeste.Mod.DsidesHelper
             // forcedAngle in degrees, 0 = right / 90 = down / 180 = left / 270 = up.
             // Empty or missing = no forced angle, falls through to node-driven direction below.
             string forcedRaw = data.Attr("forcedAngle", "").Trim();
-            if (!string.IsNullOrWhiteSpace(forcedRaw) && float.TryParse(forcedRaw, out float forcedDeg))
+            if (!string.IsNullOrWhiteSpace(forcedRaw) && float.TryParse(forcedRaw, NumberStyles.Float, CultureInfo.InvariantCulture, out float forcedDeg))
                 forcedDirection = new Vector2((float)Math.Cos(MathHelper.ToRadians(forcedDeg)),
                                               (float)Math.Sin(MathHelper.ToRadians(forcedDeg)));
 
@@ -109,8 +110,8 @@ namespace Celeste.Mod.DsidesHelper
         }
 
         /// <summary>
-        /// Recomputes launchDirection and rotation. Called every frame from Update so the
-        /// direction and visual rotation track if anything moves the entity.
+        /// Recomputes launchDirection, rotation and the hitbox. Called every frame from Update so the
+        /// direction, visual rotation and hitbox track if anything moves the entity.
         /// </summary>
         private void UpdateLaunchDirection()
         {
@@ -147,6 +148,13 @@ namespace Celeste.Mod.DsidesHelper
                 rotation = MathHelper.Pi;
 
             sprite.Rotation = rotation;
+
+            // The hitbox lies across the way the rotated sprite points, at its base by the anchor.
+            Vector2 pointing = new Vector2((float)Math.Sin(rotation), -(float)Math.Cos(rotation));
+            bool sideways = Math.Abs(pointing.X) > Math.Abs(pointing.Y);
+            if (sideways != Collider.Width < Collider.Height)
+                Collider = sideways ? new Hitbox(6f, 16f) : new Hitbox(16f, 6f);
+            Collider.Position = pointing * 3f - new Vector2(Collider.Width, Collider.Height) / 2f;
         }
 
         private void OnEnable()
@@ -180,8 +188,6 @@ namespace Celeste.Mod.DsidesHelper
 
         private void OnHoldable(Holdable holdable)
         {
-            if (!playerCanUse)
-                return;
             BounceAnimate();
             ApplyLaunch(holdable);
         }

@@ -78,6 +78,8 @@ public class AngleSpringTests
     {
         using Harness game = new Harness().Start(Harness.Room(Spring(attributes, nodes)));
         Player player = Touch(game);
+        // The player's middle on the middle of the spring as drawn, 8 pixels along its direction.
+        player.Position += new Vector2(x, y) * 8f + new Vector2(0f, 5.5f);
         game.Step();
         Near(Launch(new Vector2(x, y)), player.Speed);
         Sprite sprite = (Sprite)typeof(AngleSpring).GetField("sprite", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game.Get<AngleSpring>());
@@ -87,17 +89,17 @@ public class AngleSpringTests
     }
 
     [Fact]
-    public void WithoutPlayerCanUseNeitherPlayersNorHoldablesAreLaunched()
+    public void WithoutPlayerCanUsePlayersAreNotLaunchedButHoldablesAre()
     {
-        using Harness game = new Harness().Start(Harness.Room(Spring("\"playerCanUse\":false")));
+        using Harness game = new Harness().Start(Harness.Room(Spring("\"forcedAngle\":\"300\",\"playerCanUse\":false")));
         Player player = Touch(game);
         Thing thing = new Thing(new Vector2(62, 100));
         game.Level.Add(thing);
         game.Step();
         Near(new Vector2(0f, 15f), player.Speed);
         Assert.Equal(0, player.Dashes);
-        Assert.Equal(Vector2.Zero, thing.Speed);
-        Assert.False(Bounced());
+        Near(Launch(300f), thing.Speed);
+        Assert.True(Bounced());
     }
 
     [Theory]
@@ -139,7 +141,7 @@ public class AngleSpringTests
     [InlineData(-130f, false)]
     public void ASeekerBouncesUnlessRisingFasterThan120(float speedY, bool bounces)
     {
-        using Harness game = new Harness().Start(Harness.Room(Spring("") + ",{\"name\":\"seeker\",\"x\":60,\"y\":98}"));
+        using Harness game = new Harness().Start(Harness.Room(Spring("") + ",{\"name\":\"seeker\",\"x\":60,\"y\":103}"));
         Seeker seeker = game.Get<Seeker>();
         seeker.Speed = new Vector2(0f, speedY);
         game.Step();
@@ -150,7 +152,7 @@ public class AngleSpringTests
     [Fact]
     public void OnASolidItIsDrawnBehindItAndGoesWhenTheSolidDisablesIt()
     {
-        using Harness game = new Harness().Start(Harness.Room(Spring("").Replace("\"y\":100", "\"y\":160")));
+        using Harness game = new Harness().Start(Harness.Room(Spring("\"forcedAngle\":\"270\"").Replace("\"y\":100", "\"y\":160")));
         AngleSpring spring = game.Get<AngleSpring>();
         SolidTiles floor = game.Get<SolidTiles>();
         Assert.Equal(floor.Depth + 1, spring.Depth);
