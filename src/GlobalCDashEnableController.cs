@@ -335,6 +335,17 @@ namespace Celeste.Mod.DsidesHelper
             base.Removed(scene);
         }
 
+        public override void SceneEnd(Scene scene)
+        {
+            if (scene is Level level)
+            {
+                ControllersByLevel.Remove(level);
+            }
+
+            ResetState();
+            base.SceneEnd(scene);
+        }
+
         private void BeginCharging(Player player)
         {
             if (charging || superdashing || player.Dead)
@@ -369,7 +380,7 @@ namespace Celeste.Mod.DsidesHelper
                 player = level.Tracker.GetEntity<Player>();
             }
 
-            if (player != null)
+            if (player != null && (charging || superdashing))
             {
                 if (OriginalHairColors.TryGetValue(player, out Color? originalHair))
                 {

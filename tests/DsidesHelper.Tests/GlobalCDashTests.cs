@@ -133,6 +133,19 @@ public class GlobalCDashTests
     }
 
     [Fact]
+    public void WithTheFlagUnsetThePlayersOwnHairAndGravityStay()
+    {
+        using Harness game = Start();
+        game.Level.Session.SetFlag("GlobalCDashEnabled", false);
+        game.Player.OverrideHairColor = Color.Red;
+        game.Hold(Keys.G);
+        game.Step(5);
+        Assert.Equal(Color.Red, game.Player.OverrideHairColor);
+        Assert.True(game.Player.DummyGravity);
+        Assert.Empty(Sounds("event:/Cdashchargeup"));
+    }
+
+    [Fact]
     public void DeathEndsTheLaunchAndTheRoomKeepsOneController()
     {
         using Harness game = Start();
