@@ -79,6 +79,11 @@ namespace Celeste.Mod.DsidesHelper
         /// </summary>
         private const float ClimbJumpStaminaCost = 27.5f;
         /// <summary>
+        /// The session whose no-refill flag a zone turned on; only that is turned off again, so a
+        /// level's own no-refill setting stays, and a player who died in the zone gets it back.
+        /// </summary>
+        private static Session noRefillsSetByZone;
+        /// <summary>
         /// Returns the player's existing state component, or creates and attaches one on the first
         /// call, so a non-null player never yields null.
         /// </summary>
@@ -331,9 +336,9 @@ namespace Celeste.Mod.DsidesHelper
 
             bool noRefills = self.SceneAs<Level>().Session.Inventory.NoRefills;
 
-            // NoRefills ends each update true only while an overlapping zone has
-            // DashRefillRestrict; in every other case a true value is set back to false, whatever
-            // set it.
+            // NoRefills ends each update true while an overlapping zone has DashRefillRestrict;
+            // otherwise a true value that a zone set is set back to false, and one the level set
+            // stays.
             if (noRefillCancel)
             {
                 if (dashRestrict)
@@ -353,16 +358,19 @@ namespace Celeste.Mod.DsidesHelper
                     if (!noRefills)
                     {
                         self.SceneAs<Level>().Session.Inventory.NoRefills = true;
+                        noRefillsSetByZone = self.SceneAs<Level>().Session;
                     }
                 }
-                else if (noRefills)
+                else if (noRefills && noRefillsSetByZone == self.SceneAs<Level>().Session)
                 {
                     self.SceneAs<Level>().Session.Inventory.NoRefills = false;
+                    noRefillsSetByZone = null;
                 }
             }
-            else if (noRefills)
+            else if (noRefills && noRefillsSetByZone == self.SceneAs<Level>().Session)
             {
                 self.SceneAs<Level>().Session.Inventory.NoRefills = false;
+                noRefillsSetByZone = null;
             }
         }
 

@@ -391,7 +391,7 @@ namespace Celeste.Mod.DsidesHelper
                                 // Compute source area within chevronTex: offset from spriteRect to vis rect
                                 int relX = vis.Left - spriteRect.Left;
                                 int relY = vis.Top - spriteRect.Top;
-                                Rectangle srcInTexture = new Rectangle(relX, relY, vis.Width, vis.Height);
+                                Rectangle srcInTexture = new Rectangle(chevronTex.ClipRect.X + relX, chevronTex.ClipRect.Y + relY, vis.Width, vis.Height);
 
                                 Draw.SpriteBatch.Draw(chevronTex.Texture.Texture_Safe, vis, srcInTexture, c);
                             }
@@ -428,7 +428,7 @@ namespace Celeste.Mod.DsidesHelper
                             {
                                 int relX = vis.Left - spriteRect.Left;
                                 int relY = vis.Top - spriteRect.Top;
-                                Rectangle srcInTexture = new Rectangle(relX, relY, vis.Width, vis.Height);
+                                Rectangle srcInTexture = new Rectangle(triangleTex.ClipRect.X + relX, triangleTex.ClipRect.Y + relY, vis.Width, vis.Height);
                                 Draw.SpriteBatch.Draw(triangleTex.Texture.Texture_Safe, vis, srcInTexture, cTri);
                             }
                         }
@@ -464,7 +464,7 @@ namespace Celeste.Mod.DsidesHelper
                             {
                                 int relX = vis.Left - spriteRect.Left;
                                 int relY = vis.Top - spriteRect.Top;
-                                Rectangle srcInTexture = new Rectangle(relX, relY, vis.Width, vis.Height);
+                                Rectangle srcInTexture = new Rectangle(triangleTex.ClipRect.X + relX, triangleTex.ClipRect.Y + relY, vis.Width, vis.Height);
                                 Draw.SpriteBatch.Draw(triangleTex.Texture.Texture_Safe, vis, srcInTexture, cMag);
                             }
                         }
@@ -500,7 +500,7 @@ namespace Celeste.Mod.DsidesHelper
                             {
                                 int relX = vis.Left - spriteRect.Left;
                                 int relY = vis.Top - spriteRect.Top;
-                                Rectangle srcInTexture = new Rectangle(relX, relY, vis.Width, vis.Height);
+                                Rectangle srcInTexture = new Rectangle(squareTex.ClipRect.X + relX, squareTex.ClipRect.Y + relY, vis.Width, vis.Height);
                                 Draw.SpriteBatch.Draw(squareTex.Texture.Texture_Safe, vis, srcInTexture, cY);
                             }
                         }

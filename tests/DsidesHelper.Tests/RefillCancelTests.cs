@@ -39,6 +39,11 @@ public class RefillCancelTests
         game.Hold(Keys.X);
         game.Step();
         Assert.Equal(Player.StDash, player.State);
+
+        // The level's own no-refill setting is not the zones' to undo.
+        game.Level.Session.Inventory.NoRefills = true;
+        game.Step();
+        Assert.True(game.Level.Session.Inventory.NoRefills);
     }
 
     [Fact]
