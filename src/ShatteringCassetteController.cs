@@ -38,7 +38,7 @@ namespace Celeste.Mod.DsidesHelper {
         private const string QuantumSessionName = "Celeste.Mod.QuantumMechanics.QuantumMechanicsModuleSession";
         /// <summary>
         /// One sequence per level; adding a second instance to the same level overwrites the first
-        /// in this map.
+        /// in this map, and removing the first then leaves the second in place.
         /// </summary>
         private static readonly Dictionary<Level, ShatteringCassetteController> Controllers =
             new Dictionary<Level, ShatteringCassetteController>();
@@ -161,7 +161,9 @@ namespace Celeste.Mod.DsidesHelper {
 
         public override void Removed(Scene scene) {
             if(scene is Level level) {
-                Controllers.Remove(level);
+                if(Controllers.TryGetValue(level, out ShatteringCassetteController current) && current == this) {
+                    Controllers.Remove(level);
+                }
                 ActiveControllers.Remove(this);
             }
             base.Removed(scene);
@@ -184,9 +186,10 @@ namespace Celeste.Mod.DsidesHelper {
 
         /// <summary>
         /// Example: a beat of 8 last frame and 6 now (below 8 - 1) counts as a restore, while 7
-        /// does not, so a one-beat step back is tolerated; a timer more than 0.05 lower also
-        /// counts. On a restore the pending switch and dispatch guard are cleared and the active
-        /// chain member is enabled again.
+        /// does not, so a one-beat step back is tolerated, nor does 0, where the beat wraps or a
+        /// switch resets it; a timer more than 0.05 lower within the same beat also counts, while
+        /// the timer starting again with a new beat does not. On a restore the pending switch and
+        /// dispatch guard are cleared and the active chain member is enabled again.
         /// </summary>
         private void DetectRestoredQuantumState(Level level) {
             object session = quantumSession?.GetValue(null, null);
@@ -199,7 +202,7 @@ namespace Celeste.Mod.DsidesHelper {
             // missing the timer counts as 0.
             FieldInfo musicBeatTimerField = session.GetType().GetField("MusicBeatTimer", BindingFlags.Instance | BindingFlags.Public);
             float beatTimer = musicBeatTimerField == null ? 0f : (float)musicBeatTimerField.GetValue(session);
-            if((lastObservedBeat >= 0 && (beat < lastObservedBeat - 1 || (!float.IsNaN(lastObservedTimer) && beatTimer < lastObservedTimer - 0.05f)))) {
+            if((lastObservedBeat >= 0 && ((beat != 0 && beat < lastObservedBeat - 1) || (beat == lastObservedBeat && !float.IsNaN(lastObservedTimer) && beatTimer < lastObservedTimer - 0.05f)))) {
                 switchPending = false;
                 dispatching = false;
                 lastActiveController = null;

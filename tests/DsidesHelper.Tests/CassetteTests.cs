@@ -41,6 +41,30 @@ public class CassetteTests
     }
 
     [Fact]
+    public void AWrapOnTheLastBeatsOwnFrameStillHandsOver()
+    {
+        // A at 3600 bpm steps one beat a frame, so its beat wraps on the frame the switch is set.
+        using Harness game = new Harness().Start(Harness.Room(Chain(2).Replace("\"bpm\":240", "\"bpm\":3600")));
+        game.Step(10);
+        Assert.Equal(0, Beat);
+        game.Step();
+        Assert.Equal(0, Beat);
+    }
+
+    [Fact]
+    public void TheRoomTeleportedToRunsItsOwnChain()
+    {
+        string teleport = "{\"name\":\"DsidesHelper/GlitchTeleportTrigger\",\"id\":8,\"x\":0,\"y\":100,\"width\":64,\"height\":60," +
+            "\"attributes\":{\"targetRoom\":\"b\",\"permanentTeleport\":true}}";
+        using Harness game = new Harness().Start(Harness.Room(Chain(2) + "," + teleport),
+            Harness.Room(Chain(2), name: "b").Replace("\"x\":0,\"y\":0,\"width\"", "\"x\":400,\"y\":0,\"width\""));
+        for (int i = 0; i < 30 && game.Level.Session.Level == "a"; i++) game.Step();
+        Assert.Equal("b", game.Level.Session.Level);
+        game.Step(20);
+        Assert.Equal(1, Beat);
+    }
+
+    [Fact]
     public void WithFewerControllersThanNodesEveryControllerRuns()
     {
         using Harness game = new Harness().Start(Harness.Room(Chain(3)));
