@@ -117,7 +117,14 @@ namespace Celeste.Mod.DsidesHelper
             level.LoadLevel(Player.IntroTypes.Transition);
 
             LevelData newLevelData = level.Session.LevelData;
-            player.Position = newLevelData.Position + new Vector2(spawnX, spawnY);
+            if (customSpawnPoint)
+            {
+                player.Position = newLevelData.Position + new Vector2(spawnX, spawnY);
+            }
+            else
+            {
+                player.Position = player.Position + newLevelData.Position;
+            }
             level.Camera.Position = level.GetFullCameraTargetAt(player, player.Position);
 
             var tween = Tween.Create(Tween.TweenMode.Oneshot, null, 0.1f, start: true);

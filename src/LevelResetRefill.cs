@@ -94,6 +94,23 @@ public class LevelResetRefill : Entity {
         level = SceneAs<Level>();
     }
 
+    public override void Removed(Scene scene) {
+        base.Removed(scene);
+        DisposeTintedFrames();
+    }
+
+    public override void SceneEnd(Scene scene) {
+        base.SceneEnd(scene);
+        DisposeTintedFrames();
+    }
+
+    private void DisposeTintedFrames() {
+        foreach (MTexture tinted in tintedFrames.Values) {
+            tinted.Texture.Dispose();
+        }
+        tintedFrames.Clear();
+    }
+
     public override void Update() {
         base.Update();
 

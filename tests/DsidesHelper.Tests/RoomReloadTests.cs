@@ -2,6 +2,7 @@ using System.Linq;
 using Celeste;
 using Celeste.Mod.DsidesHelper;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
 using Monocle;
 using Xunit;
 
@@ -28,6 +29,7 @@ public class RoomReloadTests
     {
         Harness game = StartA(Refill("\"roomID\":\"a\",\"twoDash\":true,\"respawnTime\":1"));
         game.Step();
+        Texture2D tinted = game.Get<LevelResetRefill>().Get<Sprite>().Texture.Texture.Texture_Safe;
         DreamBlock block = game.Get<DreamBlock>();
         block.Position += new Vector2(30, 20);
         Player player = game.Player;
@@ -42,6 +44,7 @@ public class RoomReloadTests
         Assert.Equal((2, Facings.Left), (player.Dashes, player.Facing));
         LevelResetRefill refill = game.Get<LevelResetRefill>();
         Assert.NotNull(refill.Get<Sprite>().Texture);
+        Assert.True(tinted.IsDisposed);
         Assert.False(refill.Collidable);
         game.Step(65);
         Assert.True(refill.Collidable);
@@ -84,7 +87,7 @@ public class RoomReloadTests
     [InlineData(false, 2)]
     public void TemporaryVisitComesBackAndRemoveTriggerFiresOnce(bool removeTrigger, int visits)
     {
-        Harness game = StartA(Teleport("\"spawnX\":40,\"spawnY\":160,\"removeTrigger\":" + (removeTrigger ? "true" : "false")));
+        Harness game = StartA(Teleport("\"customSpawnPoint\":true,\"spawnX\":40,\"spawnY\":160,\"removeTrigger\":" + (removeTrigger ? "true" : "false")));
         game.Step();
         Player player = game.Player;
         player.Position = new Vector2(110, 160);

@@ -50,6 +50,12 @@ namespace Monocle
         }
 
         public Texture2D Texture_Safe { get => Texture; set => texture = value; }
+
+        public void Dispose()
+        {
+            texture?.Dispose();
+            texture = null;
+        }
     }
 
     public static class VirtualContent
