@@ -56,10 +56,16 @@ public class CustomRefill : Entity
 	private bool childrenCreated;
 	private Vector2 templateOrigin;
 
-	static CustomRefill()
+	public static void Load()
 	{
 		On.Celeste.Solid.GetPlayerRider += OnSolidGetPlayerRider;
 		On.Celeste.JumpThru.GetPlayerRider += OnJumpThruGetPlayerRider;
+	}
+
+	public static void Unload()
+	{
+		On.Celeste.Solid.GetPlayerRider -= OnSolidGetPlayerRider;
+		On.Celeste.JumpThru.GetPlayerRider -= OnJumpThruGetPlayerRider;
 	}
 
 	public CustomRefill(EntityData data, Vector2 offset)
@@ -142,6 +148,12 @@ public class CustomRefill : Entity
 		{
 			lineRenderer.RemoveSelf();
 		}
+	}
+
+	public override void SceneEnd(Scene scene)
+	{
+		base.SceneEnd(scene);
+		ActiveRefills.Remove(this);
 	}
 
 	public override void Update()

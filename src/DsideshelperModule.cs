@@ -25,6 +25,7 @@ namespace Celeste.Mod.DsidesHelper {
             DashlessDreamBlock.Load();
             RefillCancel.Load();
             ShatteringCassetteController.Load();
+            CustomRefill.Load();
             AuspiciousTemplateInterop.RegisterCustomClarify(
                 "DsidesHelper/CustomRefill",
                 (level, levelData, offset, entityData) => new CustomRefill(entityData, offset).CreateTemplateComponent()
@@ -36,6 +37,7 @@ namespace Celeste.Mod.DsidesHelper {
             DashlessDreamBlock.Unload();
             RefillCancel.Unload();
             ShatteringCassetteController.Unload();
+            CustomRefill.Unload();
         }
     }
 }
