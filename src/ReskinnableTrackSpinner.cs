@@ -352,7 +352,7 @@ public class ReskinnableTrackSpinner : Entity
             }
             else if (waitTime <= 0)
             {
-                if (num < moveTime)
+                if (num < moveTime || moveTime <= 0f)
                 {
                     float time1 = (moveTime > 0f) ? (num / moveTime) : 1f;
                     float num5 = ApplyEase(time1);
@@ -480,7 +480,17 @@ public class ReskinnableTrackSpinner : Entity
 
     private void OnPlayer(Player player)
     {
-        if (player.Die(Calc.SafeNormalize(player.Position - Position)) != null)
+        // The player is pushed away from the spinner that hit it.
+        Vector2 from = Position;
+        foreach (Collider circle in ((ColliderList)Collider).colliders)
+        {
+            if (player.Collider.Collide(circle))
+            {
+                from = circle.AbsolutePosition;
+            }
+        }
+
+        if (player.Die(Calc.SafeNormalize(player.Position - from)) != null)
         {
             Active = false;
         }

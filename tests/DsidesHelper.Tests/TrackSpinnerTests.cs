@@ -55,6 +55,7 @@ public class TrackSpinnerTests
     [InlineData(Slow, "[[160,60]]", 135, 115, 60)]
     [InlineData(Slow + ",\"startCenter\":true", "[[160,60]]", 15, 145, 60)]
     [InlineData("\"speed\":\"Custom\",\"moveTime\":1,\"waitTime\":0,\"easing\":\"Linear\"", "[[200,60]]", 90, 150, 60)]
+    [InlineData("\"speed\":\"Custom\",\"moveTime\":0,\"waitTime\":0", "[[200,60]]", 5, 200, 60)]
     [InlineData("\"speed\":\"Slow\",\"easing\":\"Linear\"", "[[190,60]]", 27, 145, 60)]
     [InlineData("\"easing\":\"Linear\"", "[[190,60]]", 12, 145, 60)]
     public void SpinnerIsWhereItsTrackPutsItAtThatTime(string attributes, string nodes, int frames, float x, float y)

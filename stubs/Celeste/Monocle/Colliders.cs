@@ -103,7 +103,7 @@ namespace Monocle
 
     public class ColliderList : Collider
     {
-        internal Collider[] colliders;
+        public Collider[] colliders;
 
         public ColliderList(params Collider[] colliders) { this.colliders = colliders; }
 
