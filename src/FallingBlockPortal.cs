@@ -167,7 +167,7 @@ namespace Celeste.Mod.DsidesHelper
         {
             if (Scene == null) return;
 
-            Vector2 portalCenter = portalPosition + new Vector2(8f, 8f);
+            Vector2 portalCenter = portalPosition + new Vector2(LightWidth, LightLength) / 2f;
             Entity portalFx = TryCreateBuiltInDeathEffect(portalCenter);
             if (portalFx != null)
             {
@@ -178,7 +178,7 @@ namespace Celeste.Mod.DsidesHelper
                 Scene.Add(new PortalDeathEffect(portalCenter));
             }
 
-            Vector2 nodeCenter = nodePosition + new Vector2(8f, 8f);
+            Vector2 nodeCenter = nodePosition + new Vector2(LightWidth, LightLength) / 2f;
             Entity nodeFx = TryCreateBuiltInDeathEffect(nodeCenter);
             if (nodeFx != null)
             {
@@ -448,11 +448,11 @@ namespace Celeste.Mod.DsidesHelper
                     break;
             }
 
-            // Keep the sprite anchored in a snapped position while scaling to an integer multiple.
+            // Keep the sprite anchored in a snapped position while scaling to an integer multiple; it is drawn about its centre.
             spritePosition = new Vector2(
                 (float)Math.Round(spritePosition.X),
                 (float)Math.Round(spritePosition.Y)
-            ) + new Vector2(8, 8);
+            ) + scaledSize / 2f;
 
             arrowSprite.Draw(spritePosition, rotationOrigin, color, scaleVector, rotation);
         }
