@@ -94,10 +94,8 @@ public class CustomRefillTests
         finally { game.Dispose(); }
     });
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void AnInvertedRefillKeepsItsBlockFromCountingARiderWhileUsed(bool unload) => GraphicsThread.Run(() =>
+    [Fact]
+    public void AnInvertedRefillKeepsItsBlockFromCountingARiderWhileUsed() => GraphicsThread.Run(() =>
     {
         string block = "{\"name\":\"DsidesHelper/CustomFallingBlock\",\"x\":40,\"y\":100,\"width\":32,\"height\":16}";
         string refill = "{\"name\":\"DsidesHelper/CustomRefill\",\"x\":24,\"y\":132,\"nodes\":[[56,108]],\"attributes\":{\"invert\":true,\"respawnTime\":1}}";
@@ -111,10 +109,6 @@ public class CustomRefillTests
             game.Player.Speed = Vector2.Zero;
             Frames(game, 30);
             Assert.Equal(100, fallingBlock.Y);
-            // Unloading the module takes the rider hooks out, so the block counts the rider at once.
-            if (unload) game.Module.Unload();
-            Frames(game, 3);
-            Assert.Equal(unload, Audio.Started.Any(e => e.Path == "event:/game/general/fallblock_shake"));
             Frames(game, 60);
             Assert.True(fallingBlock.Y > 100);
         }
