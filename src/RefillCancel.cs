@@ -80,7 +80,8 @@ namespace Celeste.Mod.DsidesHelper
         private const float ClimbJumpStaminaCost = 27.5f;
         /// <summary>
         /// The session whose no-refill flag a zone turned on; only that is turned off again, so a
-        /// level's own no-refill setting stays, and a player who died in the zone gets it back.
+        /// level's own no-refill setting stays, while one a zone set is still undone after a player
+        /// who died in the zone respawns.
         /// </summary>
         private static Session noRefillsSetByZone;
         /// <summary>
