@@ -181,7 +181,7 @@ public class FallingBlockTests
             Data("DsidesHelper/CustomDashSwitch", 3, 200, 152, "\"side\":\"Right\"", "[108,152]"));
         CustomFallingBlock block = game.Get<CustomFallingBlock>();
         game.Player.Position = new Vector2(184f, 160f);
-        while (block.Bottom < 160f) game.Step();
+        for (int i = 0; i < 120 && block.Bottom < 160f; i++) game.Step();
         game.Hold(Keys.X);
         game.Step(2);
         game.Release(Keys.X);
