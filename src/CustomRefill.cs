@@ -87,21 +87,21 @@ public class CustomRefill : Entity
 
 		Collider = new Hitbox(16f, 16f, -8f, -8f);
 		base.Add(new PlayerCollider(OnPlayer));
-		string text = ((!spritePath.EndsWith("/", StringComparison.Ordinal)) ? (spritePath + "/") : spritePath);
+		string spriteFolder = spritePath.EndsWith("/", StringComparison.Ordinal) ? spritePath : spritePath + "/";
 		pShatter = (twoDashes ? Refill.P_ShatterTwo : Refill.P_Shatter);
 		pRegen = (twoDashes ? Refill.P_RegenTwo : Refill.P_Regen);
 		pGlow = (twoDashes ? Refill.P_GlowTwo : Refill.P_Glow);
 
-		base.Add(outline = new Image(GFX.Game[text + "outline"]));
+		base.Add(outline = new Image(GFX.Game[spriteFolder + "outline"]));
 		outline.CenterOrigin();
 		outline.Visible = false;
 
-		base.Add(sprite = new Sprite(GFX.Game, text + "idle"));
+		base.Add(sprite = new Sprite(GFX.Game, spriteFolder + "idle"));
 		sprite.AddLoop("idle", "", 0.1f);
 		sprite.Play("idle");
 		sprite.CenterOrigin();
 
-		base.Add(flash = new Sprite(GFX.Game, text + "flash"));
+		base.Add(flash = new Sprite(GFX.Game, spriteFolder + "flash"));
 		flash.Add("flash", "", 0.05f);
 		flash.OnFinish = delegate { flash.Visible = false; };
 		flash.CenterOrigin();
@@ -204,9 +204,9 @@ public class CustomRefill : Entity
 			},
 			RepositionCB = delegate (Vector2 newLoc, Vector2 liftspeed)
 			{
-				Vector2 vector = newLoc - templateOrigin;
+				Vector2 delta = newLoc - templateOrigin;
 				templateOrigin = newLoc;
-				MoveTemplate(vector);
+				MoveTemplate(delta);
 			},
 			ChangeStatusCB = delegate (int vis, int col, int act)
 			{
@@ -324,8 +324,7 @@ public class CustomRefill : Entity
 
 	private void UpdateY()
 	{
-		float num3 = (flash.Y = (bloom.Y = sine.Value * 2f));
-		sprite.Y = num3;
+		sprite.Y = flash.Y = bloom.Y = sine.Value * 2f;
 	}
 
 	private void OnPlayer(Player player)
@@ -569,39 +568,39 @@ public class CustomRefill : Entity
 
 			ResolveTemplateTypes(base.Scene);
 			Platform platform = null;
-			float num = float.MaxValue;
+			float nearestDistance = float.MaxValue;
 			foreach (Entity entity in base.Scene.Entities)
 			{
-				if (!refill.templateOnly && entity is Platform platform2)
+				if (!refill.templateOnly && entity is Platform candidate)
 				{
-					bool flag = false;
-					if (platform2.CollideCheck(this))
+					bool overlaps = false;
+					if (candidate.CollideCheck(this))
 					{
-						flag = true;
+						overlaps = true;
 					}
-					else if (platform2.Collider != null && Collider != null)
+					else if (candidate.Collider != null && Collider != null)
 					{
-						Rectangle bounds = platform2.Collider.Bounds;
-						Rectangle bounds2 = Collider.Bounds;
-						if (bounds.Intersects(bounds2))
+						Rectangle platformBounds = candidate.Collider.Bounds;
+						Rectangle nodeBounds = Collider.Bounds;
+						if (platformBounds.Intersects(nodeBounds))
 						{
-							flag = true;
+							overlaps = true;
 						}
 					}
 
-					if (!flag)
+					if (!overlaps)
 					{
 						continue;
 					}
 
-					float num2 = Vector2.DistanceSquared(Position, platform2.Position);
-					if (num2 >= num)
+					float distance = Vector2.DistanceSquared(Position, candidate.Position);
+					if (distance >= nearestDistance)
 					{
 						continue;
 					}
 
-					num = num2;
-					platform = platform2;
+					nearestDistance = distance;
+					platform = candidate;
 					continue;
 				}
 
@@ -618,45 +617,45 @@ public class CustomRefill : Entity
 
 				foreach (object item in templateChildren)
 				{
-					if (!(item is Platform platform3))
+					if (!(item is Platform child))
 					{
 						continue;
 					}
 
 					if (refill.templateOnly)
 					{
-						float num3 = Vector2.DistanceSquared(Position, platform3.Position);
-						if (num3 < num)
+						float childDistance = Vector2.DistanceSquared(Position, child.Position);
+						if (childDistance < nearestDistance)
 						{
-							num = num3;
-							platform = platform3;
+							nearestDistance = childDistance;
+							platform = child;
 						}
 
 						continue;
 					}
 
-					bool flag2 = false;
-					if (platform3.CollideCheck(this))
+					bool childOverlaps = false;
+					if (child.CollideCheck(this))
 					{
-						flag2 = true;
+						childOverlaps = true;
 					}
-					else if (platform3.Collider != null && Collider != null)
+					else if (child.Collider != null && Collider != null)
 					{
-						Rectangle bounds3 = platform3.Collider.Bounds;
-						Rectangle bounds4 = Collider.Bounds;
-						if (bounds3.Intersects(bounds4))
+						Rectangle childBounds = child.Collider.Bounds;
+						Rectangle nodeBounds = Collider.Bounds;
+						if (childBounds.Intersects(nodeBounds))
 						{
-							flag2 = true;
+							childOverlaps = true;
 						}
 					}
 
-					if (flag2)
+					if (childOverlaps)
 					{
-						float num4 = Vector2.DistanceSquared(Position, platform3.Position);
-						if (num4 < num)
+						float childDistance = Vector2.DistanceSquared(Position, child.Position);
+						if (childDistance < nearestDistance)
 						{
-							num = num4;
-							platform = platform3;
+							nearestDistance = childDistance;
+							platform = child;
 						}
 					}
 				}
@@ -672,28 +671,28 @@ public class CustomRefill : Entity
 				}
 				else
 				{
-					Entity entity2 = null;
-					float num5 = float.MaxValue;
-					Vector2 vector = Vector2.Zero;
-					foreach (Entity entity3 in base.Scene.Entities)
+					Entity nearestTemplate = null;
+					float nearestTemplateDistance = float.MaxValue;
+					Vector2 nearestTemplateOffset = Vector2.Zero;
+					foreach (Entity template in base.Scene.Entities)
 					{
-						if (templateBaseType != null && templateBaseType.IsInstanceOfType(entity3))
+						if (templateBaseType != null && templateBaseType.IsInstanceOfType(template))
 						{
-							Vector2 templateVirtLoc = GetTemplateVirtLoc(entity3);
-							float num6 = Vector2.DistanceSquared(Position, templateVirtLoc);
-							if (num6 < num5)
+							Vector2 templateVirtLoc = GetTemplateVirtLoc(template);
+							float templateDistance = Vector2.DistanceSquared(Position, templateVirtLoc);
+							if (templateDistance < nearestTemplateDistance)
 							{
-								num5 = num6;
-								entity2 = entity3;
-								vector = Position - templateVirtLoc;
+								nearestTemplateDistance = templateDistance;
+								nearestTemplate = template;
+								nearestTemplateOffset = Position - templateVirtLoc;
 							}
 						}
 					}
 
-					if (entity2 != null)
+					if (nearestTemplate != null)
 					{
-						attachedTemplate = entity2;
-						templateAttachOffset = vector;
+						attachedTemplate = nearestTemplate;
+						templateAttachOffset = nearestTemplateOffset;
 					}
 				}
 
@@ -723,7 +722,7 @@ public class CustomRefill : Entity
 			foreach (Assembly assembly in assemblies)
 			{
 				templateBaseType = assembly.GetType("Celeste.Mod.auspicioushelper.Template", throwOnError: false);
-				if (!(templateBaseType != null))
+				if (templateBaseType == null)
 				{
 					continue;
 				}
@@ -769,7 +768,7 @@ public class CustomRefill : Entity
 			MethodInfo[] methods = templateBaseType.GetMethods(BindingFlags.Instance | BindingFlags.Public);
 			foreach (MethodInfo methodInfo in methods)
 			{
-				if (!(methodInfo.Name != "GetChildren"))
+				if (methodInfo.Name == "GetChildren")
 				{
 					ParameterInfo[] parameters = methodInfo.GetParameters();
 					if (parameters.Length == 2 && parameters[0].ParameterType == typeof(Type))
@@ -795,9 +794,8 @@ public class CustomRefill : Entity
 			}
 
 			object value = templateVirtLocProperty.GetValue(templateEntity);
-			if (value is Vector2)
+			if (value is Vector2 result)
 			{
-				Vector2 result = (Vector2)value;
 				return result;
 			}
 
@@ -943,24 +941,24 @@ public class CustomRefill : Entity
 
 		private void DrawSubtleSineLine(Vector2 from, Vector2 to, Color color, float thickness = 2f)
 		{
-			Vector2 vector = to - from;
-			float num = vector.Length();
-			if (num <= 0f)
+			Vector2 line = to - from;
+			float length = line.Length();
+			if (length <= 0f)
 			{
 				return;
 			}
 
-			Vector2 vector2 = vector / num;
-			Vector2 vector3 = Calc.Perpendicular(vector2);
-			int num2 = Math.Max(1, (int)(num / 8f));
-			float num3 = sine.Value * 2f;
-			Vector2 vector4 = from;
-			for (int i = 1; i <= num2; i++)
+			Vector2 direction = line / length;
+			Vector2 normal = Calc.Perpendicular(direction);
+			int segments = Math.Max(1, (int)(length / 8f));
+			float amplitude = sine.Value * 2f;
+			Vector2 previous = from;
+			for (int i = 1; i <= segments; i++)
 			{
-				float num4 = (float)i / (float)num2;
-				Vector2 vector5 = from + vector2 * (num * num4) + vector3 * (num3 * (float)Math.Sin(num4 * ((float)Math.PI * 2f)));
-				Draw.Line(vector4, vector5, color, thickness);
-				vector4 = vector5;
+				float progress = (float)i / segments;
+				Vector2 point = from + direction * (length * progress) + normal * (amplitude * (float)Math.Sin(progress * ((float)Math.PI * 2f)));
+				Draw.Line(previous, point, color, thickness);
+				previous = point;
 			}
 		}
 	}
