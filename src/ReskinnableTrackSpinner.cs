@@ -65,26 +65,26 @@ public class ReskinnableTrackSpinner : Entity
         }
 
         sound = data.Attr("sound", "event:/game/05_mirror_temple/bladespinner_spin");
-        string text = data.Attr("spriteFolder", "danger/MaxHelpingHand/starSpinner");
+        string spriteFolder = data.Attr("spriteFolder", "danger/MaxHelpingHand/starSpinner");
         dust = data.Bool("dust");
         easingName = data.Attr("easing", "SineInOut");
         smoothingName = data.Attr("smoothing", "Linear");
-        string text2 = data.Attr("returnType", "Loop");
-        returnType = ((text2.Equals("Loop", StringComparison.OrdinalIgnoreCase) && nodes.Count < 3)
+        string returnTypeName = data.Attr("returnType", "Loop");
+        returnType = (returnTypeName.Equals("Loop", StringComparison.OrdinalIgnoreCase) && nodes.Count < 3)
             ? ReturnType.Teleport
-            : (text2.Equals("Teleport", StringComparison.OrdinalIgnoreCase) ? ReturnType.Teleport : ReturnType.Loop));
+            : (returnTypeName.Equals("Teleport", StringComparison.OrdinalIgnoreCase) ? ReturnType.Teleport : ReturnType.Loop);
         startCenter = data.Bool("startCenter");
         amount = Math.Max(1, data.Int("amount", 1));
         spacing = data.Float("spacing", -1f);
-        string text3 = data.Attr("speed", "Normal");
-        if (text3.Equals("Custom", StringComparison.OrdinalIgnoreCase))
+        string speedName = data.Attr("speed", "Normal");
+        if (speedName.Equals("Custom", StringComparison.OrdinalIgnoreCase))
         {
             moveTime = data.Float("moveTime", 0.3f);
             waitTime = data.Float("waitTime", 0.6f);
         }
         else
         {
-            switch (text3.ToLowerInvariant())
+            switch (speedName.ToLowerInvariant())
             {
                 case "slow":
                     moveTime = 0.9f;
@@ -107,15 +107,15 @@ public class ReskinnableTrackSpinner : Entity
         }
         else
         {
-            string[] array = data.Attr("particleColors", "EA64B7|3EE852,67DFEA|E85351,EA582C|33BDE8").Split(',');
-            particleTrail = new ParticleType[array.Length];
-            for (int j = 0; j < array.Length; j++)
+            string[] colorPairs = data.Attr("particleColors", "EA64B7|3EE852,67DFEA|E85351,EA582C|33BDE8").Split(',');
+            particleTrail = new ParticleType[colorPairs.Length];
+            for (int j = 0; j < colorPairs.Length; j++)
             {
-                string[] array2 = array[j].Split('|');
+                string[] colors = colorPairs[j].Split('|');
                 particleTrail[j] = new ParticleType(StarTrackSpinner.P_Trail[0])
                 {
-                    Color = Calc.HexToColor(array2[0]),
-                    Color2 = Calc.HexToColor(array2[1])
+                    Color = Calc.HexToColor(colors[0]),
+                    Color2 = Calc.HexToColor(colors[1])
                 };
             }
         }
@@ -124,7 +124,7 @@ public class ReskinnableTrackSpinner : Entity
         Add(new PlayerCollider(OnPlayer));
         Add(new MirrorReflection());
         Depth = -50;
-        float num = spacing == -1 ? (moveTime + waitTime) / Math.Max(1, amount) : spacing;
+        float timeSpacing = spacing == -1 ? (moveTime + waitTime) / Math.Max(1, amount) : spacing;
         for (int k = 0; k < amount; k++)
         {
             if (dust)
@@ -137,7 +137,7 @@ public class ReskinnableTrackSpinner : Entity
             }
             else
             {
-                Sprite sprite = new(GFX.Game, text + "/");
+                Sprite sprite = new(GFX.Game, spriteFolder + "/");
                 for (int l = 0; l < particleTrail.Length; l++)
                 {
                     sprite.AddLoop($"idle{l}", $"idle{l}_", 0.08f);
@@ -153,7 +153,7 @@ public class ReskinnableTrackSpinner : Entity
             colorIDs.Add(k % particleTrail.Length);
             trailStates.Add(false);
             hasStartedStates.Add(false);
-            offsetTimes.Add(k * num);
+            offsetTimes.Add(k * timeSpacing);
             wasMovingLastFrame.Add(true);
         }
 
@@ -163,25 +163,25 @@ public class ReskinnableTrackSpinner : Entity
     public override void Awake(Scene scene)
     {
         base.Awake(scene);
-        int num = dust ? dustGraphics.Count : sprites.Count;
-        for (int i = 0; i < num; i++)
+        int count = dust ? dustGraphics.Count : sprites.Count;
+        for (int i = 0; i < count; i++)
         {
-            float num2 = elapsedTime + offsetTimes[i];
-            wasMovingLastFrame[i] = IsMoving(num2);
+            float time = elapsedTime + offsetTimes[i];
+            wasMovingLastFrame[i] = IsMoving(time);
         }
     }
 
     public override void Update()
     {
         base.Update();
-        int num = dust ? dustGraphics.Count : sprites.Count;
-        if (num == 0 || nodes.Count <= 1)
+        int count = dust ? dustGraphics.Count : sprites.Count;
+        if (count == 0 || nodes.Count <= 1)
         {
             return;
         }
 
         elapsedTime += Engine.DeltaTime;
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < count; i++)
         {
             float time = elapsedTime + offsetTimes[i];
             Vector2 positionAtTime = GetPositionAtTime(time);
@@ -194,17 +194,17 @@ public class ReskinnableTrackSpinner : Entity
                 sprites[i].Position = positionAtTime - Position;
             }
 
-            bool num2 = IsMoving(time);
-            if (!wasMovingLastFrame[i] && num2)
+            bool moving = IsMoving(time);
+            if (!wasMovingLastFrame[i] && moving)
             {
                 OnTrackStart(i);
             }
-            else if (wasMovingLastFrame[i] && !num2)
+            else if (wasMovingLastFrame[i] && !moving)
             {
                 OnTrackEnd(i);
             }
 
-            wasMovingLastFrame[i] = num2;
+            wasMovingLastFrame[i] = moving;
             if (trailStates[i] && Scene != null && Scene.OnInterval(0.03f))
             {
                 SceneAs<Level>().ParticlesBG.Emit(particleTrail[colorIDs[i]], 1, positionAtTime, Vector2.One * 3f);
@@ -217,12 +217,12 @@ public class ReskinnableTrackSpinner : Entity
     private void UpdateCollider()
     {
         ColliderList colliderList = new();
-        int num = dust ? dustGraphics.Count : sprites.Count;
-        for (int i = 0; i < num; i++)
+        int count = dust ? dustGraphics.Count : sprites.Count;
+        for (int i = 0; i < count; i++)
         {
             // the actual offset to the spinner is sprite position + entity position
-            Vector2 vector = (dust ? Position + dustGraphics[i].Position : Position + sprites[i].Position) - Position;
-            colliderList.Add(new Circle(6f, vector.X, vector.Y));
+            Vector2 circleOffset = (dust ? Position + dustGraphics[i].Position : Position + sprites[i].Position) - Position;
+            colliderList.Add(new Circle(6f, circleOffset.X, circleOffset.Y));
         }
 
         Collider = colliderList;
@@ -230,8 +230,8 @@ public class ReskinnableTrackSpinner : Entity
 
     public void OnTrackStart(int spinnerIndex)
     {
-        int num = dust ? dustGraphics.Count : sprites.Count;
-        if (spinnerIndex < 0 || spinnerIndex >= num)
+        int count = dust ? dustGraphics.Count : sprites.Count;
+        if (spinnerIndex < 0 || spinnerIndex >= count)
         {
             return;
         }
@@ -243,10 +243,10 @@ public class ReskinnableTrackSpinner : Entity
             sprites[spinnerIndex].Play("spin" + colorIDs[spinnerIndex]);
         }
 
-        Vector2 vector = dust ? Position + dustGraphics[spinnerIndex].Position : Position + sprites[spinnerIndex].Position;
+        Vector2 spinnerPosition = dust ? Position + dustGraphics[spinnerIndex].Position : Position + sprites[spinnerIndex].Position;
         if (hasStartedStates[spinnerIndex] && !dust)
         {
-            Audio.Play(sound, vector);
+            Audio.Play(sound, spinnerPosition);
         }
 
         hasStartedStates[spinnerIndex] = true;
@@ -255,8 +255,8 @@ public class ReskinnableTrackSpinner : Entity
 
     public void OnTrackEnd(int spinnerIndex)
     {
-        int num = dust ? dustGraphics.Count : sprites.Count;
-        if (spinnerIndex >= 0 && spinnerIndex < num)
+        int count = dust ? dustGraphics.Count : sprites.Count;
+        if (spinnerIndex >= 0 && spinnerIndex < count)
         {
             trailStates[spinnerIndex] = false;
         }
@@ -273,45 +273,45 @@ public class ReskinnableTrackSpinner : Entity
         {
             return true;
         }
-        float num = Math.Max(0f, time);
-        int num2 = 0;
-        int num3 = 1;
+        float remaining = Math.Max(0f, time);
+        int current = 0;
+        int step = 1;
         while (true)
         {
-            int num4 = num2 + num3;
-            if (num4 < 0 || num4 >= nodes.Count)
+            int next = current + step;
+            if (next < 0 || next >= nodes.Count)
             {
                 if (returnType == ReturnType.Loop)
                 {
-                    num3 *= -1;
-                    num4 = num2 + num3;
+                    step *= -1;
+                    next = current + step;
                 }
                 else
                 {
-                    num2 = 0;
-                    num3 = 1;
-                    num4 = 1;
+                    current = 0;
+                    step = 1;
+                    next = 1;
                 }
             }
 
-            if (num4 < 0 || num4 >= nodes.Count)
+            if (next < 0 || next >= nodes.Count)
             {
-                num2 = 0;
-                num3 = 1;
-                num4 = 1;
+                current = 0;
+                step = 1;
+                next = 1;
             }
             else {
-                if (num < moveTime)
+                if (remaining < moveTime)
                 {
                     return true;
                 }
-                num -= moveTime;
-                if (num < waitTime)
+                remaining -= moveTime;
+                if (remaining < waitTime)
                 {
                     return false;
                 }
-                num -= waitTime;
-                num2 = num4;
+                remaining -= waitTime;
+                current = next;
             }
         }
     }
@@ -323,99 +323,99 @@ public class ReskinnableTrackSpinner : Entity
             return Position;
         }
 
-        float num = Math.Max(0f, time);
-        int num2 = 0;
-        int num3 = 1;
+        float remaining = Math.Max(0f, time);
+        int current = 0;
+        int step = 1;
         while (true)
         {
-            int num4 = num2 + num3;
-            if (num4 < 0 || num4 >= nodes.Count)
+            int next = current + step;
+            if (next < 0 || next >= nodes.Count)
             {
                 if (returnType == ReturnType.Loop)
                 {
-                    num3 *= -1;
-                    num4 = num2 + num3;
+                    step *= -1;
+                    next = current + step;
                 }
                 else
                 {
-                    num2 = 0;
-                    num3 = 1;
-                    num4 = 1;
+                    current = 0;
+                    step = 1;
+                    next = 1;
                     continue;
                 }
             }
-            if (num4 < 0 || num4 >= nodes.Count)
+            if (next < 0 || next >= nodes.Count)
             {
-                num2 = 0;
-                num3 = 1;
-                num4 = 1;
+                current = 0;
+                step = 1;
+                next = 1;
             }
             else if (waitTime <= 0)
             {
-                if (num < moveTime || moveTime <= 0f)
+                if (remaining < moveTime || moveTime <= 0f)
                 {
-                    float time1 = (moveTime > 0f) ? (num / moveTime) : 1f;
-                    float num5 = ApplyEase(time1);
+                    float progress = (moveTime > 0f) ? (remaining / moveTime) : 1f;
+                    float eased = ApplyEase(progress);
                     if (smoothingName == "Linear" || nodes.Count < 4)
                     {
-                        return Vector2.Lerp(nodes[num2], nodes[num4], num5);
+                        return Vector2.Lerp(nodes[current], nodes[next], eased);
                     }
 
-                    if (num2 > num4)
+                    if (current > next)
                     {
-                        num5 = 1f - num5;
+                        eased = 1f - eased;
                     }
 
-                    int fromIndex = Math.Min(num2, num4);
-                    int toIndex = Math.Max(num2, num4);
-                    return InterpolateSmooth(fromIndex, toIndex, num5);
+                    int fromIndex = Math.Min(current, next);
+                    int toIndex = Math.Max(current, next);
+                    return InterpolateSmooth(fromIndex, toIndex, eased);
                 }
 
-                num -= moveTime;
-                num2 = num4;
+                remaining -= moveTime;
+                current = next;
             }
             else
             {
-                if (num < moveTime)
+                if (remaining < moveTime)
                 {
-                    float time2 = (moveTime > 0f) ? (num / moveTime) : 1f;
-                    float num6 = ApplyEase(time2);
+                    float progress = (moveTime > 0f) ? (remaining / moveTime) : 1f;
+                    float eased = ApplyEase(progress);
                     if (smoothingName == "Linear" || nodes.Count < 4)
                     {
-                        return Vector2.Lerp(nodes[num2], nodes[num4], num6);
+                        return Vector2.Lerp(nodes[current], nodes[next], eased);
                     }
 
-                    if (num2 > num4)
+                    if (current > next)
                     {
-                        num6 = 1f - num6;
+                        eased = 1f - eased;
                     }
 
-                    int fromIndex2 = Math.Min(num2, num4);
-                    int toIndex2 = Math.Max(num2, num4);
-                    return InterpolateSmooth(fromIndex2, toIndex2, num6);
+                    int fromIndex = Math.Min(current, next);
+                    int toIndex = Math.Max(current, next);
+                    return InterpolateSmooth(fromIndex, toIndex, eased);
                 }
 
-                num -= moveTime;
-                if (num < waitTime && waitTime > 0f)
+                remaining -= moveTime;
+                if (remaining < waitTime && waitTime > 0f)
                 {
-                    return nodes[num4];
+                    return nodes[next];
                 }
 
-                num -= waitTime;
-                num2 = num4;
+                remaining -= waitTime;
+                current = next;
             }
         }
     }
 
     private Vector2 InterpolateSmooth(int fromIndex, int toIndex, float t)
     {
-        Vector2 vector = ((fromIndex <= 0) ? (2f * nodes[fromIndex] - nodes[fromIndex + 1]) : nodes[fromIndex - 1]);
-        Vector2 vector2 = nodes[fromIndex];
-        Vector2 vector3 = nodes[toIndex];
-        Vector2 vector4 = ((toIndex >= nodes.Count - 1) ? (2f * nodes[toIndex] - nodes[fromIndex]) : nodes[toIndex + 1]);
-        float num = t * t;
-        float num2 = num * t;
-        return 0.5f * ((2f * vector2) + (-vector + vector3) * t + (2f * vector - 5f * vector2 + 4f * vector3 - vector4) * num + (-vector + 3f * vector2 - 3f * vector3 + vector4) * num2);
+        Vector2 before = (fromIndex <= 0) ? (2f * nodes[fromIndex] - nodes[fromIndex + 1]) : nodes[fromIndex - 1];
+        Vector2 from = nodes[fromIndex];
+        Vector2 to = nodes[toIndex];
+        Vector2 after = (toIndex >= nodes.Count - 1) ? (2f * nodes[toIndex] - nodes[fromIndex]) : nodes[toIndex + 1];
+        float t2 = t * t;
+        float t3 = t2 * t;
+        return 0.5f * ((2f * from) + (-before + to) * t + (2f * before - 5f * from + 4f * to - after) * t2 + (-before + 3f * from - 3f * to + after) * t3);
     }
 
     private float ApplyEase(float t)
