@@ -56,7 +56,7 @@ namespace Celeste.Mod.DsidesHelper
                 forcedDirection = new Vector2((float)Math.Cos(MathHelper.ToRadians(forcedDeg)),
                                               (float)Math.Sin(MathHelper.ToRadians(forcedDeg)));
 
-            node = data.Nodes.Length > 0 ? (Vector2?)(data.Nodes[0] + offset) : null;
+            node = data.Nodes.Length > 0 ? data.Nodes[0] + offset : null;
 
             // Player, Holdable, Puffer, Seeker all bounce.
             Add(new PlayerCollider(OnCollide));

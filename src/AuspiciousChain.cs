@@ -69,7 +69,7 @@ namespace Celeste.Mod.DsidesHelper
             if (virtLocProperty != null)
             {
                 object value = virtLocProperty.GetValue(zipMover);
-                if (value is Vector2) return (Vector2)value;
+                if (value is Vector2 virtLoc) return virtLoc;
             }
             return zipMover.Position;
         }
@@ -181,9 +181,8 @@ namespace Celeste.Mod.DsidesHelper
                 Draw.Line(plight, plight - dir * 2f, RopeLightColor);
             }
 
-            float cogRot = visualRot;
-            cog.DrawCentered(from, Color.White, 1f, cogRot);
-            cog.DrawCentered(to, Color.White, 1f, cogRot);
+            cog.DrawCentered(from, Color.White, 1f, visualRot);
+            cog.DrawCentered(to, Color.White, 1f, visualRot);
         }
 
         private void DrawCog(Vector2 position, int index)

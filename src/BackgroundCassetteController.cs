@@ -17,7 +17,7 @@ namespace Celeste.Mod.DsidesHelper
         {
             this.disableCassetteMusic = data.Bool("disableCassetteMusic", true);
             this.cassetteMusic = data.Attr("cassetteMusic", "event:/game/05_mirror_temple/cassette_block");
-            Tag = (int)Tags.TransitionUpdate;
+            Tag = Tags.TransitionUpdate;
             Depth = -10000;
         }
 

@@ -514,20 +514,19 @@ namespace Celeste.Mod.DsidesHelper {
         }
 
         private void ProduceFallParticles(Vector2 direction) {
-            Vector2 direction2 = direction;
-            if (direction2 != Vector2.Zero) {
-                direction2.Normalize();
+            if (direction != Vector2.Zero) {
+                direction.Normalize();
             }
 
-            if (Math.Abs(direction2.Y) > 0.1f) {
-                for (float x = 2f; x <= (float)Width - 2f; x += 4f) {
-                    ((Level)Scene).Particles.Emit(FallingBlock.P_FallDustB, 2, new Vector2(Left + x, Math.Sign(direction2.Y) < 0 ? Bottom : Top), new Vector2(2f, 2f));
+            if (Math.Abs(direction.Y) > 0.1f) {
+                for (float x = 2f; x <= Width - 2f; x += 4f) {
+                    ((Level)Scene).Particles.Emit(FallingBlock.P_FallDustB, 2, new Vector2(Left + x, Math.Sign(direction.Y) < 0 ? Bottom : Top), new Vector2(2f, 2f));
                 }
             }
 
-            if (Math.Abs(direction2.X) > 0.1f) {
-                for (float y = 2f; y <= (float)Height - 2f; y += 4f) {
-                    ((Level)Scene).Particles.Emit(FallingBlock.P_FallDustB, 2, new Vector2(Math.Sign(direction2.X) > 0 ? Left : Right, Top + y), new Vector2(2f, 2f));
+            if (Math.Abs(direction.X) > 0.1f) {
+                for (float y = 2f; y <= Height - 2f; y += 4f) {
+                    ((Level)Scene).Particles.Emit(FallingBlock.P_FallDustB, 2, new Vector2(Math.Sign(direction.X) > 0 ? Left : Right, Top + y), new Vector2(2f, 2f));
                 }
             }
         }

@@ -177,7 +177,7 @@ namespace Celeste.Mod.DsidesHelper {
                     if (!OverlaySprites.ContainsKey(player)) {
                         PlayerSprite dreamSprite = new PlayerSprite(player.Sprite.Mode);
                         dreamSprite.Play("dreamDashLoop", false, false);
-                        player.Add((Component)dreamSprite);
+                        player.Add(dreamSprite);
                     OverlaySprites[player] = dreamSprite;
                 }
             } catch { }
@@ -220,8 +220,7 @@ namespace Celeste.Mod.DsidesHelper {
             // powers of exiting
             bool dream_jump = false;
             try {
-                object dj = PlayerDreamJumpField?.GetValue(player);
-                if (dj is bool) dream_jump = (bool)dj;
+                if (PlayerDreamJumpField?.GetValue(player) is bool dj) dream_jump = dj;
             } catch { }
 
             try { player.AutoJump = !dream_jump; } catch { }
@@ -274,7 +273,7 @@ namespace Celeste.Mod.DsidesHelper {
             // remove the overlay dream sprite to prevent duplicates
             try {
                     if (OverlaySprites.TryGetValue(player, out PlayerSprite overlay)) {
-                        player.Remove((Component)overlay);
+                        player.Remove(overlay);
                         OverlaySprites.Remove(player);
                     }
                 } catch { }

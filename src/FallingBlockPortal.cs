@@ -66,7 +66,7 @@ namespace Celeste.Mod.DsidesHelper
                 this.hasDestination = false;
             }
 
-            Tag = (int)Tags.TransitionUpdate;
+            Tag = Tags.TransitionUpdate;
             Depth = -9998;
         }
 

@@ -134,8 +134,7 @@ namespace Celeste.Mod.DsidesHelper
                 {
                     level.Session.Level = originalRoom;
                     player.Position = originalPosition - currentLevelData.Position;
-                    var tmp = newLevelData.Position;
-                    level.Camera.Position -= tmp;
+                    level.Camera.Position -= newLevelData.Position;
                     level.Remove(player);
                     level.UnloadLevel();
                     level.Add(player);
@@ -153,13 +152,13 @@ namespace Celeste.Mod.DsidesHelper
                         level.Session.RespawnPoint = closestSpawn;
                     }
 
-                    foreach (Follower follower2 in leader.Followers)
+                    foreach (Follower follower in leader.Followers)
                     {
-                        if (follower2.Entity != null)
+                        if (follower.Entity != null)
                         {
-                            follower2.Entity.Position = originalPosition;
-                            follower2.Entity.RemoveTag(Tags.Global);
-                            level.Session.DoNotLoad.Remove(follower2.ParentEntityID);
+                            follower.Entity.Position = originalPosition;
+                            follower.Entity.RemoveTag(Tags.Global);
+                            level.Session.DoNotLoad.Remove(follower.ParentEntityID);
                         }
                     }
 

@@ -227,13 +227,13 @@ public class LevelResetRefill : Entity {
         sourceTexture.GetData(0, source.ClipRect, data, 0, data.Length);
 
         for (int i = 0; i < data.Length; i++) {
-            Color source2 = data[i];
-            bool moreDashelineBaseWhite = source2.R == 255 && source2.G == 255 && source2.B == 255;
-            bool directionalAccentBlack = source2.R == 0 && source2.G == 0 && source2.B == 0;
+            Color pixel = data[i];
+            bool moreDashelineBaseWhite = pixel.R == 255 && pixel.G == 255 && pixel.B == 255;
+            bool directionalAccentBlack = pixel.R == 0 && pixel.G == 0 && pixel.B == 0;
             if (moreDashelineBaseWhite || directionalAccentBlack) {
-                tintedData[i] = source2;
+                tintedData[i] = pixel;
             } else {
-                tintedData[i] = new Color(source2.R * tint.R / 255, source2.G * tint.G / 255, source2.B * tint.B / 255, source2.A);
+                tintedData[i] = new Color(pixel.R * tint.R / 255, pixel.G * tint.G / 255, pixel.B * tint.B / 255, pixel.A);
             }
         }
 

@@ -121,9 +121,9 @@ namespace Celeste.Mod.DsidesHelper
 
             // Only zones overlapping the player's hitbox right now count, and one restricting zone
             // is enough.
-            foreach (Entity entity in self.CollideAll<RefillCancelSpace>())
+            foreach (RefillCancelSpace space in self.CollideAll<RefillCancelSpace>())
             {
-                if (((RefillCancelSpace)entity).StaminaRefillRestrict)
+                if (space.StaminaRefillRestrict)
                 {
                     return true;
                 }
@@ -182,9 +182,9 @@ namespace Celeste.Mod.DsidesHelper
                 return false;
             }
 
-            foreach (Entity entity in self.CollideAll<RefillCancelSpace>())
+            foreach (RefillCancelSpace space in self.CollideAll<RefillCancelSpace>())
             {
-                if (((RefillCancelSpace)entity).NoCDashRefill)
+                if (space.NoCDashRefill)
                 {
                     return true;
                 }
