@@ -28,8 +28,8 @@ namespace Celeste.Mod.DsidesHelper
         private readonly float waitTime;
         private readonly bool oneUse;
         private bool oneUseTriggered;
-        public int LightWidth;
-        public int LightLength;
+        public int PortalWidth;
+        public int PortalHeight;
         private readonly HashSet<CustomFallingBlock> teleportedBlocks = new HashSet<CustomFallingBlock>(ReferenceEqualityComparer<CustomFallingBlock>.Default);
 
         /// <summary>
@@ -41,8 +41,8 @@ namespace Celeste.Mod.DsidesHelper
             : base(data.Position + offset)
         {
             color = ParseColor(data.Attr("color_hex", "80ffffff"), new Color(204, 255, 255, 255));
-            LightWidth = data.Width;
-            LightLength = data.Height;
+            PortalWidth = data.Width;
+            PortalHeight = data.Height;
             this.entryDirection = ParseDirection(data.Attr("entryDirection", "Down"));
             this.exitDirection = ParseDirection(data.Attr("exitDirection", "Down"));
             changeDirection = data.Bool("changeDirection");
@@ -167,7 +167,7 @@ namespace Celeste.Mod.DsidesHelper
         {
             if (Scene == null) return;
 
-            Vector2 portalCenter = portalPosition + new Vector2(LightWidth, LightLength) / 2f;
+            Vector2 portalCenter = portalPosition + new Vector2(PortalWidth, PortalHeight) / 2f;
             Entity portalFx = TryCreateBuiltInDeathEffect(portalCenter);
             if (portalFx != null)
             {
@@ -178,7 +178,7 @@ namespace Celeste.Mod.DsidesHelper
                 Scene.Add(new PortalDeathEffect(portalCenter));
             }
 
-            Vector2 nodeCenter = nodePosition + new Vector2(LightWidth, LightLength) / 2f;
+            Vector2 nodeCenter = nodePosition + new Vector2(PortalWidth, PortalHeight) / 2f;
             Entity nodeFx = TryCreateBuiltInDeathEffect(nodeCenter);
             if (nodeFx != null)
             {
@@ -243,8 +243,8 @@ namespace Celeste.Mod.DsidesHelper
             return new Rectangle(
                 (int)Math.Floor(Position.X),
                 (int)Math.Floor(Position.Y),
-                LightWidth,
-                LightLength
+                PortalWidth,
+                PortalHeight
             );
         }
 
@@ -253,8 +253,8 @@ namespace Celeste.Mod.DsidesHelper
             return new Rectangle(
                 (int)Math.Floor(destination.X),
                 (int)Math.Floor(destination.Y),
-                LightWidth,
-                LightLength
+                PortalWidth,
+                PortalHeight
             );
         }
 

@@ -174,8 +174,8 @@ namespace Celeste.Mod.DsidesHelper {
 
             // Foreign controllers added after this one are picked up here on later frames, since
             // an incomplete chain is rebuilt every frame.
-            if(Scene is Level scenePrepareLevel && (chain == null || chain.Count < nodes.Count || chain.Any((controller) => controller.Scene != scenePrepareLevel))) {
-                RebuildChain(scenePrepareLevel);
+            if(Scene is Level sceneLevel && (chain == null || chain.Count < nodes.Count || chain.Any((controller) => controller.Scene != sceneLevel))) {
+                RebuildChain(sceneLevel);
             }
 
             // Rewind detection only runs on a full chain.
