@@ -50,7 +50,7 @@ namespace Celeste.Mod.DsidesHelper
             Collider = new Hitbox((int)width, (int)height, 0, 0);
             Collidable = true;
 
-            // load textures; adjust names if needed
+            // load textures
             try { chevronTex = GFX.Game["VivHelper/PlayerIndicator/chevron"]; } catch { chevronTex = null; }
             try { triangleTex = GFX.Game["VivHelper/PlayerIndicator/triangle"]; } catch { triangleTex = null; }
             try { squareTex = GFX.Game["VivHelper/PlayerIndicator/square"]; } catch { squareTex = null; }
@@ -80,7 +80,7 @@ namespace Celeste.Mod.DsidesHelper
         {
             if (!draw) return;
 
-            // ----- PREPARE BACKGROUND & BORDER AS BEFORE -----
+            // background and border
             Draw.Rect(X, Y, width, height, Color.Black);
 
             int r = 0, g = 0, b = 0;
@@ -104,7 +104,7 @@ namespace Celeste.Mod.DsidesHelper
 
             Rectangle bounds = new Rectangle((int)X, (int)Y, (int)width, (int)height);
 
-            // ----- FREEZE BEFORE WRAP: capture initial positions once -----
+            // before wrapping: capture the initial positions once
             if (!initialPositionsCaptured)
             {
                 var startChevronGrid = new HashSet<string>();
@@ -118,8 +118,7 @@ namespace Celeste.Mod.DsidesHelper
                     float left = bounds.X + hw, right = bounds.Right - hw, bottom = bounds.Bottom - hh;
                     for (float x = left; x <= right; x += spacing)
                     {
-                        float yy = bottom;
-                        Vector2 pos = new Vector2(x + offset, yy - offset);
+                        Vector2 pos = new Vector2(x + offset, bottom - offset);
                         int gridX = (int)System.Math.Round((pos.X - bounds.X) / spacing);
                         int gridY = (int)System.Math.Round((pos.Y - bounds.Y) / spacing);
                         startChevronGrid.Add($"{gridX}:{gridY}");
@@ -193,8 +192,7 @@ namespace Celeste.Mod.DsidesHelper
                     float left = bounds.X + hw, right = bounds.Right - hw, bottom = bounds.Bottom - hh;
                     for (float x = left; x <= right; x += spacing)
                     {
-                        float yy = bottom;
-                        Vector2 pos = new Vector2(x + offset, yy - offset);
+                        Vector2 pos = new Vector2(x + offset, bottom - offset);
                         int gridX = (int)System.Math.Round((pos.X - bounds.X) / spacing);
                         int gridY = (int)System.Math.Round((pos.Y - bounds.Y) / spacing);
                         currentChevronGrid.Add($"{gridX}:{gridY}");
@@ -261,7 +259,7 @@ namespace Celeste.Mod.DsidesHelper
                 }
             }
 
-            // ----- DRAW EACH SHAPE, USING STYLE MASK IF AVAILABLE -----
+            // draw each shape, through the style masks where there are any
             // Gather style mask entities and optionally their GetMaskSlices()
             {
                 // Attempt to find StyleMaskHelper entities (ground masks)
@@ -371,9 +369,8 @@ namespace Celeste.Mod.DsidesHelper
                     for (float x = left - spacing; x <= right + spacing; x += spacing)
                     for (float y = top - spacing; y <= bottom + spacing; y += spacing)
                     {
-                        float ux = x; // unshifted coords (we apply offset to make shape float)
-                                     float uy = y;
-                                     Vector2 pos = new Vector2((bounds.X + bounds.Right - ux) + drawOffset, uy - drawOffset);
+                        // x and y are unshifted; the offset makes the shape float
+                        Vector2 pos = new Vector2((bounds.X + bounds.Right - x) + drawOffset, y - drawOffset);
 
                         // sprite (padded) bounds for this icon
                         Rectangle spriteRect = new Rectangle((int)Math.Floor(pos.X - hw), (int)Math.Floor(pos.Y - hh), hw * 2, hh * 2);
